@@ -1,0 +1,68 @@
+#region Using Directives
+
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Timers;
+
+#endregion Using Directives
+
+namespace Jalvaro
+{
+/// <summary>
+/// Hands out one shared timer per name and disposes it when its last user leaves.
+/// </summary>
+public static class TimerManager
+{
+	private static ConcurrentDictionary<string, NamedTimer> _timers;
+
+	static TimerManager()
+	{
+		_timers = new ConcurrentDictionary<string, NamedTimer>();
+	}
+
+	public static NamedTimer Create(string name, double interval, ElapsedEventHandler handler)
+	{
+		NamedTimer namedTimer = new NamedTimer(name, interval, handler);
+		// If two callers race on the same name, GetOrAdd keeps one instance. The loser's handler
+		// moves to the winner, and the loser is disposed unstarted.
+		NamedTimer namedTimer2 = _timers.GetOrAdd(name, namedTimer);
+		if (namedTimer != namedTimer2)
+		{
+			namedTimer2.Elapsed += new ElapsedEventHandler(handler.Invoke);
+			namedTimer.Dispose();
+		}
+		else
+		{
+			namedTimer2.Start();
+		}
+		Interlocked.Increment(ref namedTimer2.UseCount);
+		return namedTimer2;
+	}
+
+	public static void Destroy(NamedTimer timer, ElapsedEventHandler handler)
+	{
+		bool flag = false;
+		try
+		{
+			// The lock keeps decrement-and-remove atomic against other Destroy calls. Create does
+			// not take this lock.
+			Monitor.Enter(_timers, ref flag);
+			if (_timers.TryGetValue(timer.Name, out timer))
+			{
+				timer.Elapsed -= handler;
+				if (Interlocked.Decrement(ref timer.UseCount) == 0 && _timers.TryRemove(timer.Name, out timer))
+				{
+					timer.Dispose();
+				}
+			}
+		}
+		finally
+		{
+			if (flag)
+			{
+				Monitor.Exit(_timers);
+			}
+		}
+	}
+}
+}

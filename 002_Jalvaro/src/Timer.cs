@@ -1,0 +1,170 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+using System.Timers;
+
+namespace Jalvaro
+{
+    public interface ITimer : IDisposable
+    {
+        event EventHandler Elapsed;
+
+        double Interval { set; get; }
+
+        void Start();
+        void Stop();
+    }
+
+    /// <summary>
+    /// Adapter over System.Timers.Timer. Elapsed is raised on thread-pool threads, with the inner
+    /// timer as sender.
+    /// </summary>
+    public class SystemTimerType : ITimer
+    {
+        private System.Timers.Timer m_Timer = new System.Timers.Timer();
+
+        public event EventHandler Elapsed;
+
+        public double Interval
+        {
+            set { m_Timer.Interval = value; }
+            get { return m_Timer.Interval; }
+        }
+
+        /// <summary>
+        /// Each Start adds the relay handler and each Stop removes one, so calls must be paired or
+        /// ticks are delivered more than once.
+        /// </summary>
+        public void Start()
+        {
+            m_Timer.Elapsed += OnElapsed;
+            m_Timer.Start();
+        }
+
+        private void OnElapsed(object sender, ElapsedEventArgs e)
+        {
+            EventHandler handler = Elapsed;
+            if (handler != null)
+            {
+                handler(sender, e);
+            }
+        }
+
+        public void Stop()
+        {
+            m_Timer.Elapsed -= OnElapsed;
+            m_Timer.Stop();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+            m_Timer.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// One timer shared under a name. References counts Create calls minus Destroy calls. T needs a
+    /// public parameterless constructor for Activator.CreateInstance.
+    /// </summary>
+    public class NamedTimer<T> where T : ITimer
+    {
+        internal int References;
+        private ITimer m_Timer;
+
+        public string Name { get; private set; }
+
+        public event EventHandler Elapsed
+        {
+            add { m_Timer.Elapsed += value; }
+            remove { m_Timer.Elapsed -= value; }
+        }
+
+        public double Interval
+        {
+            set { m_Timer.Interval = value; }
+            get { return m_Timer.Interval; }
+        }
+
+        public NamedTimer(string name, double interval, EventHandler handler)
+        {
+            Name = name;
+            m_Timer = Activator.CreateInstance<T>();
+            m_Timer.Interval = interval;
+            m_Timer.Elapsed += handler;
+        }
+
+        public void Start()
+        {
+            m_Timer.Start();
+        }
+
+        /// <summary>
+        /// Clears the field first, so a second Dispose does nothing.
+        /// </summary>
+        public void Dispose()
+        {
+            if (m_Timer != null)
+            {
+                ITimer timer = m_Timer;
+                m_Timer = null;
+
+                timer.Stop();
+                timer.Dispose();
+            }
+        }
+    }
+
+    public class TimerManagerBase<T> where T : ITimer
+    {
+        static private ConcurrentDictionary<string, NamedTimer<T>> m_Timers = new ConcurrentDictionary<string, NamedTimer<T>>();
+
+        public static NamedTimer<T> Create(string name, double interval, EventHandler handler)
+        {
+            NamedTimer<T> timer = new NamedTimer<T>(name, interval, handler);
+
+            // If another caller stored a timer under this name first, the handler joins that one
+            // and the new timer is disposed. That caller's interval is then ignored.
+            NamedTimer<T> getTimer = m_Timers.GetOrAdd(name, timer);
+
+            if (timer != getTimer)
+            {
+                getTimer.Elapsed += handler;
+                timer.Dispose();
+            }
+            else
+            {
+                getTimer.Start();
+            }
+
+            Interlocked.Increment(ref getTimer.References);
+
+            return getTimer;
+        }
+
+        public static void Destroy(NamedTimer<T> timer, EventHandler handler)
+        {
+            // The last Destroy for a name removes and disposes the timer. A name not in the map is
+            // ignored.
+            lock (m_Timers)
+            {
+                if (m_Timers.TryGetValue(timer.Name, out timer))
+                {
+                    timer.Elapsed -= handler;
+
+                    if (Interlocked.Decrement(ref timer.References) == 0)
+                    {
+                        if (m_Timers.TryRemove(timer.Name, out timer))
+                        {
+                            timer.Dispose();
+                        }
+                    }
+                }
+            }
+        }
+    }
+
+    public class TimerManager : TimerManagerBase<SystemTimerType>
+    {
+    }
+}

@@ -1,0 +1,452 @@
+using Jalvaro.UI.Component;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Jalvaro.UI
+{
+	/// <summary>
+	/// Holds the live controls of one group keyed by control instance. Each control's saved
+	/// ControlIndex gives its display order, and indices are kept dense from 0 so that index N sits
+	/// at list position N.
+	/// </summary>
+	public class UIControlGroup : IUIPrivateControlGroup
+	{
+		#region Members
+		
+		/// <summary>
+		/// Key under which each control's configuration stores its ushort position.
+		/// </summary>
+		readonly string CONTROL_INDEX = "ControlIndex";
+
+		private ushort mControlIndex = 0;
+		private ConcurrentDictionary<IUIControl, UIControlInfo> mControlInfoTable;
+		private IUIComponents mUIComponents;
+		private ItemContainer mConfiguration;
+		private IUIControlHost mUIControlFocus;
+		private IUIControlGroup mUIControlGroup;
+		private UIControlInitialize mUIControlInitialize;
+		
+		private bool mLock;
+
+		private UILayout mLayout;
+
+		#endregion
+
+
+		#region Properties
+
+
+		public IUIControlGroup OwnerUIControlGroup
+		{
+			get { return mUIControlGroup; }
+			private set { mUIControlGroup = value; }
+		}
+
+		public UIControlInitialize UIControlInitialize
+		{
+			get { return mUIControlInitialize; }
+			set { mUIControlInitialize = value; }
+		}
+
+		public IUIPanelPage PanelPage
+		{
+			get { return null; }
+		}
+
+		public string Id
+		{
+			get { return mConfiguration.Id; }
+		}
+		
+		public bool IsLocked
+		{
+			get { return mLock; }
+			set { mLock = value; }
+		}
+	
+		public UILayout Layout
+		{
+			get { return mLayout; }
+			set { mLayout = value; }
+		}
+		
+		public IEnumerable<IUIControlInfo> Controls
+		{
+			get { return mControlInfoTable.Values; }
+		}
+
+		IUIControlHost IUIControlGroup.Focus
+		{
+			get { return mUIControlFocus; }
+		}
+		
+		public void SetFocus(IUIControlHost uiControlHost)
+		{
+			mUIControlFocus = uiControlHost;
+		}
+		
+		#endregion
+
+
+
+		#region Properties [Specialized]
+	
+		public IUIControlInfo this[IUIControl uiControl]
+		{
+			get
+			{
+				UIControlInfo controlInfo;
+				mControlInfoTable.TryGetValue(uiControl, out controlInfo);
+				return controlInfo;
+			}
+		}
+
+		//These functions shuffle around the configurations, ex. they interchange the indexes with an item and the item before it if one exists.
+
+		public bool MoveUp(IUIControlInfo controlInfo)
+		{
+			// Relies on indices being dense: with index above 0 the control is never first in the
+			// sorted list, so prevInfo is set by the time the match is found.
+			ushort index = controlInfo.Configuration.Get(CONTROL_INDEX, null);
+
+			if(index != 0)
+			{
+				var list = GenerateSortedControlInfoList();
+
+				IUIControlInfo prevInfo = null;
+
+				foreach(var info in list)
+				{
+					if(info == controlInfo)
+					{
+						// Swaps indices with the previous control, e.g. 3 and 2 become 2 and 3.
+						controlInfo.Configuration.Set(CONTROL_INDEX, (ushort)(index - 1));
+						prevInfo.Configuration.Set(CONTROL_INDEX, index);
+						return true;
+					}
+
+					prevInfo = info;
+				}
+			}
+
+			return false;
+		}
+
+		public bool MoveDown(IUIControlInfo controlInfo)
+		{
+			ushort index = controlInfo.Configuration.Get(CONTROL_INDEX, null);
+
+			// With dense indices, Count - 1 is the last position, e.g. 4 controls means index 3
+			// cannot move down.
+			if(mControlInfoTable.Values.Count - 1 != index)
+			{
+				var list = GenerateSortedControlInfoList();
+
+				var flag = false;
+
+				foreach(var info in list)
+				{
+					if(info == controlInfo)
+					{
+						// The swap happens on the control after the match; if none follows, false
+						// is returned.
+						flag = true;
+					}
+					else if(flag)
+					{
+						controlInfo.Configuration.Set(CONTROL_INDEX, (ushort)(index + 1));
+						info.Configuration.Set(CONTROL_INDEX, index);
+						return true;
+					}
+				}
+			}
+
+			return false;
+		}
+
+		#endregion
+
+
+		public UIControlGroup(IUIComponents uiComponents, IUIControlGroup owner, ItemContainer config)
+		{
+			mControlInfoTable = new ConcurrentDictionary<IUIControl, UIControlInfo>();
+			mUIComponents = uiComponents;
+			OwnerUIControlGroup = owner;
+			mConfiguration = config;
+
+			// Groups start locked.
+			IsLocked = true;
+		}
+
+		private List<KeyValuePair<IUIComponentInfo, ItemContainer>> GenerateSortedComponentContainerList()
+		{
+			var list = new List<KeyValuePair<IUIComponentInfo, ItemContainer>>();
+
+			if(mConfiguration.Items.Count != 0)
+			{
+				IUIComponentInfo componentInfo;
+
+				foreach(var item in mConfiguration.Items)
+				{
+					var componentConfig = item as ItemContainer;
+
+					// Component containers whose Id matches no loaded component are skipped, along
+					// with all their controls.
+					if(componentConfig != null && ((UIComponents)mUIComponents).TryGetValue(componentConfig.Id, out componentInfo))
+					{
+						foreach(var controlConfig in componentConfig.Items)
+						{
+							// Every child of a component container is taken to be a control
+							// container.
+							list.Add(new KeyValuePair<IUIComponentInfo, ItemContainer>(componentInfo, (ItemContainer)controlConfig));
+						}
+					}
+				}
+
+				//Sorts the found controls.
+				list.Sort((item1, item2) => ((ushort)item1.Value.Get(CONTROL_INDEX, null)).CompareTo((ushort)item2.Value.Get(CONTROL_INDEX, null)));
+			}
+
+			return list;
+		}
+
+		private List<UIControlInfo> GenerateSortedControlInfoList()
+		{
+			var list = new List<UIControlInfo>(mControlInfoTable.Values);
+
+			//Sorts the existing controls.
+			list.Sort((item1, item2) => ((ushort)item1.Configuration.Get(CONTROL_INDEX, null)).CompareTo((ushort)item2.Configuration.Get(CONTROL_INDEX, null)));
+
+			return list;
+		}
+
+		
+		#region Management
+
+		public void Start()
+		{
+			// Stop first so a restart never keeps stale controls in the table.
+			Stop();
+			
+			var list = GenerateSortedComponentContainerList();
+			// New controls continue numbering after the saved ones, e.g. 3 saved controls means
+			// the next new one gets 3.
+			mControlIndex = Convert.ToUInt16(list.Count);
+
+			if(list.Count != 0)
+			{
+				foreach(var p in list)
+				{
+					//Create the sorted control components first.
+					Create(p.Key, p.Value.Id);
+				}
+			}
+			else
+			{
+				// With no saved layout, only components marked Startup get a control, each with a
+				// fresh id.
+				foreach (var componentInfo in mUIComponents.Components)
+				{
+					//Only start the control component if it has a startup type of "Startup"
+					if(UIStartupType.Startup == componentInfo.Attribute.StartupType)
+					{
+						Create(componentInfo);
+					}
+				}
+			}
+			
+		}
+		
+		public void Stop()
+		{
+			foreach (var controlInfo in mControlInfoTable.Values) 
+			{
+				Destroy(controlInfo);
+			}
+			
+			mControlIndex = 0;
+			mControlInfoTable.Clear();
+		}
+		
+		
+		public IUIControlInfo Create(IUIComponentInfo uiComponentInfo)
+		{
+			return Create(uiComponentInfo, Guid.NewGuid().ToString());
+		}
+
+		private IUIControlInfo Create(IUIComponentInfo componentInfo, string controlId)
+		{
+			IUIControl uiControl = null;
+
+			var uiComponentInfo = componentInfo as UIComponentInfo;
+
+			if(uiComponentInfo == null)
+			{
+				return null;
+			}
+
+			try
+			{
+				// A single-instance component gets a control only while it has none; otherwise
+				// uiControl stays null and null is returned.
+				if (uiComponentInfo.Attribute.MultiInstance || uiComponentInfo.GetControlCount() == 0)
+				{
+					uiControl = uiComponentInfo.Component.Create();
+				}
+			}
+			catch (Exception e)
+			{
+				Log.Instance.Error(e);
+			}
+
+			UIControlInfo controlInfo = null;
+
+			if (uiControl != null)
+			{
+				//Component
+				var componentType = uiComponentInfo.Component.GetType();
+				var parentConfig = mConfiguration.AddContainer(componentType.Name);
+
+				//Control
+				var config = parentConfig.AddContainer(controlId);
+
+				//Set an index if it exists.
+				var flag = false;
+				// The index and counter are only consumed when no index was already stored, so a
+				// saved control keeps its position.
+				config.GetOrAddItem(CONTROL_INDEX, mControlIndex, null, out flag);
+
+				if (flag)
+				{
+					mControlIndex++;
+				}
+
+				controlInfo = new UIControlInfo(uiComponentInfo, uiControl, OwnerUIControlGroup, config);
+				var flag2 = mControlInfoTable.TryAdd(controlInfo.Control, controlInfo);
+
+				if (flag2)
+				{
+					try
+					{
+						uiComponentInfo.Add(controlInfo);
+
+						var ui = UIControlInitialize;
+
+						if(ui != null)
+						{
+							ui(controlInfo);
+						}
+						else
+						{
+							uiControl.Initialize(controlInfo);
+						}
+					}
+					catch
+					{
+						// When initialization fails, the control leaves the table but still gets
+						// the Initialized event below.
+						mControlInfoTable.TryRemove(controlInfo.Control, out controlInfo);
+					}
+				}
+
+				if (!flag2)
+				{
+					//Remove the control info configuration.
+					try 
+					{
+						// Disposes the control when it is already in the table under the same
+						// instance.
+						controlInfo.Dispose();
+						controlInfo = null;
+					}
+					catch(Exception e)
+					{
+						Log.Instance.Error(e, "Unable to Remove ControlInfo Config instance. Type:{0}", controlId);
+					}
+				}
+			}
+
+			if (controlInfo != null)
+			{
+				//Publish an event indicating that we have successfully loaded a UI component.
+				mUIComponents.Publish(OwnerUIControlGroup, UIComponentEvent.Initialized, new UIComponentEventData(uiComponentInfo, controlInfo));
+			}
+			
+			return controlInfo;
+		}
+		
+
+
+		public bool Destroy(IUIControlInfo uiControlInfo)
+		{
+			UIControlInfo controlInfo;
+			var flag = true;
+
+			// Returns true when the control was not in the table, and false only when cleanup
+			// throws.
+			if(mControlInfoTable.TryRemove(uiControlInfo.Control, out controlInfo))
+			{
+				var id = uiControlInfo.Configuration.Id;
+
+				try 
+				{
+					//Remove the control info configuration.
+					((UIComponentInfo)uiControlInfo.ComponentInfo).Remove(controlInfo);
+
+					//Fire an event indicating that a control has been destroyed.
+					mUIComponents.Publish(OwnerUIControlGroup, UIComponentEvent.Destroyed, new UIComponentEventData(uiControlInfo.ComponentInfo, uiControlInfo));
+				
+					var p = (ItemContainer)uiControlInfo.Configuration;
+					var container = p.Parent;
+
+					//Clean ControlConfiguration
+					container.Remove(p);
+
+					//Clean ComponentConfiguration
+					if (container.Items.Count == 0)
+					{
+						container.Parent.Remove(container);
+					}
+
+					//We need to redo the indices here.
+					RedoIndices();
+
+					//Remove control information.
+					controlInfo.Dispose();
+				}
+				catch (Exception e)
+				{
+					Log.Instance.Error(e, "Unable to Remove ControlInfo Configuration instance. Type:{0}", id);
+					flag = false;
+				}
+			}
+
+			return flag;
+		}
+
+		private void RedoIndices()
+		{
+			mControlIndex = 0;
+
+			var list = GenerateSortedControlInfoList();
+
+			foreach(var info in list)
+			{
+				info.Configuration.Set(CONTROL_INDEX, mControlIndex++);
+			}
+		}
+
+		internal void Remove(UIComponentInfo uiComponent)
+		{
+			// Destroys every control the component currently lists.
+			foreach (var uiControl in uiComponent.Controls)
+			{
+				Destroy(uiControl);
+			}
+		}
+		
+		#endregion
+	}
+}

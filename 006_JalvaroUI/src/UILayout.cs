@@ -1,0 +1,20 @@
+namespace Jalvaro.UI {
+    public class UILayout {
+        public Edge Edge { get; private set; }
+        public UIOrientation Orientation =>
+            GetOrientation(Edge);
+        public ContentSize Thickness { get; private set; }
+
+        public UILayout(Edge edge, ContentSize thickness) {
+            Edge = edge;
+            Thickness = thickness;
+        }
+
+        /// <summary>
+        /// Left and Right give Vertical; Top, Bottom and any other value give Horizontal.
+        /// </summary>
+        public static UIOrientation GetOrientation(Edge edge) =>
+            (edge == Edge.Left || Edge.Right == edge) ?
+            UIOrientation.Vertical : UIOrientation.Horizontal;
+    }
+}

@@ -1,0 +1,9 @@
+namespace Jalvaro.UI {
+    public enum UIWindowHook {
+        /// <summary>
+        /// Identifies the hook in UIWindowHookDelegate calls raised through WindowHooks.
+        /// </summary>
+        CloseOnMouseLeave,
+        CloseOnLostFocus
+    }
+}

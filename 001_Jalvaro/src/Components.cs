@@ -23,7 +23,7 @@ namespace Jalvaro
         public Components()
         {
             _events = new Events<Type, ComponentEvent, IComponentInfo>();
-            _components = new ComponentCache<ComponentAttribute, ComponentInfo, IComponent>(this, "Components");
+            _components = new ComponentCache<ComponentAttribute, ComponentInfo, IComponent>(this);
             // Only the first instance, made for Instance, keeps its auto-start list in the shared
             // configuration; later ones use a detached container.
             if (null == (object)Instance)
@@ -86,10 +86,10 @@ namespace Jalvaro
             switch (logLevel)
             {
                 case ComponentCacheEvent.Loaded:
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Created, componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Added, componentInfo);
                     break;
                 case ComponentCacheEvent.Unloaded:
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Deleted, componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Removed, componentInfo);
                     break;
             }
         }
@@ -200,7 +200,7 @@ namespace Jalvaro
         public void Load(string path, bool watchFolder)
         {
             _components.Load(path, watchFolder);
-            _events.Publish(this, ComponentEvent.Loaded);
+            _events.Publish(this, ComponentEvent.AllLoaded);
         }
 
         ///<summary>Stop all components and unload them.</summary>
@@ -211,7 +211,7 @@ namespace Jalvaro
             {
                 _processItems(true);
                 _components.UnLoad();
-                _events.Publish(this, ComponentEvent.Unloaded);
+                _events.Publish(this, ComponentEvent.AllUnloaded);
             }
         }
 
@@ -297,7 +297,7 @@ namespace Jalvaro
 
             started = true;
 
-            _events.Publish(this, ComponentEvent.Started);
+            _events.Publish(this, ComponentEvent.AllStarted);
 
             Log.Instance.Info("Components started.");
         }
@@ -362,7 +362,7 @@ namespace Jalvaro
             if (_components.Count > 0)
             {
                 _processItems(false);
-                _events.Publish(this, ComponentEvent.Stopped);
+                _events.Publish(this, ComponentEvent.AllStopped);
             }
         }
 
@@ -596,12 +596,12 @@ namespace Jalvaro
                     Log.Instance.Info("Started {0}.", componentInfo.Type.FullName);
                     componentInfo.State = ComponentState.Started;
 
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Started2, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Started, (IComponentInfo)componentInfo);
                 }
                 catch (Exception ex)
                 {
                     componentInfo.State = ComponentState.ReadyForStart;
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped2, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped, (IComponentInfo)componentInfo);
                     componentInfo.Component = null;
                     Log.Instance.Error(ex, "Failed to start component {0}.", componentInfo.Type.FullName);
                     throw;
@@ -642,7 +642,7 @@ namespace Jalvaro
                     IDisposable component = componentInfo.Component as IDisposable;
                     componentInfo.Component = null;
                     componentInfo.State = ComponentState.ReadyForStart;
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped2, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped, (IComponentInfo)componentInfo);
 
                     if (null != component)
                     {

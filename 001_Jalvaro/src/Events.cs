@@ -295,12 +295,12 @@ namespace Jalvaro
             // handler is logged and the rest are still called.
             if (null != callbacks)
             {
-                // we specify callback type because in MONO if don't, dyanmic will get confused and pass callback type of (object) instead of whatever it should be/is
+                // Each handler gets the parameters as its own arguments, not as one array.
                 foreach (T callback in callbacks)
                 {
                     try
                     {
-                        ((dynamic)callback).Invoke(parameters);
+                        ((Delegate)(object)callback).DynamicInvoke(parameters);
                     }
                     catch (Exception e)
                     {
@@ -678,7 +678,7 @@ namespace Jalvaro
                         // Only an explicit false counts as failure, and only a false return can
                         // stop the loop. An exception is logged and publishing goes on, even when
                         // stopOnFail is true.
-                        if (filter.Value(publisher, context, topic, data) == false)
+                        if (filter.Value(publisher, (Context)context, (Topic)topic, (Data)data) == false)
                         {
                             if (stopOnFail)
                             {

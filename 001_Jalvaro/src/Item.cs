@@ -179,7 +179,7 @@ namespace Jalvaro
 		/// <summary>
 		/// Updates the value object stored in this item.
 		/// </summary>
-		public object Value
+		public dynamic Value
 		{
 			get
 			{
@@ -497,7 +497,7 @@ namespace Jalvaro
 			}
 			catch
 			{
-				Log.Instance.Information("The time zone {0}:{1} did not exist.", item.Path, item.Value);
+				Log.Instance.Info("The time zone {0}:{1} did not exist.", item.Path, item.Value);
 				// On failure the item is written back to the current zone id, which publishes a
 				// Changed event if it differs.
 				item.Value = value.Id;
@@ -530,7 +530,7 @@ namespace Jalvaro
 				}
 			}
 			catch{}
-			Log.Instance.Information("The time of day {0}:{1} was invalid.", item.Path, item.Value);
+			Log.Instance.Info("The time of day {0}:{1} was invalid.", item.Path, item.Value);
 			// Parse errors and out-of-range values both fall through here and reset the item to
 			// the current value's text.
 			item.Value = value.ToString();

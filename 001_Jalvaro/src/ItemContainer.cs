@@ -13,7 +13,7 @@ namespace Jalvaro
     /// Children keyed by Id; ConcurrentDictionary lets lookups, GetOrAdd and TryRemove run from
     /// several threads without a lock.
     /// </summary>
-    private ConcurrentDictionary<string, Item> items;
+    private ConcurrentDictionary<string, Item> items = new ConcurrentDictionary<string, Item>();
 
     public new ICollection<Item> Items
     {
@@ -487,7 +487,7 @@ namespace Jalvaro
       return value;
     }
 
-    IItem IItemContainer.Remove(string id)
+    IItem IItemContainer.RemoveId(string id)
     {
       return this.RemoveById(id);
     }

@@ -29,7 +29,7 @@ namespace Jalvaro
 		#region PublicMethods
 		public LogListenerEventLog()
 		{
-			ItemContainer config = Configuration.Instance.GetContainer(c.SDq3052());
+			ItemContainer config = Configuration.Instance.AddContainer(c.SDq3052());
 			config = config.AddContainer(c.SDq3414(), Permissions.Add | Permissions.Modify);
 			config = config.AddContainer(c.SlVH3786());
 			String item = c.SDq3838();

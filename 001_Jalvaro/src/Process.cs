@@ -381,7 +381,7 @@ namespace Jalvaro
                 Log.Instance.LogUpdate += LogListenerEventLog.Instance.Output;
 
                 // attach to console if this runs in a shell
-                if (System.Environment.UserInteractive)
+                if (Environment.UserInteractive)
                 {
                     // Attaching the console before the config file is read lets read errors show
                     // on the console.
@@ -483,7 +483,7 @@ namespace Jalvaro
                     Log.Instance.LogUpdate -= LogListenerEventLog.Instance.Output;
 
                     // detach the console (if we attached)
-                    if (System.Environment.UserInteractive)
+                    if (Environment.UserInteractive)
                     {
                         DetachConsole();
                     }

@@ -6,7 +6,14 @@ namespace Jalvaro
     {
         Add,
         Change,
-        Remove
+        Remove,
+        Changed,
+
+        Added = Add,
+        Removed = Remove,
+        Set = Changed,
+        Updated = Changed,
+        Write = Changed
     }
 
     public delegate void ItemEventDelegate (object context, string containerId, ItemEvent itemEvent, IItem item);

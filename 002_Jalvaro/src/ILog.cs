@@ -16,6 +16,13 @@ namespace Jalvaro
         Warning       = 4,    // Something will likely to go wrong but the situation is still recoverable
         Error         = 5,    // Something went wrong and cannot be recovered without an intervention
         Critical      = 6,
+        Always        = 7,    // Shown whatever the level
+
+        Quiet         = Disabled,
+        Never         = Disabled,
+        Off           = Disabled,
+        Verbose       = Performance,
+        Info          = Information,
     }
 
     public delegate void LogUpdate(ILog log, ILogEntry logEntry);
@@ -30,7 +37,7 @@ namespace Jalvaro
     /// Because ILog extends ILogListener, a log can itself receive entries as the listener of
     /// another log.
     /// </summary>
-    public interface ILog : ILogListener
+    public interface ILog : ILogListener, IDisposable
     {
         event LogUpdate LogUpdate;
 
@@ -38,6 +45,7 @@ namespace Jalvaro
 
         bool CallerInfoEnabled { get; }
         bool FileInfoEnabled { get; }
+        bool ThreadEnabled { get; set; }
 
         bool IsEnabled(LogLevel Level);
 

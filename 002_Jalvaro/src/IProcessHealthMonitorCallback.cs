@@ -7,6 +7,6 @@ namespace Jalvaro
         /// <summary>
         /// Return null when the process is absent. The monitor then retries after two seconds.
         /// </summary>
-        Process FindProcess();
+        System.Diagnostics.Process FindProcess();
     }
 }

@@ -35,7 +35,8 @@ namespace Jalvaro
         Starting,
         Started,
         Stopping,
-        Stopped
+        Stopped,
+        ReadyForStart = Stopped
     }
 
     public enum ExecutionRecurrence
@@ -50,6 +51,7 @@ namespace Jalvaro
         Manual,     // Manual invocation
         Automatic,  // Automatic invocation
         Required,   // Starts at boot and cannot be disabled
-        Hidden      // Not visible in component tree
+        Hidden,     // Not visible in component tree
+        AutomaticDelayed
     }
 }

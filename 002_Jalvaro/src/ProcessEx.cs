@@ -22,7 +22,7 @@ namespace Jalvaro
         {
             try
             {
-                using (Process.Start(startInfo))
+                using (System.Diagnostics.Process.Start(startInfo))
                 {
                 }
             }
@@ -77,7 +77,7 @@ namespace Jalvaro
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
 
-                using(Process process = Process.GetCurrentProcess())
+                using(System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess())
                 {
                     SetProcessWorkingSetSize(process.Handle, -1, -1);
                 }

@@ -5,7 +5,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Jalvaro
 {
-    public delegate void ProcessStateChanged(Process process);
+    public delegate void ProcessStateChanged(System.Diagnostics.Process process);
 
     /// <summary>
     /// Watches one process found through the callback. The monitor thread starts on the first
@@ -22,7 +22,7 @@ namespace Jalvaro
                 m_ProcessStarted += value;
                 Initialize();
 
-                Process currentProcess = m_Process;
+                System.Diagnostics.Process currentProcess = m_Process;
 
                 if (currentProcess != null)
                 {
@@ -62,7 +62,7 @@ namespace Jalvaro
         private ManualResetEvent m_ShutdownEvent;
         private Thread m_MonitorThread;
         public bool m_IsRunning;
-        private Process m_Process;
+        private System.Diagnostics.Process m_Process;
         private ProcessStateChanged m_ProcessStarted;
         private ProcessStateChanged m_ProcessExited;
 
@@ -153,7 +153,7 @@ namespace Jalvaro
             }
         }
 
-        private void Notify(ProcessStateChanged handlers, Process process)
+        private void Notify(ProcessStateChanged handlers, System.Diagnostics.Process process)
         {
             ProcessStateChanged handler = handlers;
 

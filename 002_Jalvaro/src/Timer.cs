@@ -16,54 +16,6 @@ namespace Jalvaro
     }
 
     /// <summary>
-    /// Adapter over System.Timers.Timer. Elapsed is raised on thread-pool threads, with the inner
-    /// timer as sender.
-    /// </summary>
-    public class SystemTimerType : ITimer
-    {
-        private System.Timers.Timer m_Timer = new System.Timers.Timer();
-
-        public event EventHandler Elapsed;
-
-        public double Interval
-        {
-            set { m_Timer.Interval = value; }
-            get { return m_Timer.Interval; }
-        }
-
-        /// <summary>
-        /// Each Start adds the relay handler and each Stop removes one, so calls must be paired or
-        /// ticks are delivered more than once.
-        /// </summary>
-        public void Start()
-        {
-            m_Timer.Elapsed += OnElapsed;
-            m_Timer.Start();
-        }
-
-        private void OnElapsed(object sender, ElapsedEventArgs e)
-        {
-            EventHandler handler = Elapsed;
-            if (handler != null)
-            {
-                handler(sender, e);
-            }
-        }
-
-        public void Stop()
-        {
-            m_Timer.Elapsed -= OnElapsed;
-            m_Timer.Stop();
-        }
-
-        public void Dispose()
-        {
-            Stop();
-            m_Timer.Dispose();
-        }
-    }
-
-    /// <summary>
     /// One timer shared under a name. References counts Create calls minus Destroy calls. T needs a
     /// public parameterless constructor for Activator.CreateInstance.
     /// </summary>
@@ -162,9 +114,5 @@ namespace Jalvaro
                 }
             }
         }
-    }
-
-    public class TimerManager : TimerManagerBase<SystemTimerType>
-    {
     }
 }

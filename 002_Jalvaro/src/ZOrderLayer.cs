@@ -7,6 +7,8 @@ namespace Jalvaro
         /// </summary>
         Normal,
         Top,
-        Bottom
+        Bottom,
+        AlwaysOnTop = Top,
+        AlwaysOnBottom = Bottom
     }
 }

@@ -7,6 +7,8 @@ using System.Threading;
 
 namespace Jalvaro.Diagnostic
 {
+    using Process = System.Diagnostics.Process;
+
     /// <summary>
     /// Monitors processor, memory, paging, thread and handle counters of the
     /// local machine or of a single process.

@@ -5,6 +5,8 @@ using System.Runtime.Serialization;
 
 namespace Jalvaro.Services
 {
+    using PriorityClass = System.Diagnostics.ProcessPriorityClass;
+
     ///<summary>Look up service results.</summary>
     public class LookupResult
     {

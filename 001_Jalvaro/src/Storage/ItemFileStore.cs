@@ -52,6 +52,16 @@ public class ItemFileStore : ItemStore, IDisposable
 			@"UNREADABLE_ASSEMBLY_NAME_3"
 		};
 	}
+
+	public ItemFileStore(string path, ItemContainer container) : base(null, container)
+	{
+		_path = path;
+		// Watches this one file, so that a change made on disk is read into the container.
+		_watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(path)), Path.GetFileName(path));
+		_watcher.Created += OnFileChanged;
+		_watcher.Changed += OnFileChanged;
+		_watcher.EnableRaisingEvents = true;
+	}
 #endregion Constructors
 
 #region Public Methods
@@ -336,7 +346,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			{
 				ItemContainer pathContainer = new ItemContainer();
 				pathContainer = (ItemContainer)pathContainer.SetPath(context.Path, false, typeof(ItemContainer), null);
-				itemContainer = new ItemContainer(attribute, parentContainer);
+				itemContainer = new ItemContainer(parentContainer, attribute);
 				pathContainer.Attach(itemContainer, Permissions.All);
 				itemContainer.Attributes &= ~Attributes.ReadOnly;
 				flag = true;

@@ -85,6 +85,11 @@ namespace Jalvaro.Collections
             }
         }
 
+        public void Dispose()
+        {
+            Clear();
+        }
+
         /// <summary>
         /// The copy is taken under the lock, so it can be enumerated while other threads change the
         /// list.

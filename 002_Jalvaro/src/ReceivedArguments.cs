@@ -1,0 +1,4 @@
+namespace Jalvaro
+{
+    public delegate void ReceivedArguments(string[] arguments);
+}

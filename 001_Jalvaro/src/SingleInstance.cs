@@ -137,11 +137,13 @@ namespace Jalvaro
 			NamedPipeServerStream pipe=null;
 			try
 			{
-				var ps=new PipeSecurity();
+				// Mono has no access rules on pipes, so there the pipe keeps its default access.
+				var ps=Environment.IsMono ? null : new PipeSecurity();
 				// Grants the local Users group read and write so launches from other accounts can
 				// connect. Up to 10 pipe instances may exist at once.
-				ps.AddAccessRule(new PipeAccessRule("Users", PipeAccessRights.ReadWrite, AccessControlType.Allow));
-				pipe=new NamedPipeServerStream(_identifier, PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.WriteThrough, 1024, 1024, ps);
+				ps?.AddAccessRule(new PipeAccessRule("Users", PipeAccessRights.ReadWrite, AccessControlType.Allow));
+				// The arguments are read as lines of a byte stream (Mono has no message mode).
+				pipe=new NamedPipeServerStream(_identifier, PipeDirection.InOut, 10, PipeTransmissionMode.Byte, PipeOptions.WriteThrough, 1024, 1024, ps);
 			}
 			catch(Exception e)
 			{
@@ -161,6 +163,9 @@ namespace Jalvaro
 					while(pipe.IsConnected)
 					{
 						string argument=reader.ReadLine();
+						// The end of the stream: under Mono the pipe still reports connected then.
+						if(null==argument)
+							break;
 						if(!String.IsNullOrEmpty(argument))
 							arguments.Add(argument);
 					}

@@ -110,14 +110,18 @@ namespace Jalvaro
                     }
                     catch
                     {
+                        m_Process = null;
                     }
 
                     // If the process doesn't exist, sleep
                     if (m_Process == null)
                     {
                         // A null result and a throwing callback both mean not found. The search
-                        // repeats every 2 seconds.
-                        Thread.Sleep(2000);
+                        // repeats every 2 seconds, until Shutdown.
+                        if (m_ShutdownEvent.WaitOne(2000))
+                        {
+                            break;
+                        }
                         continue;
                     }
 

@@ -37,7 +37,7 @@ namespace Jalvaro.Network
             }
         }		
         const string SEARCH = "M-SEARCH * HTTP/1.1\r\n" +
-                              "Host: 239.255.255.250:1900\r\n" +
+                              "Host: {1}\r\n" +
                               "Man: \"ssdp:discover\"\r\n" +
                               "MX: 5\r\n" +
                               "ST: {0}\r\n\r\n";
@@ -59,6 +59,7 @@ namespace Jalvaro.Network
         const int PORT = 1900; // UPnP port
         
         private IPEndPoint m_MulticastEndPoint;
+        private IPAddress m_Interface;
         private ThreadSafeSocket m_ClientSocket;
         private ThreadSafeSocket m_ServerSocket;
         private MulticastOption m_MulticastOption;
@@ -188,12 +189,17 @@ namespace Jalvaro.Network
         #region Constructors
         public SSDP()
         {
-            m_MulticastEndPoint = new IPEndPoint(IPAddress.Parse(MULTICAST_ADDRESS), PORT);
+            // Configuration/SSDP may name the group (Address), its Port and the one local
+            // Interface to join and send on; by default the UPnP group on every interface.
+            ItemContainer config = Configuration.Instance.GetContainer("Configuration").GetContainer("SSDP") ?? new ItemContainer();
+            IPAddress address = IPAddress.Parse(Convert.ToString(config.Get("Address", MULTICAST_ADDRESS)));
+            m_Interface = IPAddress.Parse(Convert.ToString(config.Get("Interface", IPAddress.Any)));
+            m_MulticastEndPoint = new IPEndPoint(address, Convert.ToInt32(config.Get("Port", PORT)));
             
             m_ClientSocket = new ThreadSafeSocket();
             m_ServerSocket = new ThreadSafeSocket();
                         
-            m_MulticastOption = new MulticastOption(IPAddress.Parse(MULTICAST_ADDRESS));
+            m_MulticastOption = new MulticastOption(address, m_Interface);
         }		
         #endregion
 
@@ -226,11 +232,11 @@ namespace Jalvaro.Network
                     m_ClientSocket.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
                     //bind address and port
-                    m_ClientSocket.socket.Bind(new IPEndPoint(IPAddress.Any, PORT));
+                    m_ClientSocket.socket.Bind(new IPEndPoint(IPAddress.Any, m_MulticastEndPoint.Port));
 
                     // set socket options
                     m_ClientSocket.socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 5); // hops
-                    // Joins the group on the default interface only.
+                    // Joins the group on the configured interface, else on the default one only.
                     m_ClientSocket.socket.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.AddMembership, m_MulticastOption);
 
                     BeginReceive(m_ClientSocket); // listen to announcements
@@ -352,7 +358,7 @@ namespace Jalvaro.Network
         {
             Validate();
             
-            string str = String.Format(SEARCH, searchTarget);
+            string str = String.Format(SEARCH, searchTarget, m_MulticastEndPoint);
             Byte[] data = Encoding.UTF8.GetBytes(str);
             
             SendData(data);               
@@ -393,6 +399,12 @@ namespace Jalvaro.Network
         /// </summary>
         private void SendData(byte[] buffer)
         {
+            if (!IPAddress.Any.Equals(m_Interface))
+            {
+                m_ServerSocket.socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, m_Interface.GetAddressBytes());
+                m_ServerSocket.socket.SendTo(buffer, 0, buffer.Length, SocketFlags.None, m_MulticastEndPoint);
+                return;
+            }
             NetworkInterface[]	sNics = NetworkInterface.GetAllNetworkInterfaces();
 
             foreach (NetworkInterface nic in sNics)
@@ -445,7 +457,7 @@ namespace Jalvaro.Network
                     // extract datagram information
                     string recData = Encoding.UTF8.GetString(tss.buffer, 0, length);
                     // Matched case-sensitively, so a lowercase "st:" header gives an empty target.
-                    Match match = Regex.Match(recData, @"ST:(.*)\r");
+                    Match match = Regex.Match(recData, @"\bST:(.*)\r");
                     string target = match.Groups["1"].Value;
 
                     target = target.TrimStart(new char[]{' ', '"'});

@@ -68,18 +68,6 @@ namespace Jalvaro.Security {
           // There is no user name in here, so we add it on the end.
           connectionString += String.Format("User Id={0};Password={1};", username.Value, password.Value);
         }
-
-        string id = "User Id=";
-        int index = connectionString.IndexOf(id, StringComparison.OrdinalIgnoreCase);
-        if(-1 != index) {
-          connectionString = connectionString.Replace(connectionString.Substring(index, id.Length), "");
-        } else {
-          id = "Uid=";
-          index = connectionString.IndexOf(id, StringComparison.OrdinalIgnoreCase);
-          if(-1 != index) {
-            connectionString = connectionString.Replace(connectionString.Substring(index, id.Length), "");
-          }
-        }
       }
       return connectionString;
     }

@@ -227,7 +227,7 @@ namespace Jalvaro.Security
         {
             using (FileStream inStream = new FileStream(inFile, FileMode.Open, FileAccess.Read, FileShare.None))
             {
-                using (FileStream outStream = File.OpenWrite(outFile))
+                using (FileStream outStream = File.Create(outFile))
                 {
                     Encryption.DecryptRijndael(inStream, outStream, certificate);
                 }

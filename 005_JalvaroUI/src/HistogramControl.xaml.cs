@@ -223,9 +223,9 @@ namespace Jalvaro.UI
                     Canvas tempCanvas = FirstCanvas;
                     FirstCanvas = SecondCanvas;
                     SecondCanvas = tempCanvas;
-                    FirstCanvas.RenderTransform = new TranslateTransform(0, 0);
+                    FirstCanvas.RenderTransform = ttFirst = new TranslateTransform(0, 0);
                     SecondCanvas.Children.Clear();
-                    SecondCanvas.RenderTransform = new TranslateTransform(FirstCanvas.ActualWidth, 0);
+                    SecondCanvas.RenderTransform = ttSecond = new TranslateTransform(FirstCanvas.ActualWidth, 0);
 
                     System.GC.Collect();
                 }

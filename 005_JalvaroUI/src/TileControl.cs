@@ -122,8 +122,8 @@ namespace Jalvaro.UI
             this.minHeight = this.tileLeft.MinHeight;
 
             // restore settings
-            currentWidth = tileSettings.Get(idSettingsWidth, ContentSize.Auto);
-            currentHeight = tileSettings.Get(idSettingsHeight, ContentSize.Auto);
+            currentWidth = (ContentSize)tileSettings.Get(idSettingsWidth, ContentSize.Auto);
+            currentHeight = (ContentSize)tileSettings.Get(idSettingsHeight, ContentSize.Auto);
 
             // no maximize sizes at start-up
             savedSettingsWidth = ContentSize.Auto;
@@ -187,8 +187,8 @@ namespace Jalvaro.UI
                 // maximized size
                 if (this.tileSettings.HasId(idMaximizedWidth))
                 {
-                    this.savedSettingsWidth = this.tileSettings.Get(idMaximizedWidth, this.currentWidth);
-                    this.savedSettingsHeight = this.tileSettings.Get(idMaximizedHeight, this.currentHeight);
+                    this.savedSettingsWidth = (ContentSize)this.tileSettings.Get(idMaximizedWidth, this.currentWidth);
+                    this.savedSettingsHeight = (ContentSize)this.tileSettings.Get(idMaximizedHeight, this.currentHeight);
                 }
 
                 // load properties from the control
@@ -384,7 +384,13 @@ namespace Jalvaro.UI
                 return result;
             }
 
-            // The three sizes tile into one Large edge using 8-pixel gaps.
+            // The sizes tile into one Large edge using 8-pixel gaps.
+            if (ContentSize.Tiny == contentSize)
+            {
+                // Eight Tiny tiles with seven gaps fill Large: (300 − 56) / 8 = 30.5.
+                return (ContentSizeMax - 7 * 8) / 8;
+            }
+
             if (ContentSize.Small == contentSize)
             {
                 // Four Small tiles with three gaps fill Large: (300 − 24) / 4 = 69, and 4 × 69 +
@@ -704,14 +710,14 @@ namespace Jalvaro.UI
         private void HMoveDown(object sender, EventArgs eventArgs)
         {
             // apply value
-            this.heightAnimationDown.BeginAnimation(TileControl.HeightProperty, null);
+            tileTop.BeginAnimation(TileControl.HeightProperty, null);
             tileTop.Height = this.heightAnimationDown.To.Value;
         }
 
         private void WMoveDown(object sender, EventArgs eventArgs)
         {
             // apply value
-            widthAnimationDown.BeginAnimation(TileControl.WidthProperty, null);
+            tileLeft.BeginAnimation(TileControl.WidthProperty, null);
             tileLeft.Width = widthAnimationDown.To.Value;
         }
         /// <summary>
@@ -1005,8 +1011,8 @@ namespace Jalvaro.UI
                 currentHeight = savedSettingsHeight;
 
                 // remove settings
-                tileSettings.Remove(idMaximizedWidth);
-                tileSettings.Remove(idMaximizedHeight);
+                tileSettings.RemoveId(idMaximizedWidth);
+                tileSettings.RemoveId(idMaximizedHeight);
             }
             else
             {

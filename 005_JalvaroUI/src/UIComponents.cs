@@ -17,7 +17,7 @@ namespace Jalvaro.UI {
             this.uiControlGroup = new ConcurrentDictionary<string, UIControlGroup>();
             
             CurrentCulture = CultureInfo.CurrentCulture;
-            uiComponentCache = new ComponentCache<UIComponentAttribute, UIComponentInfo, IUIComponent>(this, @"Components/UI");
+            uiComponentCache = new ComponentCache<UIComponentAttribute, UIComponentInfo, IUIComponent>(this);
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace Jalvaro.UI {
             // Published before the groups drop the component, so listeners still see its controls.
             this.Publish(this, UIComponentEvent.Destroy, new UIComponentEventData(componentInfo));
             foreach (var uiCg in this.uiControlGroup.Values) {
-                uiCg.Destroy(componentInfo);
+                uiCg.Remove(componentInfo);
             }            
             {
                 // The name is read before disposal because DisposeCore clears the component's
@@ -61,7 +61,7 @@ namespace Jalvaro.UI {
                     componentInfo.DisposeCore();
                 }
                 catch (Exception e) {
-                    Log.Instance.Error(e, @"Failed to destroy UIComponentInfo: $ (Please Check!)", o);
+                    Log.Instance.Error(e, @"Failed to destroy UIComponentInfo: {0} (Please Check!)", o);
                 }
             }            
         }
@@ -161,7 +161,7 @@ namespace Jalvaro.UI {
                             name = uiComponentEventData.ComponentInfo.Component.Descriptor.DisplayName;
                             var controlName = uiComponentEventData.ControlInfo.Control.DisplayName;
                             if (!String.IsNullOrEmpty(controlName)) {
-                                name += String.Format(@" ($)", controlName);
+                                name += String.Format(@" ({0})", controlName);
                             }
                             break;
                         }
@@ -179,7 +179,7 @@ namespace Jalvaro.UI {
                         }
                     }                  
                 }                
-                Log.Instance.Debug(@"[$] $", eventEnum.ToString(), name);                                
+                Log.Instance.Debug(@"[{0}] {1}", eventEnum.ToString(), name);                                
             }
             catch {
                 // Ignored
@@ -200,7 +200,7 @@ namespace Jalvaro.UI {
                         uiComponentEvent(publisher, eventEnum, data);
                     }
                     catch (Exception e) {
-                        Log.Instance.Error(e, @"Publish (Publisher: $, EventEnum: $, Data: $)");
+                        Log.Instance.Error(e, @"Publish (Publisher: {0}, EventEnum: {1}, Data: {2})", publisher, eventEnum, data);
                     }
                 }
             }

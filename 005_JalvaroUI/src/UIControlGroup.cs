@@ -86,6 +86,14 @@ namespace Jalvaro.UI
 		{
 			mUIControlFocus = uiControlHost;
 		}
+
+		/// <summary>
+		/// The tiles sit in the owner's window, so the owner brings one to the top.
+		/// </summary>
+		public void BringToTop(IUIControlHost uiControlHost)
+		{
+			OwnerUIControlGroup?.BringToTop(uiControlHost);
+		}
 		
 		#endregion
 
@@ -109,7 +117,7 @@ namespace Jalvaro.UI
 		{
 			// Relies on indices being dense: with index above 0 the control is never first in the
 			// sorted list, so prevInfo is set by the time the match is found.
-			ushort index = controlInfo.Configuration.Get(CONTROL_INDEX, null);
+			ushort index = (ushort)controlInfo.Configuration.Get(CONTROL_INDEX, null);
 
 			if(index != 0)
 			{
@@ -136,7 +144,7 @@ namespace Jalvaro.UI
 
 		public bool MoveDown(IUIControlInfo controlInfo)
 		{
-			ushort index = controlInfo.Configuration.Get(CONTROL_INDEX, null);
+			ushort index = (ushort)controlInfo.Configuration.Get(CONTROL_INDEX, null);
 
 			// With dense indices, Count - 1 is the last position, e.g. 4 controls means index 3
 			// cannot move down.
@@ -261,9 +269,10 @@ namespace Jalvaro.UI
 		
 		public void Stop()
 		{
+			// The controls go but their configuration stays, so the next Start restores them.
 			foreach (var controlInfo in mControlInfoTable.Values) 
 			{
-				Destroy(controlInfo);
+				Destroy(controlInfo, false);
 			}
 			
 			mControlIndex = 0;
@@ -291,7 +300,7 @@ namespace Jalvaro.UI
 			{
 				// A single-instance component gets a control only while it has none; otherwise
 				// uiControl stays null and null is returned.
-				if (uiComponentInfo.Attribute.MultiInstance || uiComponentInfo.GetControlCount() == 0)
+				if (uiComponentInfo.Attribute.MultiInstance || uiComponentInfo.Count == 0)
 				{
 					uiControl = uiComponentInfo.Component.Create();
 				}
@@ -345,8 +354,9 @@ namespace Jalvaro.UI
 					}
 					catch
 					{
-						// When initialization fails, the control leaves the table but still gets
-						// the Initialized event below.
+						// When initialization fails, the control leaves the table and its component's
+						// count, but still gets the Initialized event below.
+						uiComponentInfo.Remove(controlInfo);
 						mControlInfoTable.TryRemove(controlInfo.Control, out controlInfo);
 					}
 				}
@@ -381,6 +391,11 @@ namespace Jalvaro.UI
 
 		public bool Destroy(IUIControlInfo uiControlInfo)
 		{
+			return Destroy(uiControlInfo, true);
+		}
+
+		private bool Destroy(IUIControlInfo uiControlInfo, bool removeConfiguration)
+		{
 			UIControlInfo controlInfo;
 			var flag = true;
 
@@ -398,20 +413,23 @@ namespace Jalvaro.UI
 					//Fire an event indicating that a control has been destroyed.
 					mUIComponents.Publish(OwnerUIControlGroup, UIComponentEvent.Destroyed, new UIComponentEventData(uiControlInfo.ComponentInfo, uiControlInfo));
 				
-					var p = (ItemContainer)uiControlInfo.Configuration;
-					var container = p.Parent;
-
-					//Clean ControlConfiguration
-					container.Remove(p);
-
-					//Clean ComponentConfiguration
-					if (container.Items.Count == 0)
+					if (removeConfiguration)
 					{
-						container.Parent.Remove(container);
-					}
+						var p = (ItemContainer)uiControlInfo.Configuration;
+						var container = p.Parent;
 
-					//We need to redo the indices here.
-					RedoIndices();
+						//Clean ControlConfiguration
+						container.Remove(p);
+
+						//Clean ComponentConfiguration
+						if (container.Items.Count == 0)
+						{
+							container.Parent.Remove(container);
+						}
+
+						//We need to redo the indices here.
+						RedoIndices();
+					}
 
 					//Remove control information.
 					controlInfo.Dispose();

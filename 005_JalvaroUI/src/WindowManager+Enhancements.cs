@@ -58,7 +58,7 @@ namespace Jalvaro.UI
             {
                 // The property bag is indexed by Name; a window added without enhancements yields
                 // null here and is skipped.
-                WindowEnhancements y = x[Name];
+                WindowEnhancements y = x[Name] as WindowEnhancements;
 
                 (y)?.Remove();
             };
@@ -156,7 +156,10 @@ namespace Jalvaro.UI
             // EndMove is only sent after a move was started by Handle_MouseDown.
             if (!(m_StickyWindow is null))
                 if (m_StickyWindow.StickOnMove && m_IsResizing)
+                {
+                    m_IsResizing = false;
                     m_StickyWindow.EndMove();
+                }
         }
 
         private void Handle_Closing(object sender, CancelEventArgs e)
@@ -195,10 +198,10 @@ namespace Jalvaro.UI
             // https://stackoverflow.com/a/36158839
             try
             {
-                double l = win.Get("Left", null);
-                double t = win.Get("Top", null);
-                double w = win.Get("Width", null);
-                double h = win.Get("Height", null);
+                double l = (double)win.Get("Left", null);
+                double t = (double)win.Get("Top", null);
+                double w = (double)win.Get("Width", null);
+                double h = (double)win.Get("Height", null);
 
                 // A saved size of zero or less means nothing usable was stored, so the window
                 // keeps its default size and placement.

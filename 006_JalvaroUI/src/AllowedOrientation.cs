@@ -8,6 +8,9 @@ namespace Jalvaro.UI {
         /// </summary>
         Both = -1,
         Vertical = 1 << 0,
-        Horizontal = 1 << 1
+        Horizontal = 1 << 1,
+
+        Any = Both,
+        All = Both
     }
 }

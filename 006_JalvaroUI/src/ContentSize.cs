@@ -11,6 +11,19 @@ namespace Jalvaro.UI {
         /// <summary>
         /// All is 30 (2+4+8+16) and excludes Auto, so test Auto separately.
         /// </summary>
-        All = Small | Medium | Large | ExtraLarge
+        All = Small | Medium | Large | ExtraLarge,
+        Tiny = 1 << 5,
+        /// <summary>
+        /// As long as the group is thick.
+        /// </summary>
+        Thickness = 1 << 6,
+        /// <summary>
+        /// Any length in whole pixels, chosen by the control itself.
+        /// </summary>
+        WholeNumbersOnly = 1 << 7,
+        /// <summary>
+        /// No size given or no limit set.
+        /// </summary>
+        Any = 1 << 8
     }
 }

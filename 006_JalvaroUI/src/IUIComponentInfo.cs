@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Jalvaro.Common;
+using Jalvaro;
 
 namespace Jalvaro.UI {
     public interface IUIComponentInfo {

@@ -5,16 +5,13 @@ namespace Jalvaro.UI {
         UIControlFlags Flags { get; }
         object TileContent { get; }
         object SettingsContent { get; }
-        object ContextContent { get; }
-        object ExtraContent { get; }
         string DisplayName { get; }
+        uint InitialColor { get; }
         /// <summary>
-        /// A null value means no initial color or opacity is given.
+        /// Lengths in pixels; NaN means the control states no preferred length.
         /// </summary>
-        uint? InitialColor { get; }
-        double? InitialOpacity { get; }
-        ContentSize InitialWidth { get; }
-        ContentSize InitialHeight { get; }
+        double InitialWidth { get; }
+        double InitialHeight { get; }
         /// <summary>
         /// Supported sizes are ContentSize flag sets, so several bits may be combined.
         /// </summary>

@@ -2,11 +2,13 @@ using System.Collections.Generic;
 
 namespace Jalvaro.UI {
     /// <summary>
-    /// A group sits in one page, and Page then Panel lead to its panel.
+    /// A group sits in one page, and PanelPage then Panel lead to its panel.
     /// </summary>
     public interface IUIControlGroup {
-        IUIPanelPage Page { get; }
+        IUIPanelPage PanelPage { get; }
         string Id { get; }
+        UILayout Layout { get; }
+        bool IsLocked { get; }
 
         IEnumerable<IUIControlInfo> Controls { get; }
         IUIControlHost Focus { get; }
@@ -14,5 +16,6 @@ namespace Jalvaro.UI {
 
         IUIControlInfo Create(IUIComponentInfo uiComponentInfo);
         bool Destroy(IUIControlInfo uiControlInfo);
+        void BringToTop(IUIControlHost uiControlHost);
     }
 }

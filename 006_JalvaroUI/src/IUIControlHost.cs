@@ -1,18 +1,12 @@
 namespace Jalvaro.UI {
     public interface IUIControlHost {
-        event ContentSizeChanging ContentSizeChanging;
-
-        IUIWindow ContextWindow { get; }
         ContentSize Width { get; }
         ContentSize Height { get; }
-        bool NeedsAttention { get; set; }
-        double Progress { get; set; }
 
         /// <summary>
-        /// flags defaults to None, the only value WindowFlags defines.
+        /// Called by the hosted control when its initial size or flags change.
         /// </summary>
-        IUIWindow CreateWindow(WindowFlags flags = WindowFlags.None);
-        IUIWindow CreateContextWindow();
+        void Invalidate();
         object Message(object data);
     }
 }

@@ -1,4 +1,4 @@
-using Jalvaro.Common;
+using Jalvaro;
 
 namespace Jalvaro.UI {
     /// <summary>
@@ -9,8 +9,8 @@ namespace Jalvaro.UI {
         IUIComponents Components { get; }
         IUIComponent Component { get; }
         IUIControl Control { get; }
-        IUIControlGroup Group { get; }
-        IUIControlHost Host { get; }
+        IUIControlGroup ControlGroup { get; }
+        IUIControlHost ControlHost { get; }
         IItemContainer Configuration { get; }
     }
 }

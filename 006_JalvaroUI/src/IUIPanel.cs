@@ -1,4 +1,4 @@
-using Jalvaro.Common;
+using Jalvaro;
 
 namespace Jalvaro.UI {
     public interface IUIPanel {

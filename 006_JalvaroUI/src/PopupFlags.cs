@@ -27,6 +27,16 @@ namespace Jalvaro.UI
         /// 显示
         /// </summary>
         GroupShow,
+        Edit,
+        Start,
+        Stop,
+        Activated,
+        Deactivated,
+        ResolutionChange,
+
+        LayoutChange = LayoutChanged,
+        Hide = GroupHide,
+        Show = GroupShow,
     }
 
 }

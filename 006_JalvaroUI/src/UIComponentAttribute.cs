@@ -1,5 +1,5 @@
 using System;
-using Jalvaro.Common;
+using Jalvaro;
 
 namespace Jalvaro.UI {
     /// <summary>

@@ -8,6 +8,14 @@ namespace Jalvaro.UI {
         Stopping,
         Created,
         GroupStarted,
-        Disposing
+        Disposing,
+        Load,
+        Execute,
+        Initialized,
+        Destroyed,
+
+        CurrentCultureChanged = CultureChanged,
+        Initialize = Created,
+        Destroy = Disposing
     }
 }

@@ -7,7 +7,7 @@ namespace Jalvaro.UI {
         public IUIControlInfo ControlInfo { get; private set; }
 
         public UIComponentEventData(IUIComponentInfo uiComponentInfo,
-            IUIControlInfo uiControlInfo) {
+            IUIControlInfo uiControlInfo = null) {
             ComponentInfo = uiComponentInfo;
             ControlInfo = uiControlInfo;
         }

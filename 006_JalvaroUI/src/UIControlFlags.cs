@@ -12,5 +12,10 @@ namespace Jalvaro.UI {
         HasSettingsContent = 1 << 1,
         HasContextContent = 1 << 2,
         HasExtraContent = 1 << 3,
+        ResizeWidthOnly = 1 << 4,
+        MouseAlwaysVisible = 1 << 5,
+
+        HasSettings = HasSettingsContent,
+        LockWidthHeight = SizeWidthHeightEqual,
     }
 }

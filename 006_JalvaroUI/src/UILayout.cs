@@ -4,10 +4,12 @@ namespace Jalvaro.UI {
         public UIOrientation Orientation =>
             GetOrientation(Edge);
         public ContentSize Thickness { get; private set; }
+        public IUIControlGroup ControlGroup { get; private set; }
 
-        public UILayout(Edge edge, ContentSize thickness) {
+        public UILayout(Edge edge, ContentSize thickness, IUIControlGroup controlGroup = null) {
             Edge = edge;
             Thickness = thickness;
+            ControlGroup = controlGroup;
         }
 
         /// <summary>

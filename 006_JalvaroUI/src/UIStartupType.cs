@@ -4,6 +4,8 @@ namespace Jalvaro.UI {
         /// Manual is 0, so an attribute without StartupType gets Manual.
         /// </summary>
         Manual,
-        Automatic
+        Automatic,
+
+        Startup = Automatic
     }
 }

@@ -112,7 +112,7 @@ namespace Jalvaro.UI.Controls
                                                                 // object is a ListViewColumn.
                                                                 var view = sender as ListViewColumn;
 
-                                                                var cellTpl = new FrameworkElementFactory();
+                                                                var cellTpl = new FrameworkElementFactory(typeof(Label));
 
                                                                 e.NewValue.ToString();
                                                                 var converter = new System.Windows.Data.Binding(e.NewValue.ToString());
@@ -122,6 +122,7 @@ namespace Jalvaro.UI.Controls
                                                                 cellTpl.SetValue(FrameworkElement.MarginProperty, new Thickness(-5, 0, -5, 0));
                                                                 cellTpl.SetValue(Control.PaddingProperty, new Thickness(-2, 0, -2, 0));
                                                                 cellTpl.SetValue(Control.BorderThicknessProperty, new Thickness(1));
+                                                                cellTpl.SetBinding(ContentControl.ContentProperty, converter);
 
                                                                 // The template is rebuilt each time BindingPath
                                                                 // changes, and the latest one replaces any
@@ -156,6 +157,7 @@ namespace Jalvaro.UI.Controls
             var displayBinding = new System.Windows.Data.Binding(path);
             displayBinding.Converter = converter;
             displayBinding.ConverterParameter = converterParameter;
+            DisplayMemberBinding = displayBinding;
         }
     }
 }

@@ -1,3 +1,4 @@
+using Jalvaro;
 using Jalvaro.UI;
 using System;
 using System.Runtime.InteropServices;

@@ -179,14 +179,14 @@ namespace Native
 
             string progID = String.Format("{0}.{1}", company, extension);
 
-            // Registry.SetValue needs a full key name starting with a root hive; this path has
-            // none, so the root must be supplied for it to resolve.
-            String fileType = String.Format(@"Software\Classes\{0}\shell\open\command", progID);
+            // Registry.SetValue needs a full key name starting with a root hive: the current user's,
+            // where DeleteFileAssociation removes them.
+            String fileType = String.Format(@"HKEY_CURRENT_USER\Software\Classes\{0}\shell\open\command", progID);
             // With no argument the command keeps a trailing space, e.g. "app.exe " for openWith
             // "app.exe".
             Registry.SetValue(fileType, null, String.Format("{0} {1}", openWith, openWithArgument));
 
-            string openExtension = String.Format(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FileExts\.{0}\OpenWithProgids", extension);
+            string openExtension = String.Format(@"HKEY_CURRENT_USER\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\FileExts\.{0}\OpenWithProgids", extension);
             string extensionValue = Registry.GetValue(openExtension, null, null) as string;
 
             // Writes and notifies only when the current default progID differs, so repeated calls
@@ -251,14 +251,13 @@ namespace Native
             uint fileInfo = 0;
             // SHGFI_SYSICONINDEX makes SHGetFileInfo return the system image list handle and put
             // the icon index in iIcon, not an HICON.
-            uint flags = SHGFI_SYSICONINDEX;
+            uint flags = SHGFI_SYSICONINDEX | (smallIcon ? SHGFI_SMALLICON : SHGFI_LARGEICON);
             SHFILEINFO shellInfo = new SHFILEINFO();
             //the interpocess handle to access the requested icon image list
             IntPtr iTotal = SHGetFileInfo(path, fileInfo, ref shellInfo, (uint)Marshal.SizeOf(shellInfo), flags);
-            // The smallIcon argument is ignored; SHGFI_SMALLICON has value 1, passed here as the
-            // image-list draw flags. The returned HICON is owned by the caller and must be freed
-            // with DestroyIcon.
-            IntPtr iconHandle = ImageList_GetIcon(iTotal, shellInfo.iIcon, SHGFI_SMALLICON);
+            // smallIcon picks the small or the large system image list above. The returned HICON is
+            // owned by the caller and must be freed with DestroyIcon.
+            IntPtr iconHandle = ImageList_GetIcon(iTotal, shellInfo.iIcon, ILD_TRANSPARENT);
             return iconHandle;
         }
 
@@ -403,7 +402,10 @@ namespace Native
                 User32.Keyboard.KeyUp((byte)User32.Keyboard.VirtualKeyStates.VK_LWIN);
             }
             else
+            {
                 User32.Keyboard.KeyDown((byte)User32.Keyboard.VirtualKeyStates.VK_ESCAPE);
+                User32.Keyboard.KeyUp((byte)User32.Keyboard.VirtualKeyStates.VK_ESCAPE);
+            }
         }
 
         public static void ShowSearch()

@@ -341,11 +341,11 @@ namespace Jalvaro.UI
 
                 // The extended message is tried first; when it returns zero the older
                 // ABM_SETAUTOHIDEBAR is tried with the same data.
-                result = taskbarFind = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_SETAUTOHIDEBAREX, ref abd));
+                result = taskbarFind = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETAUTOHIDEBAREX, ref abd));
 
                 if (!result)
                 {
-                    result = taskbarFind = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_SETAUTOHIDEBAR, ref abd));
+                    result = taskbarFind = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETAUTOHIDEBAR, ref abd));
                 }
 
 
@@ -366,7 +366,7 @@ namespace Jalvaro.UI
                 abd.uCallbackMessage = lastTaskbarMessageId;
                 abd.lParam = IntPtr.Zero;
 
-                result = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_NEW, ref abd));
+                result = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_NEW, ref abd));
 
                 // Cleared after ABM_NEW so later messages built from this structure do not send a
                 // callback id.
@@ -391,10 +391,10 @@ namespace Jalvaro.UI
             abd_data.cbSize = Marshal.SizeOf(abd_data);
 
             // ABM_GETSTATE is sent with abd, not with the freshly sized abd_data.
-            uint state = Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_GETSTATE, ref abd);
-            if ((state & Native.Shell.ABS.AUTOHIDE) != 0)
+            uint state = Native.Shell.SHAppBarMessage(Native.Shell.ABM_GETSTATE, ref abd);
+            if ((state & Native.Shell.ABS_AUTOHIDE) != 0)
             {
-                Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_GETTASKBARPOS, ref abd_data);
+                Native.Shell.SHAppBarMessage(Native.Shell.ABM_GETTASKBARPOS, ref abd_data);
                 if (
                     (abd_data.uEdge == abd.uEdge) &&
                     (abd_data.rc.Left == abd.rc.Left) &&
@@ -420,12 +420,12 @@ namespace Jalvaro.UI
             {
                 abd.lParam = (IntPtr)Convert.ToInt32(false);
 
-                Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_SETAUTOHIDEBAREX, ref abd);
+                Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETAUTOHIDEBAREX, ref abd);
             }
             else
             {
 
-                Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_REMOVE, ref abd);
+                Native.Shell.SHAppBarMessage(Native.Shell.ABM_REMOVE, ref abd);
             }
         }
 
@@ -455,7 +455,7 @@ namespace Jalvaro.UI
             abd.rc = rcPosition;
 
 
-            Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_SETPOS, ref abd);
+            Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETPOS, ref abd);
 
             // ABM_SETPOS can shrink or shift the rectangle to avoid other bars; the shell's answer
             // becomes the stored position.
@@ -523,7 +523,7 @@ namespace Jalvaro.UI
                 abd.uEdge = (uint)abEdge;
                 abd.rc = rcPosition;
 
-                Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_QUERYPOS, ref abd);
+                Native.Shell.SHAppBarMessage(Native.Shell.ABM_QUERYPOS, ref abd);
                 // The shell may move the edge facing the screen's centre inward or outward; the
                 // thickness is reapplied from the outer edge so the bar keeps barThickness.
                 rcPosition = abd.rc;
@@ -647,7 +647,7 @@ namespace Jalvaro.UI
             {
                 switch (wParam.ToInt32())
                 {
-                    case Native.Shell.Notify.ABN_POSCHANGED:
+                    case Native.Shell.ABN_POSCHANGED:
                                         
                         // After a shell layout change, an auto-hide bar that fell back to a normal
                         // registration tries again if an auto-hidden bar now sits at its edge and
@@ -671,7 +671,7 @@ namespace Jalvaro.UI
                         UpdatePos();
 
                         break;
-                    case Native.Shell.Notify.ABN_WINDOWARRANGE:
+                    case Native.Shell.ABN_WINDOWARRANGE:
                         // Nonzero lParam marks the start of a tile or cascade and zero marks its
                         // end, so the bar stays out of the arrangement.
                         if (lParam != IntPtr.Zero)
@@ -717,7 +717,7 @@ namespace Jalvaro.UI
                             {
                                 var abd = getAppBarData();
 
-                                Native.Shell.SHAppBarMessage(Native.Shell.Message.ABM_ACTIVATE, ref abd);
+                                Native.Shell.SHAppBarMessage(Native.Shell.ABM_ACTIVATE, ref abd);
                             }
                             else
                             {

@@ -38,13 +38,12 @@ namespace Jalvaro.UI {
         }
 
         private void KeyDown(object i, UCTX::KeyEventArgs m) {
-            // Passes the WPF Key enum value as wParam, not a Win32 virtual-key code, so the two
-            // numbering schemes must not be assumed equal.
-            User32.PostMessage(Hwnd, 0x0100, (IntPtr)(int)m.Key, (IntPtr)0);
+            // The WPF Key is turned into the Win32 virtual-key code that wParam carries.
+            User32.PostMessage(Hwnd, 0x0100, (IntPtr)UCTX::KeyInterop.VirtualKeyFromKey(m.Key), (IntPtr)0);
         }
 
         private void KeyUp(object i, UCTX::KeyEventArgs m) {
-            User32.PostMessage(Hwnd, 0x0101, (IntPtr)(int)m.Key, (IntPtr)0);
+            User32.PostMessage(Hwnd, 0x0101, (IntPtr)UCTX::KeyInterop.VirtualKeyFromKey(m.Key), (IntPtr)0);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -57,11 +56,10 @@ namespace Jalvaro.UI {
                 Double wr, hr;
 
                 User32.GetWindowRect(Hwnd, out rect);
-                // The ratio is always at least 1, whichever side is larger. For a 1600-wide window
-                // on an 800-wide control, x is doubled; for a 400-wide window it is also doubled,
-                // not halved.
-                wr = rect.Width > _ownwer.ActualWidth ? rect.Width / _ownwer.ActualWidth : _ownwer.ActualWidth / rect.Width;
-                hr = rect.Height > _ownwer.ActualHeight ? rect.Height / _ownwer.ActualHeight : _ownwer.ActualHeight / rect.Height;
+                // The control shows the window scaled: for a 1600-wide window on an 800-wide control
+                // x is doubled, for a 400-wide window it is halved.
+                wr = rect.Width / _ownwer.ActualWidth;
+                hr = rect.Height / _ownwer.ActualHeight;
 
                 // Coordinates are cast to int by the callers, so fractions are truncated before
                 // packing.

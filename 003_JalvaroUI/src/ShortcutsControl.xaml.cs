@@ -23,6 +23,8 @@ using Image = System.Windows.Controls.Image;
 using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace Jalvaro.UI {
+    using Process = System.Diagnostics.Process;
+
     /// <summary>
     /// Interaction logic for ShortcutsControl.xaml
     /// </summary>
@@ -99,7 +101,6 @@ namespace Jalvaro.UI {
         }
 
         private void Button_Click(object sender, RoutedEventArgs e) {
-            uiControlInfo.Components.Events -= OnUIComponentEvent;
             UIShortcut shortcut = (UIShortcut)((Button)sender).DataContext;
             // With no windows, or with Shift held, a click launches another instance. With several
             // windows a click does nothing.
@@ -245,12 +246,13 @@ namespace Jalvaro.UI {
 
         /// <summary>
         /// Entries for existing shortcut files are loaded before the watcher starts. The folder
-        /// must exist, since both Directory.GetFiles and FileSystemWatcher.Path require it.
+        /// is created first, since both Directory.GetFiles and FileSystemWatcher.Path require it.
         /// </summary>
         public void Initialize(IUIControlInfo uiControlInfo) {
             this.uiControlInfo = uiControlInfo;
 
             string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jalvaro\\Shortcuts");
+            Directory.CreateDirectory(filePath);
             LoadJumpList(filePath);
 
             fileSystemWatcher = new FileSystemWatcher();
@@ -902,10 +904,11 @@ namespace Jalvaro.UI {
         #region IDisposable Members
 
         /// <summary>
-        /// Unhooks the window monitor, size tracking and the folder watcher.
+        /// Unhooks the window monitor, the component events, size tracking and the folder watcher.
         /// </summary>
         public void Dispose() {
             EnableWindowMonitor(false);
+            uiControlInfo.Components.Events -= OnUIComponentEvent;
 
             this.SizeChanged -= ShortcutsControl_SizeChanged;
             if (fileSystemWatcher != null) {

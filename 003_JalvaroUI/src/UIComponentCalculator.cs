@@ -1,4 +1,3 @@
-using Jalvaro.i18n;
 using Jalvaro.Odj;
 using System.Windows.Input;
 
@@ -21,8 +20,8 @@ namespace Jalvaro.UI
 
                 return new UIComponentDescriptor
                 (
-                    resourceName: "Jalvaro.Panels.Components.Resources.UIComponentCalculator.tga",
-                    componentGuid: "Jalvaro.Panels.Components/UIComponentCalculator"
+                    displayName: "Jalvaro.Panels.Components.Resources.UIComponentCalculator.tga",
+                    description: "Jalvaro.Panels.Components/UIComponentCalculator"
                 );
             }
         }

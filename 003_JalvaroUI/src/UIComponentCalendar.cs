@@ -151,7 +151,7 @@ namespace Jalvaro.UI
                 return;
             }
             _contentLoaded = true;
-            Uri resourceLocator = new Uri("/Calendar/Calendar.xaml", UriKind.Relative);
+            Uri resourceLocator = new Uri("/Jalvaro.Panels.Components;component/Calendar/Calendar.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocator);
         }
 

@@ -13,6 +13,8 @@ using System.Windows.Threading;
 
 namespace Jalvaro.UI
 {
+    using Process = System.Diagnostics.Process;
+
     [UIComponentAttribute]
     public class UIComponentClock : UIComponentBase<ClockControl>
     {

@@ -29,7 +29,7 @@ namespace Jalvaro.UI
                 return;
             }
             _contentLoaded = true;
-            Uri resourceLocator = new Uri("/Clock/Clock.xaml", UriKind.Relative);
+            Uri resourceLocator = new Uri("/Jalvaro.Panels.Components;component/Clock/Clock.xaml", UriKind.Relative);
             Application.LoadComponent(this, resourceLocator);
         }
 

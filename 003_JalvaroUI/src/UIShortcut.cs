@@ -11,6 +11,8 @@ using Native;
 
 namespace Jalvaro.UI
 {
+	using Process = System.Diagnostics.Process;
+
 	/// <summary>
 	/// Represents a shortcut displayed in the shortcut bar.
 	/// </summary>
@@ -20,6 +22,11 @@ namespace Jalvaro.UI
 		/// Gets or sets whether this shortcut is marked as pinned.
 		/// </summary>
 		public bool IsPinned;
+
+		/// <summary>
+		/// Gets or sets whether the application was in the foreground when the mouse button went down.
+		/// </summary>
+		public bool WasForeground;
 
 		#region Properties
 		
@@ -262,7 +269,7 @@ namespace Jalvaro.UI
 		{
 			try
 			{
-				string _shortcutsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Internet Explorer\Quick Launch");
+				string _shortcutsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Jalvaro\Shortcuts");
 				string _programFilename = Path.GetFileNameWithoutExtension(programPath);
 				// The shortcut name is the program's file name without its extension, so two
 				// programs with the same file name map to the same .lnk.
@@ -364,7 +371,7 @@ namespace Jalvaro.UI
 		public void PinUnpin()
 		{
 			// A pinned shortcut is unpinned by deleting its link file; unpinned ones get a new
-			// link in the Quick Launch folder pointing at the resolved target.
+			// link in the shortcuts folder pointing at the resolved target.
 			if (IsPinned)
 				File.Delete(FullPath);
 			else

@@ -183,7 +183,7 @@ namespace Jalvaro.UI
         /// </summary>
         private void OnComponentEvent(object publisher, Enum e, object data)
         {
-            if (m_ControlInfo.ControlGroup == publisher)
+            if (m_ControlInfo.ControlGroup == publisher && e is UIControlGroupEvent)
             {
                 switch ((UIControlGroupEvent)e)
                 {
@@ -497,15 +497,15 @@ namespace Jalvaro.UI
         {
             switch (action)
             {
-                case WindowAction.Create:
-                case WindowAction.NameChange:
+                case WindowAction.CreatedWindow:
+                case WindowAction.TitleChanged:
                     if (0 == string.Compare(window.Title, m_CaptureTitle) &&
                         0 == string.Compare(window.ClassName, m_ClassName))
                     {
                         Dispatcher.BeginInvoke(Windows.Threading.DispatcherPriority.Normal, new Threading.SendOrPostCallback((param0) => SetSource(owner)), null);
                     }
                     break;
-                case WindowAction.Delete:
+                case WindowAction.ClosedWindow:
                     // Closing only matters when a window is currently being captured.
                     if (IntPtr.Zero != m_WindowInput.Hwnd &&
                         0 == string.Compare(window.Title, m_CaptureTitle) &&
@@ -560,7 +560,7 @@ namespace Jalvaro.UI
             Native.User32.RECT rect;
             Native.User32.GetWindowRect(source, out rect);
 
-            Native.User32.SetWindowPos(source, IntPtr.Zero, 0, 0, rect.Width, rect.Width, Native.User32.SWP_NOACTIVATE | Native.User32.SWP_NOMOVE | Native.User32.SWP_NOZORDER);
+            Native.User32.SetWindowPos(source, IntPtr.Zero, 0, 0, rect.Width, rect.Height, Native.User32.SWP_NOACTIVATE | Native.User32.SWP_NOMOVE | Native.User32.SWP_NOZORDER);
 
             base.SetSource(source);
         }

@@ -1,6 +1,6 @@
 using Jalvaro.Security;
 using Jalvaro.UI;
-using Jalvaro.UI.Native;
+using Native;
 using System;
 using System.Diagnostics;
 using System.Management;
@@ -14,6 +14,8 @@ using System.Windows.Media.Imaging;
 
 namespace Jalvaro.UI
 {
+	using Process = System.Diagnostics.Process;
+
 	public partial class TaskWindowControl : System.Windows.Controls.UserControl, System.IDisposable
 	{
 		/// <summary>
@@ -396,10 +398,10 @@ namespace Jalvaro.UI
 								ManagementObjectCollection.ManagementObjectEnumerator enumerator = commandLine.GetEnumerator();
 								enumerator.MoveNext();
 								arguments = enumerator.Current["CommandLine"] as string;
-								// Keeps the text after the last quote. For example, "C:\a.exe" -x
-								// splits into "", C:\a.exe and " -x", which gives -x.
-								string[] parts = arguments.Split('"');
-								arguments = parts[parts.Length - 1].Trim();
+								// Drops the program path, quoted or not, and keeps the rest. For
+								// example, "C:\a.exe" -x "b c" gives -x "b c".
+								int end = arguments.StartsWith("\"") ? arguments.IndexOf('"', 1) : arguments.IndexOf(' ');
+								arguments = (end < 0) ? string.Empty : arguments.Substring(end + 1).Trim();
 							}
 						}
 					}

@@ -298,7 +298,7 @@ namespace Jalvaro.UI
 		{
 			ratio = false;
 			double length = this.controlInfo.Components.GetContentLength(this.controlInfo.ControlGroup.Layout.Thickness);
-			Jalvaro.UI.Native.User32.RECT lpRect;
+			Native.User32.RECT lpRect;
 			Native.User32.GetWindowRect(hwnd, out lpRect);
 
 			Jalvaro.UI.TaskWindowControl contrl = null;
@@ -411,8 +411,8 @@ namespace Jalvaro.UI
 		{
 			switch (windowEvent)
 			{
-				case Jalvaro.UI.WindowAction.Created:
-				case Jalvaro.UI.WindowAction.Updated:
+				case Jalvaro.UI.WindowAction.CreatedWindow:
+				case Jalvaro.UI.WindowAction.TitleChanged:
 					// Windows of this process are skipped, so the tile never shows itself.
 					if (windowInformation.ProcessInfo.Process.Id != System.Diagnostics.Process.GetCurrentProcess().Id)
 					{
@@ -424,13 +424,13 @@ namespace Jalvaro.UI
 						}), null);
 					}
 					break;
-				case Jalvaro.UI.WindowAction.Destroyed:
+				case Jalvaro.UI.WindowAction.ClosedWindow:
 					this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new SendOrPostCallback((e) =>
 					{
 						this.Remove(hwnd);
 					}), null);
 					break;
-				case Jalvaro.UI.WindowAction.Foreground:
+				case Jalvaro.UI.WindowAction.ActivatedWindow:
 					this.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new SendOrPostCallback((e) =>
 					{
 						this.Foreground(hwnd);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Interop;
+using Native;
 
 namespace Jalvaro.UI
 {
@@ -61,10 +62,8 @@ namespace Jalvaro.UI
 		private const int HSHELL_WINDOWACTIVATED = 4;
 		private const int HSHELL_REDRAW = 6;
 		private const int HSHELL_RUDEAPPACTIVATED = 0x8004;
-		private const int GWL_EXSTYLE = -20;
 		private const int WS_EX_TOOLWINDOW = 0x00000080;
 		private const uint GW_OWNER = 4;
-		private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
 
 		private static WindowMonitorDelegate events;
 		private static HwndSource hookWindow;
@@ -112,7 +111,7 @@ namespace Jalvaro.UI
 
 			EnumWindows((hWnd, lParam) =>
 			{
-				if (IsWindowVisible(hWnd) && IntPtr.Zero == GetWindow(hWnd, GW_OWNER) && 0 == (GetWindowLong(hWnd, GWL_EXSTYLE) & WS_EX_TOOLWINDOW))
+				if (IsWindowVisible(hWnd) && IntPtr.Zero == GetWindow(hWnd, GW_OWNER) && 0 == (User32.GetWindowLong(hWnd, (int)User32.WindowLongFlags.GWL_EXSTYLE) & WS_EX_TOOLWINDOW))
 				{
 					Add(hWnd);
 				}
@@ -144,7 +143,7 @@ namespace Jalvaro.UI
 		private static WindowInformation Read(IntPtr hWnd)
 		{
 			uint processId;
-			GetWindowThreadProcessId(hWnd, out processId);
+			User32.GetWindowThreadProcessId(hWnd, out processId);
 			try
 			{
 				Process process = Process.GetProcessById((int)processId);
@@ -176,7 +175,7 @@ namespace Jalvaro.UI
 		/// </summary>
 		private static string GetFullPath(uint processId)
 		{
-			IntPtr hProcess = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, processId);
+			IntPtr hProcess = User32.OpenProcess(User32.ProcessAccessFlags.QueryLimitedInformation, false, (int)processId);
 			if (IntPtr.Zero == hProcess)
 			{
 				return string.Empty;
@@ -189,7 +188,7 @@ namespace Jalvaro.UI
 			}
 			finally
 			{
-				CloseHandle(hProcess);
+				User32.CloseHandle(hProcess);
 			}
 		}
 
@@ -258,12 +257,6 @@ namespace Jalvaro.UI
 		[DllImport("user32.dll")]
 		private static extern IntPtr GetWindow(IntPtr hWnd, uint uCmd);
 
-		[DllImport("user32.dll")]
-		private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
-
-		[DllImport("user32.dll")]
-		private static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
-
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		private static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
 
@@ -282,13 +275,7 @@ namespace Jalvaro.UI
 		[DllImport("user32.dll")]
 		private static extern bool DeregisterShellHookWindow(IntPtr hWnd);
 
-		[DllImport("kernel32.dll")]
-		private static extern IntPtr OpenProcess(uint dwDesiredAccess, bool bInheritHandle, uint dwProcessId);
-
 		[DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
 		private static extern bool QueryFullProcessImageName(IntPtr hProcess, int dwFlags, StringBuilder lpExeName, ref int lpdwSize);
-
-		[DllImport("kernel32.dll")]
-		private static extern bool CloseHandle(IntPtr hObject);
 	}
 }

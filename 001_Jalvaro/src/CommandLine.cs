@@ -114,8 +114,8 @@ namespace Jalvaro
             int count = 0;
             for (int i = 0; i < args.Length; i++)
             {
-                // Ignore switches
-                switch (args[i][0])
+                // Ignore switches; an empty argument counts as a file argument
+                switch (args[i].Length > 0 ? args[i][0] : ' ')
                 {
                     case '-':
                     case '/':

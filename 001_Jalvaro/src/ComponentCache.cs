@@ -94,7 +94,18 @@ namespace Jalvaro
         /// </returns>
         public bool TryGetValue(Type type, out TComponentInfo componentInfo)
         {
-            return m_Components.TryGetValue(type, out componentInfo);
+            // Types of a reflection-only load are other objects than the loaded ones callers hold,
+            // so the match is by assembly-qualified name.
+            foreach (var item in m_Components)
+            {
+                if (type.AssemblyQualifiedName == item.Key.AssemblyQualifiedName)
+                {
+                    componentInfo = item.Value;
+                    return true;
+                }
+            }
+            componentInfo = default(TComponentInfo);
+            return false;
         }
 
         /// <summary>
@@ -421,10 +432,19 @@ namespace Jalvaro
                         // here.
                         if (attribute.AttributeType.FullName == typeof(TComponentAttribute).FullName)
                         {
+                            // Constructor arguments go to the properties of the same name, then
+                            // named arguments, onto the info's existing Attribute instance.
+                            ParameterInfo[] parameters = attribute.Constructor.GetParameters();
+                            for (int i = 0; i < parameters.Length; i++)
+                            {
+                                PropertyInfo pi = componentInfo.Attribute.GetType().GetProperty(parameters[i].Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                                if (null != pi)
+                                {
+                                    pi.SetValue(componentInfo.Attribute, attribute.ConstructorArguments[i].Value, null);
+                                }
+                            }
                             foreach (var field in attribute.NamedArguments)
                             {
-                                // Only named arguments are copied onto the info's existing
-                                // Attribute instance; constructor arguments are not applied.
                                 TComponentAttribute pluginAttribute = componentInfo.Attribute;
                                 PropertyInfo fi = pluginAttribute.GetType().GetProperty(field.MemberInfo.Name);
                                 if (null != fi)

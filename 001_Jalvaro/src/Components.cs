@@ -497,8 +497,8 @@ namespace Jalvaro
         {
             ComponentInfo componentInfo = null;
 
-            // Looked up by full type name; an unknown type is ignored with no event.
-            if (_components.TryGetValue(type.FullName, out componentInfo))
+            // Looked up by type; an unknown type is ignored with no event.
+            if (_components.TryGetValue(type, out componentInfo))
             {
                 try
                 {
@@ -532,7 +532,7 @@ namespace Jalvaro
                     case StartupType.Automatic:
                         if (ComponentState.Started == componentInfo.State)
                         {
-                            Item item = _autoStart.GetItem(componentInfo.Attribute.Name);
+                            Item item = _autoStart.GetItem(componentInfo.Type.Name);
                             if (null != item)
                             {
                                 _autoStart.Remove(item);
@@ -540,17 +540,17 @@ namespace Jalvaro
                         }
                         else
                         {
-                            _autoStart.Set(componentInfo.Attribute.Name, StartupType.Manual);
+                            _autoStart.Set(componentInfo.Type.Name, StartupType.Manual);
                         }
                         break;
                     case StartupType.Manual:
                         if (ComponentState.Started == componentInfo.State)
                         {
-                            _autoStart.Set(componentInfo.Attribute.Name, StartupType.Automatic);
+                            _autoStart.Set(componentInfo.Type.Name, StartupType.Automatic);
                         }
                         else
                         {
-                            Item item = _autoStart.GetItem(componentInfo.Attribute.Name);
+                            Item item = _autoStart.GetItem(componentInfo.Type.Name);
                             if (null != item)
                             {
                                 _autoStart.Remove(item);

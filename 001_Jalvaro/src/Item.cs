@@ -112,9 +112,8 @@ namespace Jalvaro
 			}
 			remove
 			{
-				// Unsubscribed from the dispatcher first, then removed from the local list with
-				// the same retry loop.
-				Events.Unsubscribe(value, OnEvent);
+				// Removed from the local list with the same retry loop; the dispatcher relay, shared
+				// by all subscribers, goes with the last one.
 				for (var loaded = _eventHandler; ;)
 				{
 					var subscribers = (ItemEventDelegate)Delegate.Remove(loaded, value);
@@ -126,6 +125,8 @@ namespace Jalvaro
 					}
 					loaded = tst;
 				}
+				if (null == _eventHandler)
+					Events.Unsubscribe(value, OnEvent);
 			}
 		}
 
@@ -489,10 +490,8 @@ namespace Jalvaro
 
 			try
 			{
-				// TimeZoneInfo is asked by reflection for a "ConvertFrom" member; any failure
-				// lands in the catch below.
-				value = (TimeZoneInfo)typeof(TimeZoneInfo).InvokeMember("ConvertFrom", BindingFlags.InvokeMethod, null, null,
-					new object[] { item.Value });
+				// An unknown id throws and lands in the catch below.
+				value = TimeZoneInfo.FindSystemTimeZoneById((string)item.Value);
 				return true;
 			}
 			catch

@@ -789,9 +789,9 @@ namespace Jalvaro
         var document = new XmlDocument();
         document.XmlResolver = null;
         document.LoadXml(xml);
-        // FirstChild is the container element itself when the XML has no declaration; a leading
-        // declaration or comment would be picked instead.
-        item.Deserialize(document.FirstChild);
+        // Takes the Container element inside the root of a document produced by Serialize, like
+        // Deserialize(xml) below.
+        item.Deserialize(document.FirstChild.FirstChild);
       }
 
       return item;
@@ -809,9 +809,9 @@ namespace Jalvaro
 
     public void Deserialize(XmlNode node)
     {
-      // A missing id attribute throws here. Enum.Parse also throws on unknown flag names, aborting
-      // the load part way.
-      this.Id = node.Attributes["id"].Value;
+      // A root is written without id and keeps its own. Enum.Parse throws on unknown flag names,
+      // aborting the load part way.
+      this.Id = node.Attributes["id"]?.Value ?? this.Id;
       XmlAttribute attr = node.Attributes["attributes"];
       if (null != attr)
       {
@@ -857,14 +857,14 @@ namespace Jalvaro
                 }
 
                 Type type;
-                if ("#XmlNode" == attr.Value)
+                if ("#XmlNode" == attr.Value || typeof(XmlNode).FullName == attr.Value)
                 {
                   // An XmlNode item stores its first child node rather than the text; an
                   // XmlDocument item keeps the raw text.
                   value = child.FirstChild;
                   type = typeof(XmlNode);
                 }
-                else if ("#XmlDocument" == attr.Value)
+                else if ("#XmlDocument" == attr.Value || typeof(XmlDocument).FullName == attr.Value)
                 {
                   type = typeof(XmlDocument);
                 }

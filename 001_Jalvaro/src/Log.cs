@@ -178,7 +178,7 @@ namespace Jalvaro
         /// </summary>
         private void ThreadStart()
         {
-            while (null != this._thread)
+            while (null != this._thread || this._queue.Count > 0)
             {
                 try
                 {

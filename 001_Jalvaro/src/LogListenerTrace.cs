@@ -63,6 +63,7 @@ namespace Jalvaro
 				}
 				s.Append(' ');
 				s.Append(logEntry.Message);
+				System.Diagnostics.Trace.WriteLine(s.ToString());
 			}
 		}
 

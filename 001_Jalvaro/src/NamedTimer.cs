@@ -69,7 +69,7 @@ public class NamedTimer : IDisposable
 		_timer.Interval = interval;
 		// AutoReset makes the timer fire again every Interval until it is stopped.
 		_timer.AutoReset = true;
-		_timer.Elapsed += new ElapsedEventHandler(handler.Invoke);
+		_timer.Elapsed += handler;
 	}
 
 /////////////////////////////////////////////////////////////////////////

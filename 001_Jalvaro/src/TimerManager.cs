@@ -28,7 +28,7 @@ public static class TimerManager
 		NamedTimer namedTimer2 = _timers.GetOrAdd(name, namedTimer);
 		if (namedTimer != namedTimer2)
 		{
-			namedTimer2.Elapsed += new ElapsedEventHandler(handler.Invoke);
+			namedTimer2.Elapsed += handler;
 			namedTimer.Dispose();
 		}
 		else

@@ -51,8 +51,8 @@ namespace Jalvaro.Security
 		/// </summary>
 		public static void Initialize()
 		{
-			// Must run before any provider can be registered.
-			InstanceNotify.Instance.Events.Subscribe(null, typeof(IAuthenticationProvider), InstanceNotifyEvent.Any, OnInstanceNotify);
+			// Providers registered before this call are replayed to it when it subscribes.
+			InstanceNotify.Instance.Events.Subscribe(null, typeof(IAuthenticationProvider), OnInstanceNotify);
 		}
 
 		static bool OnInstanceNotify(object sender, Type serviceType, InstanceNotifyEvent e, IInstanceInfo v)

@@ -140,7 +140,7 @@ namespace Jalvaro.Storage
             if (monitor.ItemStores.Add(itemStore))
             {
                 itemStore.Container.Events.Subscribe(null, OnModifyItem);
-                itemStore.Container.Events.Subscribe(null, itemStore.Container.Id, ItemEvent.Remove, OnCompletedUpdatingConfig);
+                itemStore.Container.Events.Subscribe(null, itemStore.Container.Id, ItemEvent.Change, OnCompletedUpdatingConfig);
             }
 
             return itemStore;
@@ -182,7 +182,7 @@ namespace Jalvaro.Storage
                             if (monitor.ItemStores.Count == 0)
                             {
                                 itemStore.Container.Events.Unsubscribe(null, OnModifyItem);
-                                monitor.Container.Events.Unsubscribe(null, monitor.Container.Id, ItemEvent.Remove, OnCompletedUpdatingConfig);
+                                monitor.Container.Events.Unsubscribe(null, monitor.Container.Id, ItemEvent.Change, OnCompletedUpdatingConfig);
 
                                 if (observedDirectories.TryRemove(monitor.Container.Id, out monitor))
                                 {

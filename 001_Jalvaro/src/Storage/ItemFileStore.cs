@@ -424,12 +424,13 @@ public class ItemFileStore : ItemStore, IDisposable
 	private void ReadItem(XmlReader reader, ItemContainer context, bool inheritedEncryption, Permissions inheritedPermissions, ref bool skipRead)
 	{
 		string attribute = reader.GetAttribute(NameAttribute);
-		// The command and type attributes must be read before ReadInnerXml, which moves the reader
-		// past this element.
+		// The command and type attributes must be read before the content, whose reading moves the
+		// reader past this element.
 		bool flag = ExecuteItemCommand(reader, context, attribute);
 		string attribute2 = reader.GetAttribute(TypeAttribute);
-		string innerXml = reader.ReadInnerXml();
-		// ReadInnerXml already advanced the reader, so the caller must not call Read again.
+		// The text unescaped, as WriteItem's WriteValue escaped it.
+		string innerXml = reader.ReadElementContentAsString();
+		// Reading the content already advanced the reader, so the caller must not call Read again.
 		skipRead = false;
 		if (flag)
 		{

@@ -1,0 +1,23 @@
+using Xunit;
+
+namespace Jalvaro.Tests
+{
+    public class CommandLineTests
+    {
+        // C9: switches with and without a value, and the file arguments between them, an empty
+        // one included.
+        [Fact]
+        public void ReadsSwitchesAndFileArguments()
+        {
+            string[] args = { "/console", "first.txt", "-level:Debug", "", "second.txt" };
+            string value = null;
+            Assert.True(CommandLine.Find(args, "Console"));
+            Assert.False(CommandLine.Find(args, "quiet"));
+            Assert.True(CommandLine.Get(args, "level", ref value));
+            Assert.Equal("Debug", value);
+            Assert.True(CommandLine.GetFile(args, 2, ref value));
+            Assert.Equal("second.txt", value);
+            Assert.False(CommandLine.GetFile(args, 3, ref value));
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Jalvaro
 {
@@ -99,7 +100,7 @@ namespace Jalvaro
         public static bool GetFile(int index, ref string value)
         {
             // Skips args[0], the program path, so index 0 is the first real file argument.
-            return GetFile(Environment.GetCommandLineArgs(), index + 1, ref value);
+            return GetFile(Environment.GetCommandLineArgs().Skip(1).ToArray(), index, ref value);
         }
 
         /// <summary>

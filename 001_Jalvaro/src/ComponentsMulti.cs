@@ -77,11 +77,10 @@ namespace Jalvaro
 
             m_ConfigRoot.Events.Unsubscribe(this, m_ConfigRoot.Id, Config_OnChange);
 
-            // This iterates the live config items while RemoveInstance removes those same nodes
-            // from m_ConfigRoot.
-            foreach (Item item in m_ConfigRoot.Items)
+            // The instances stop but their config nodes stay, so the next Start runs them again.
+            foreach (String id in new List<String>(m_Components.Keys))
             {
-                RemoveInstance(item.Id);
+                RemoveInstance(id, false);
             }
         }
 
@@ -179,7 +178,7 @@ namespace Jalvaro
             }
         }
 
-        private void RemoveInstance(string id)
+        private void RemoveInstance(string id, bool removeConfiguration = true)
         {
             try
             {
@@ -205,7 +204,7 @@ namespace Jalvaro
             }
 
             Item configNode = m_ConfigRoot.GetItem(id);
-            if (configNode != null)
+            if (configNode != null && removeConfiguration)
             {
                 m_ConfigRoot.Remove(configNode);
             }

@@ -667,6 +667,9 @@ namespace Jalvaro
         /// <returns>Returns true if all events were dispatched, false if at least 1 was not and stopOnFail was true</returns>
         protected bool PublishInternal(object publisher, object context, object topic, object data, bool stopOnFail)
         {
+            // A missing context or data stands for its type's default.
+            context = context ?? default(Context);
+            data = data ?? default(Data);
             // Enumerating a ConcurrentDictionary does not lock it. Order is unspecified, and
             // subscriptions added or removed during a publish may or may not be seen.
             foreach (var filter in eventsFilter)

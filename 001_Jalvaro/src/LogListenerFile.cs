@@ -104,6 +104,7 @@ namespace Jalvaro
 					// The file name uses DateTime.Today rather than the entry's timestamp, so an
 					// entry with an older timestamp still goes to today's file.
 					var f = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + c.SDq3986() + DateTime.Today.ToString(c.SDq3000()) + Path.GetExtension(file));
+					Directory.CreateDirectory(Path.GetDirectoryName(f));
 					// Append keeps earlier content after a restart; the sharing flags let other
 					// processes read, write or delete the file while it is open.
 					logFileStream = new FileStream(f, FileMode.Append, FileAccess.Write, FileShare.Read | FileShare.Write | FileShare.Delete);

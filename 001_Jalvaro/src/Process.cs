@@ -390,6 +390,9 @@ namespace Jalvaro
 
 				ItemContainer configurationBase = Configuration.Instance.GetContainer("Configuration");
 
+				// The components make their AutoStart container, which the config file fills.
+				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Components).TypeHandle);
+
 				// load config file
 				configStore = new ItemFileStore(ConfigFile, configurationBase);
 				configStore.Read();

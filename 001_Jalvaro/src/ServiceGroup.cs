@@ -75,13 +75,15 @@ namespace Jalvaro
 		bool OnServiceChange(Object publisher, Type s, InstanceNotifyEvent ins, IInstanceInfo info)
 		{
 			T impl = info.Instance;
+			// An instance registered without a name is kept under the empty name.
+			String name = info.Name ?? String.Empty;
 			switch (ins)
 			{
 				case InstanceNotifyEvent.Online:
-					instances.TryAdd(info.Name, impl);
+					instances.TryAdd(name, impl);
 					break;
 				case InstanceNotifyEvent.Offline:
-					instances.TryRemove(info.Name, out impl);
+					instances.TryRemove(name, out impl);
 					break;
 			}
 			return true;

@@ -8,7 +8,7 @@ namespace Jalvaro
         /// <summary>
         /// Takes no arguments, so the component decides how help is shown.
         /// </summary>
-        void Initialize();
         void ShowHelp();
+        void Initialize();
     }
 }

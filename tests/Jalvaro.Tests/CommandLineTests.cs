@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace Jalvaro.Tests
@@ -18,6 +19,17 @@ namespace Jalvaro.Tests
             Assert.True(CommandLine.GetFile(args, 2, ref value));
             Assert.Equal("second.txt", value);
             Assert.False(CommandLine.GetFile(args, 3, ref value));
+        }
+
+        // The process's own file arguments start after its program path, whatever that path looks
+        // like (under Mono it begins with '/').
+        [Fact]
+        public void ReadsTheFirstFileArgumentOfTheProcess()
+        {
+            string first = System.Environment.GetCommandLineArgs().Skip(1).First(a => a == "" || (a[0] != '/' && a[0] != '-'));
+            string value = null;
+            Assert.True(CommandLine.GetFile(0, ref value));
+            Assert.Equal(first, value);
         }
     }
 }

@@ -39,5 +39,20 @@ namespace Jalvaro.Tests
                 got.Where(s => !s.StartsWith("stop") && s != "all5").OrderBy(s => s));
             Assert.Equal(new[] { "" + ItemEvent.Add, "a" + ItemEvent.Add }, watched);
         }
+
+        // A publish without context or data gives value-type subscribers their type's default.
+        [Fact]
+        public void PublishesDefaultsForMissingValueTypes()
+        {
+            var events = new Events<int, ItemEvent, decimal>();
+            var got = new List<string>();
+            events.Subscribe(this, (p, c, t, d) => { got.Add("all" + c + d); return true; });
+            events.Subscribe(this, ItemEvent.Add, (p, c, t, d) => { got.Add("topic" + c + d); return true; });
+
+            events.Publish(this, ItemEvent.Add);
+            events.Publish(this, ItemEvent.Add, 2m);
+
+            Assert.Equal(new[] { "all00", "all02", "topic00", "topic02" }, got.OrderBy(s => s));
+        }
     }
 }

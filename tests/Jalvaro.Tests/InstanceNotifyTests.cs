@@ -1,3 +1,4 @@
+using System.Linq;
 using Jalvaro.Security;
 using Xunit;
 
@@ -41,6 +42,25 @@ namespace Jalvaro.Tests
             Assert.False(AuthenticationManager.Instance.Verify("ann", "bad", "TestProvider"));
             InstanceNotify.Instance.Remove<IAuthenticationProvider>("TestProvider");
             Assert.False(AuthenticationManager.Instance.Verify("ann", "pw", "TestProvider"));
+        }
+
+        // An instance registered without a name does not keep the named ones from a new group.
+        [Fact]
+        public void ReplaysNamedInstancesBesideAnUnnamedOne()
+        {
+            var unnamed = new Greeter();
+            InstanceNotify.Instance.Add<IGreeter>(unnamed);
+            InstanceNotify.Instance.Add<IGreeter>(new Greeter(), "s1");
+            InstanceNotify.Instance.Add<IGreeter>(new Greeter(), "s2");
+            using (var group = new ServiceGroup<IGreeter>())
+            {
+                Assert.Equal(new[] { "", "s1", "s2" }, group.Keys.OrderBy(s => s));
+                Assert.Same(unnamed, group[""]);
+            }
+            foreach (string name in new[] { null, "s1", "s2" })
+            {
+                InstanceNotify.Instance.Remove<IGreeter>(name);
+            }
         }
     }
 }

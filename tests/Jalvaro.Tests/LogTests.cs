@@ -50,6 +50,24 @@ namespace Jalvaro.Tests
             }
         }
 
+        // The file listener makes the folder of its daily file when it does not exist yet.
+        [Fact]
+        public void CreatesTheFolderOfTheDailyLogFile()
+        {
+            using (var folder = new TestFolder())
+            {
+                ItemContainer config = new ItemContainer().AddContainer("LogTests");
+                config.SetPath("SDq3404/SHSf4582", folder.Path + "logs");
+                var log = new Log();
+                var listener = new LogListenerFile(log, config, "Tests.log");
+                log.Warning("into a new folder");
+                listener.Dispose();
+                log.Dispose();
+
+                Assert.Contains("into a new folder", File.ReadAllText(Directory.GetFiles(folder.Path + "logs", "Tests*.log").Single()));
+            }
+        }
+
         // The console, trace and event-log listeners write the entries at their level; the event
         // log's level follows its configuration item.
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Media;
 using Native;
 
 namespace Jalvaro.UI {
@@ -89,6 +90,11 @@ namespace Jalvaro.UI {
                 scale = Math.Min(scale, 1.0);
             }
             return new Size(size.X * scale, size.Y * scale);
+        }
+
+        // DWM draws the thumbnail over the window; a transparent fill makes the box hit-testable.
+        protected override void OnRender(DrawingContext drawingContext) {
+            drawingContext.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
         }
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e) {

@@ -219,7 +219,7 @@ namespace Jalvaro.UI
             }
 
             // レイアウトの長辺方向である場合
-            if (UIOrientation.Horizontal == m_ControlInfo.ControlGroup.Layout.Orientation)
+            if (UIOrientation.Vertical == m_ControlInfo.ControlGroup.Layout.Orientation)
             {
                 size.Height = double.PositiveInfinity;
 
@@ -275,7 +275,7 @@ namespace Jalvaro.UI
         {
             // 親のレイアウトに設定された長辺の割り当て方法を取得する
             ContentSize allocation;
-            if (UIOrientation.Horizontal == m_ControlInfo.ControlGroup.Layout.Orientation)
+            if (UIOrientation.Vertical == m_ControlInfo.ControlGroup.Layout.Orientation)
             {
                 allocation = m_ControlInfo.ControlHost.Width;
             }
@@ -318,7 +318,7 @@ namespace Jalvaro.UI
             CheckAvailableLongSideSize();
 
             // レイアウトの長辺方向である場合
-            if (UIOrientation.Horizontal == m_ControlInfo.ControlGroup.Layout.Orientation)
+            if (UIOrientation.Vertical == m_ControlInfo.ControlGroup.Layout.Orientation)
             {
                 m_InitialWidth = m_LastAvailableLongSideSize;
                 m_InitialHeight = e.NewSize.Height;

@@ -20,7 +20,7 @@ namespace Jalvaro.UI
 	{
 		/// <summary>
 		/// Height the title strip animates to when shown. It is also subtracted from the thumbnail
-		/// height when the control shrinks in a vertical layout.
+		/// height when the control shrinks in a horizontal layout.
 		/// </summary>
 		public static readonly double TopAndLeftWide = 28.0;
 
@@ -107,9 +107,9 @@ namespace Jalvaro.UI
 					this.topVisibilityAnimation.To = 0.0;
 					this.taskWindowsTop.BeginAnimation(System.Windows.Controls.StackPanel.HeightProperty, this.topVisibilityAnimation);
 				}
-				// Only a vertical layout sizes the whole control to the thumbnail, so only there
+				// Only a horizontal layout sizes the whole control to the thumbnail, so only there
 				// does the control height follow the strip.
-				if (this.controlInfo.ControlGroup.Layout.Orientation == Jalvaro.UI.UIOrientation.Vertical)
+				if (this.controlInfo.ControlGroup.Layout.Orientation == Jalvaro.UI.UIOrientation.Horizontal)
 				{
 					AnimatedHeightSize();
 				}

@@ -227,7 +227,7 @@ namespace Jalvaro.UI
 		
 		private void OnLayoutChange(Jalvaro.UI.UIOrientation orientation)
 		{
-			if (orientation == Jalvaro.UI.UIOrientation.Horizontal)
+			if (orientation == Jalvaro.UI.UIOrientation.Vertical)
 			{
 				// Sums the children along the cross axis, plus a final 4-pixel margin. For
 				// example, two children 100 high with a margin of 4 give 212. With no children the
@@ -269,7 +269,7 @@ namespace Jalvaro.UI
 
 		private void OnLayoutChange(Jalvaro.UI.UILayout layout)
 		{
-			if (Jalvaro.UI.UIOrientation.Horizontal == layout.Orientation)
+			if (Jalvaro.UI.UIOrientation.Vertical == layout.Orientation)
 			{
 				if (null != this.wrapPanel)
 				{
@@ -311,7 +311,7 @@ namespace Jalvaro.UI
 				}
 			}
 
-			if (Jalvaro.UI.UIOrientation.Horizontal == this.controlInfo.ControlGroup.Layout.Orientation)
+			if (Jalvaro.UI.UIOrientation.Vertical == this.controlInfo.ControlGroup.Layout.Orientation)
 			{
 				// Fits within the group thickness and the current width, less the margin.
 				size.Width = Math.Min(length, this.ActualWidth) - 4d;
@@ -329,7 +329,7 @@ namespace Jalvaro.UI
 				{
 					top = TaskWindowControl.TopAndLeftWide;
 				}
-				// In a vertical layout the title strip's height is also removed.
+				// In a horizontal layout the title strip's height is also removed.
 				size.Height = Math.Min(length, this.ActualHeight) - 4d - top;
 				if ((lpRect.Height * 2.2) < lpRect.Width)
 				{

@@ -63,8 +63,6 @@ namespace Jalvaro.Shell
             appBar = AppBar.Add((HwndSource)PresentationSource.FromVisual(this), Layout.Edge, false, UIApplication.UIComponents.GetContentLength(Layout.Thickness));
             appBar.EdgeChanged += OnEdgeChanged;
             appBar.ShowAppBar += show => Publish(show ? UIControlGroupEvent.Show : UIControlGroupEvent.Hide);
-            Activated += (sender, args) => Publish(UIControlGroupEvent.Activated);
-            Deactivated += (sender, args) => Publish(UIControlGroupEvent.Deactivated);
             SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
 
             group = (IUIPrivateControlGroup)UIApplication.UIComponents.Create(this, config);

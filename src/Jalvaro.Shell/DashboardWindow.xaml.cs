@@ -77,10 +77,11 @@ namespace Jalvaro.Shell
             base.OnClosed(e);
         }
 
-        // Each control gets a tile in the window, which is its host.
+        // Each control gets a tile in the window, which is its host; a click gives the tile the group's focus.
         private void OnControlInitialize(UIControlInfo uiControlInfo)
         {
             var tile = new TileControl(uiControlInfo);
+            tile.PreviewMouseDown += (sender, e) => group.SetFocus(tile);
             uiControlInfo.ControlHost = tile;
             uiControlInfo.Control.Initialize(uiControlInfo);
             tiles.Children.Add(tile);

@@ -109,6 +109,7 @@ namespace Jalvaro.UI
 
             this.contentControl.Content = uiControl.TileContent;
             this.initialColor = uiControl.InitialColor;
+            this.Foreground = new SolidColorBrush(UIColorConverter.ToColor(0xFF000000 | this.initialColor));
             this.supportedContentWidth = uiControl.SupportedContentWidth;
             this.supportedContentHeight = uiControl.SupportedContentHeight;
             this.uiControlFlags = uiControl.Flags;
@@ -290,6 +291,7 @@ namespace Jalvaro.UI
 
             // flags
             this.initialColor = this.uiControl.InitialColor;
+            this.Foreground = new SolidColorBrush(UIColorConverter.ToColor(0xFF000000 | this.initialColor));
             this.supportedContentWidth = this.uiControl.SupportedContentWidth;
             this.supportedContentHeight = this.uiControl.SupportedContentHeight;
             this.uiControlFlags = this.uiControl.Flags;

@@ -60,7 +60,8 @@ namespace Jalvaro.Shell
             base.OnSourceInitialized(e);
             SetOrientation();
 
-            appBar = AppBar.Add((HwndSource)PresentationSource.FromVisual(this), Layout.Edge, false, UIApplication.UIComponents.GetContentLength(Layout.Thickness));
+            var source = (HwndSource)PresentationSource.FromVisual(this);
+            appBar = AppBar.Add(source, Layout.Edge, false, UIApplication.UIComponents.GetContentLength(Layout.Thickness) * source.CompositionTarget.TransformToDevice.M11);
             appBar.EdgeChanged += OnEdgeChanged;
             appBar.ShowAppBar += show => Publish(show ? UIControlGroupEvent.Show : UIControlGroupEvent.Hide);
             SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;

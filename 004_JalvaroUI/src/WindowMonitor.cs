@@ -87,7 +87,7 @@ namespace Jalvaro.UI
 			remove
 			{
 				events -= value;
-				if (null == events)
+				if (null == events && null != hookWindow)
 				{
 					Stop();
 				}

@@ -310,7 +310,7 @@ namespace Native
         {//get the Desktop View
             var hDesktopView = GetDesktopShellViewWin();
             //Get the ListView Desktop Window-- for icons
-            hDesktopView = User32.FindWindowEx(hDesktopView, IntPtr.Zero, "SysListView32", "");
+            hDesktopView = User32.FindWindowEx(hDesktopView, IntPtr.Zero, "SysListView32", null);
             return hDesktopView;
         }
 

@@ -1,6 +1,5 @@
 using Jalvaro.Odj;
 using Jalvaro.UI.Controls;
-using Jalvaro.i18n;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,8 +22,8 @@ namespace Jalvaro.UI
 
                 return new UIComponentDescriptor
                 (
-                    resourceName: "Jalvaro.Panels.Components.Resources.UIComponentAudio.tga",
-                    componentGuid: "Jalvaro.Panels.Components/UIComponentAudio"
+                    displayName: "Jalvaro.Panels.Components.Resources.UIComponentAudio.tga",
+                    description: "Jalvaro.Panels.Components/UIComponentAudio"
                 );
             }
         }

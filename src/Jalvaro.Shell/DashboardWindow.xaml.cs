@@ -60,11 +60,10 @@ namespace Jalvaro.Shell
             base.OnSourceInitialized(e);
             SetOrientation();
 
-            appBar = AppBar.Add((HwndSource)PresentationSource.FromVisual(this), Layout.Edge, false, UIApplication.UIComponents.GetContentLength(Layout.Thickness));
+            var source = (HwndSource)PresentationSource.FromVisual(this);
+            appBar = AppBar.Add(source, Layout.Edge, false, UIApplication.UIComponents.GetContentLength(Layout.Thickness) * source.CompositionTarget.TransformToDevice.M11);
             appBar.EdgeChanged += OnEdgeChanged;
             appBar.ShowAppBar += show => Publish(show ? UIControlGroupEvent.Show : UIControlGroupEvent.Hide);
-            Activated += (sender, args) => Publish(UIControlGroupEvent.Activated);
-            Deactivated += (sender, args) => Publish(UIControlGroupEvent.Deactivated);
             SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
 
             group = (IUIPrivateControlGroup)UIApplication.UIComponents.Create(this, config);
@@ -79,10 +78,11 @@ namespace Jalvaro.Shell
             base.OnClosed(e);
         }
 
-        // Each control gets a tile in the window, which is its host.
+        // Each control gets a tile in the window, which is its host; a click gives the tile the group's focus.
         private void OnControlInitialize(UIControlInfo uiControlInfo)
         {
             var tile = new TileControl(uiControlInfo);
+            tile.PreviewMouseDown += (sender, e) => group.SetFocus(tile);
             uiControlInfo.ControlHost = tile;
             uiControlInfo.Control.Initialize(uiControlInfo);
             tiles.Children.Add(tile);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Interop;
@@ -79,7 +78,7 @@ namespace Jalvaro.UI
 					Start();
 				}
 				events += value;
-				foreach (WindowInformation window in windows.Values.ToArray())
+				foreach (WindowInformation window in windows.Values)
 				{
 					value(window.Handle, WindowAction.CreatedWindow, window);
 				}
@@ -203,7 +202,7 @@ namespace Jalvaro.UI
 
 		private static IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
 		{
-			if (msg != shellHookMessage || 0 == shellHookMessage)
+			if (msg != shellHookMessage)
 			{
 				return IntPtr.Zero;
 			}

@@ -9,12 +9,10 @@ namespace Jalvaro.UI.Component {
     /// The side of a control group that its owner drives: start, stop, order and focus.
     /// </summary>
     public interface IUIPrivateControlGroup : IUIControlGroup {
-        IUIControlGroup OwnerUIControlGroup { get; }
         UIControlInitialize UIControlInitialize { get; set; }
 
         void Start();
         void Stop();
-        bool MoveUp(IUIControlInfo controlInfo);
         bool MoveDown(IUIControlInfo controlInfo);
         void SetFocus(IUIControlHost uiControlHost);
     }

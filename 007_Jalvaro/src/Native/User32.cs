@@ -73,8 +73,7 @@ namespace Native
 
         public enum WindowLongFlags
         {
-            GWL_EXSTYLE = -20,
-            GWL_STYLE = -16
+            GWL_EXSTYLE = -20
         }
 
         public enum WindowLongStyles
@@ -84,20 +83,17 @@ namespace Native
 
         public enum LayeredWindowAttributes : uint
         {
-            LWA_COLORKEY = 0x00000001,
             LWA_ALPHA = 0x00000002
         }
 
         public enum AppBarStates
         {
-            AutoHide = 0x00000001,
-            AlwaysOnTop = 0x00000002
+            AutoHide = 0x00000001
         }
 
         [Flags]
         public enum WindowFromDCFlags : uint
         {
-            CWP_ALL = 0x0000,
             CWP_SKIPINVISIBLE = 0x0001,
             CWP_SKIPDISABLED = 0x0002,
             CWP_SKIPTRANSPARENT = 0x0004
@@ -112,8 +108,6 @@ namespace Native
         public enum ACCENTSTATE
         {
             ACCENT_DISABLED = 0,
-            ACCENT_ENABLE_GRADIENT = 1,
-            ACCENT_ENABLE_TRANSPARENTGRADIENT = 2,
             ACCENT_ENABLE_BLURBEHIND = 3
         }
 

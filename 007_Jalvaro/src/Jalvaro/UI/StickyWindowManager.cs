@@ -21,11 +21,9 @@ namespace Jalvaro.UI {
         }
 
         public IStickyWindow Add(Window window) {
-            StickyWindow stickyWindow;
-            if (!windows.TryGetValue(window, out stickyWindow)) {
-                stickyWindow = windows.GetOrAdd(window, new StickyWindow(this, window));
-                window.Closed += (sender, e) => windows.TryRemove(window, out stickyWindow);
-            }
+            var stickyWindow = new StickyWindow(this, window);
+            windows[window] = stickyWindow;
+            window.Closed += (sender, e) => windows.TryRemove(window, out stickyWindow);
             return stickyWindow;
         }
 
@@ -88,7 +86,6 @@ namespace Jalvaro.UI {
             public StickyWindow(StickyWindowManager manager, Window window) {
                 this.manager = manager;
                 this.window = window;
-                StickOnMove = true;
             }
 
             public bool StickOnMove { get; set; }

@@ -17,9 +17,7 @@ namespace Jalvaro.UI {
     /// window's proportions, at this element's place and opacity.
     /// </summary>
     public class ThumbnailControl : FrameworkElement {
-        public static readonly DependencyProperty TargetProperty = DependencyProperty.Register("Target", typeof(IntPtr), typeof(ThumbnailControl),
-            new FrameworkPropertyMetadata(IntPtr.Zero, (d, e) => ((ThumbnailControl)d).Register()));
-
+        private IntPtr target;
         private HwndSource source;
         private IntPtr thumbnail;
         private bool isVisible = true;
@@ -31,8 +29,11 @@ namespace Jalvaro.UI {
         }
 
         public IntPtr Target {
-            get { return (IntPtr)GetValue(TargetProperty); }
-            set { SetValue(TargetProperty, value); }
+            get { return target; }
+            set {
+                target = value;
+                Register();
+            }
         }
 
         public ThumbnailAvailableSize AvailableSize { get; set; }

@@ -75,23 +75,28 @@ namespace Jalvaro
         {
             NamedTimer<T> timer = new NamedTimer<T>(name, interval, handler);
 
-            // If another caller stored a timer under this name first, the handler joins that one
-            // and the new timer is disposed. That caller's interval is then ignored.
-            NamedTimer<T> getTimer = m_Timers.GetOrAdd(name, timer);
-
-            if (timer != getTimer)
+            // Destroy's lock is taken here too, so the last Destroy of a name cannot remove and
+            // dispose the timer that this call joins.
+            lock (m_Timers)
             {
-                getTimer.Elapsed += handler;
-                timer.Dispose();
-            }
-            else
-            {
-                getTimer.Start();
-            }
+                // If another caller stored a timer under this name first, the handler joins that one
+                // and the new timer is disposed. That caller's interval is then ignored.
+                NamedTimer<T> getTimer = m_Timers.GetOrAdd(name, timer);
 
-            Interlocked.Increment(ref getTimer.References);
+                if (timer != getTimer)
+                {
+                    getTimer.Elapsed += handler;
+                    timer.Dispose();
+                }
+                else
+                {
+                    getTimer.Start();
+                }
 
-            return getTimer;
+                Interlocked.Increment(ref getTimer.References);
+
+                return getTimer;
+            }
         }
 
         public static void Destroy(NamedTimer<T> timer, EventHandler handler)

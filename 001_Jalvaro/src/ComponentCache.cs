@@ -295,10 +295,10 @@ namespace Jalvaro
             foreach (var type in components)
             {
                 var componentInfo = LoadComponent(file, type, isManual);
-                if (componentInfos != null)
+                if (componentInfo != null && componentInfos != null)
                 {
                     // LoadComponent returns null when the type is already cached or loading
-                    // failed, so the caller's list can contain null entries.
+                    // failed; such a type is not listed.
                     componentInfos.Add(componentInfo);
                 }
             }

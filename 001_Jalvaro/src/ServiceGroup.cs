@@ -53,9 +53,8 @@ namespace Jalvaro
 
 		public ServiceGroup()
 		{
-			// Names match case-insensitively here, although registration keys in InstanceNotify
-			// are case-sensitive.
-			instances = new ConcurrentDictionary<String, T>(StringComparer.OrdinalIgnoreCase);
+			// Names match case-sensitively, as the registration keys in InstanceNotify do.
+			instances = new ConcurrentDictionary<String, T>(StringComparer.Ordinal);
 			// Subscribing triggers a replay of the existing instances, so the group starts filled.
 			InstanceNotify.Instance.Events.Subscribe(this, typeof(T), OnServiceChange);
 		}

@@ -198,21 +198,18 @@ namespace Jalvaro
 		/// </param>
 		protected virtual void Dispose(bool disposing)
 		{
-			// Only the first instance holds the mutex, so only it disposes it. The field is
+			// Every instance opened the named mutex, so each disposes its handle. The field is
 			// cleared first so a second call does nothing.
-			if(this.IsFirst)
+			Mutex mutex=_mutex;
+			if(null!=mutex)
 			{
-				Mutex mutex=_mutex;
-				if(null!=mutex)
+				_mutex=null;
+				try
 				{
-					_mutex=null;
-					try
-					{
-						mutex.Dispose();
-					}
-					catch
-					{
-					}
+					mutex.Dispose();
+				}
+				catch
+				{
 				}
 			}
 		}

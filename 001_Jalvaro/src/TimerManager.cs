@@ -23,20 +23,24 @@ public static class TimerManager
 	public static NamedTimer Create(string name, double interval, ElapsedEventHandler handler)
 	{
 		NamedTimer namedTimer = new NamedTimer(name, interval, handler);
-		// If two callers race on the same name, GetOrAdd keeps one instance. The loser's handler
-		// moves to the winner, and the loser is disposed unstarted.
-		NamedTimer namedTimer2 = _timers.GetOrAdd(name, namedTimer);
-		if (namedTimer != namedTimer2)
+		// Destroy's lock is taken here too, so the last Destroy of a name cannot remove and
+		// dispose the timer that this call joins. The loser's handler moves to the winner, and
+		// the loser is disposed unstarted.
+		lock (_timers)
 		{
-			namedTimer2.Elapsed += handler;
-			namedTimer.Dispose();
+			NamedTimer namedTimer2 = _timers.GetOrAdd(name, namedTimer);
+			if (namedTimer != namedTimer2)
+			{
+				namedTimer2.Elapsed += handler;
+				namedTimer.Dispose();
+			}
+			else
+			{
+				namedTimer2.Start();
+			}
+			Interlocked.Increment(ref namedTimer2.UseCount);
+			return namedTimer2;
 		}
-		else
-		{
-			namedTimer2.Start();
-		}
-		Interlocked.Increment(ref namedTimer2.UseCount);
-		return namedTimer2;
 	}
 
 	public static void Destroy(NamedTimer timer, ElapsedEventHandler handler)
@@ -44,8 +48,7 @@ public static class TimerManager
 		bool flag = false;
 		try
 		{
-			// The lock keeps decrement-and-remove atomic against other Destroy calls. Create does
-			// not take this lock.
+			// The lock keeps decrement-and-remove atomic against Create and other Destroy calls.
 			Monitor.Enter(_timers, ref flag);
 			if (_timers.TryGetValue(timer.Name, out timer))
 			{

@@ -58,13 +58,12 @@ namespace Jalvaro.Diagnostic
             }
             else if (span.TotalSeconds < 3600.0)
             {
-                // Days are not shown in the hour format, so spans of 24 h or more lose their day
-                // part; 25 h shows as "1:00:00".
                 strResult = span.ToString(@"m\:ss\.f");
             }
             else
             {
-                strResult = span.ToString(@"h\:mm\:ss");
+                // Whole hours, days included, so 25 h shows as "25:00:00".
+                strResult = (int)span.TotalHours + span.ToString(@"\:mm\:ss");
             }
 
             return strResult;

@@ -32,7 +32,7 @@ namespace Native {
     /// <summary>
     /// Attaches a console to the calling process.
     /// </summary>
-    [DllImport("kernel32", SetLastError = false)]
+    [DllImport("kernel32", SetLastError = true)]
     public static extern bool AttachConsole(uint dwProcessId);
 
     /// <summary>
@@ -51,7 +51,7 @@ namespace Native {
     /// </summary>
     /// <returns>If the function succeeds, the return value is true.
     /// If the function fails, the return value is false. To get extended error information, call GetLastError.</returns>
-    [DllImport("kernel32")]
+    [DllImport("kernel32", SetLastError = true)]
     public static extern bool AllocConsole();
 
     /// <summary>
@@ -59,7 +59,7 @@ namespace Native {
     /// </summary>
     /// <returns>If the function succeeds, the return value is true.
     /// If the function fails, the return value is false. To get extended error information, call GetLastError.</returns>
-    [DllImport("kernel32")]
+    [DllImport("kernel32", SetLastError = true)]
     public static extern bool FreeConsole();
 
     /// <summary>
@@ -109,7 +109,7 @@ namespace Native {
     /// overwrite the last-error code.
     /// </summary>
     public static string GetLastErrorString() {
-      return GetErrorString(GetLastError());
+      return GetErrorString((uint)Marshal.GetLastWin32Error());
     }
 
     /// <summary>

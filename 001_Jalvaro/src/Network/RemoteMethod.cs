@@ -123,11 +123,15 @@ namespace Jalvaro.Network
 		static Type GetType(string type)
 		{
 			Type t=null;
-			if(!Methods.TryGetValue(type, out t) && MethodsRetries<100)
+			// One lock for lookups and rebuilds, so no lookup meets the cache while it is rebuilt.
+			lock(Methods)
 			{
-				MethodsRetries++;
-				UpdateMethods();
-				Methods.TryGetValue(type, out t);
+				if(!Methods.TryGetValue(type, out t) && MethodsRetries<100)
+				{
+					MethodsRetries++;
+					UpdateMethods();
+					Methods.TryGetValue(type, out t);
+				}
 			}
 			return t;
 		}

@@ -339,10 +339,11 @@ namespace Jalvaro.Network
 		{			
 			get
 			{
+				// A listening socket never reports Connected; the server is up while it is bound.
 				Socket s = m_Socket;
 				if (s == null)
 					return false;
-				return s.Connected;
+				return s.IsBound;
 			}
 		}
 		

@@ -333,9 +333,17 @@ namespace Jalvaro.Network
 			// Address.
 			string replacevalue = "localhost";
 			string endpointAddress = channelFactory.Endpoint.Address.ToString();
+			string host = Address;
+			// An Address with its own scheme replaces the endpoint's scheme too, and one with its
+			// own port replaces the endpoint's port too.
 			if (Address.Contains("://"))
 			{
-				System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(endpointAddress, replacevalue + @":[0-9]*");
+				replacevalue = endpointAddress.Substring(0, endpointAddress.IndexOf("://") + 3) + replacevalue;
+				host = Address.Substring(Address.IndexOf("://") + 3);
+			}
+			if (host.Contains(":"))
+			{
+				System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(endpointAddress, System.Text.RegularExpressions.Regex.Escape(replacevalue) + @":[0-9]*");
 				if (match.Success)
 				{
 					replacevalue = match.Groups[0].Value;
@@ -527,9 +535,8 @@ namespace Jalvaro.Network
 			if (connection != null)
 			{
 				CommunicationState state = connection.State;
-				// Every state except Closed is marked for abort, so the BeginClose branch below
-				// never runs as written.
-				bool abortChannel = (state == CommunicationState.Closed) ? false : true;
+				// An open channel is closed gracefully; every other state is aborted.
+				bool abortChannel = (state == CommunicationState.Opened) ? false : true;
 
 				if (!abortChannel && (connection.State == CommunicationState.Opened))
 				{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 
 namespace Jalvaro
@@ -15,9 +16,10 @@ namespace Jalvaro
         private ItemContainer configuration;
 
         /// <summary>
-        /// Map of AppDomains instances managed by this factory.
+        /// Map of AppDomains instances managed by this factory; pool threads insert into it, so it
+        /// is a concurrent one.
         /// </summary>
-        private static Dictionary<string, AppDomainInstance<T>> instances = new Dictionary<string, AppDomainInstance<T>>();
+        private static ConcurrentDictionary<string, AppDomainInstance<T>> instances = new ConcurrentDictionary<string, AppDomainInstance<T>>();
 
         /// <summary>
         /// Starts up the managed instances based on the configuration.
@@ -114,11 +116,13 @@ namespace Jalvaro
                 configuration = null;
             }
             
-            // Instances are only announced as Shutdown here; this loop never disposes them, and
-            // the shared map is cleared afterwards.
+            // Instances are announced as Shutdown and then disposed, which unloads their
+            // AppDomains, since the map is cleared afterwards and no later Closed finds them.
             foreach (KeyValuePair<string, AppDomainInstance<T>> pair in instances)
             {
                 OnInstanceEvent(pair.Key, InstanceFactoryEvent.Shutdown, pair.Value);
+                pair.Value.Closed -= OnClosed;
+                try { pair.Value.Dispose(); } catch { }
             }
 
             // The map is static, so clearing it forgets instances for every factory of the same T.
@@ -138,8 +142,13 @@ namespace Jalvaro
         /// <param name="instance">Instance.</param>
         private void OnInstanceEvent(string name, InstanceFactoryEvent eventType, AppDomainInstance<T> instance)
         {
-            // Throws if no subscriber is attached, because Events is null then.
-            foreach (InstanceFactoryDelegate callback in Events.GetInvocationList())
+            // Nothing is notified while no subscriber is attached.
+            InstanceFactoryDelegate events = Events;
+            if (null == events)
+            {
+                return;
+            }
+            foreach (InstanceFactoryDelegate callback in events.GetInvocationList())
             {
                 try
                 {
@@ -230,14 +239,14 @@ namespace Jalvaro
             {
                 try
                 {
-                    // OnInstanceEvent swallows handler exceptions, so in practice this catch only
-                    // runs when no subscriber is attached.
+                    // OnInstanceEvent swallows handler exceptions and skips a missing subscriber,
+                    // so this catch is only a last guard.
                     OnInstanceEvent(name, InstanceFactoryEvent.Activate, instance);
                     return true;
                 }
                 catch
                 {
-                    instances.Remove(name);
+                    instances.TryRemove(name, out _);
                     try { instance.Dispose(); } catch { }
                     instance = null;
                 }
@@ -263,9 +272,15 @@ namespace Jalvaro
                         try
                         {
                             OnInstanceEvent(name, InstanceFactoryEvent.Started, instance);
-                            // Add throws if the name was inserted meanwhile; that is logged, and
-                            // the new instance is not stored.
-                            instances.Add(name, instance);
+                            // If a second Start inserted the name meanwhile, this instance is not
+                            // stored, so it is unhooked and disposed, which unloads its domain.
+                            if (false == instances.TryAdd(name, instance))
+                            {
+                                instance.Loaded -= OnLoaded;
+                                instance.Closed -= OnClosed;
+                                try { instance.Dispose(); } catch { }
+                                return;
+                            }
                             // Setting the flag to true raises Changed, which re-enters Start and
                             // sends Activate for the now-mapped instance.
                             configuration.Set(name, true);
@@ -354,7 +369,7 @@ namespace Jalvaro
                 AppDomainInstance<T> instance = null;
                 if (instances.TryGetValue(name, out instance))
                 {
-                    instances.Remove(name);
+                    instances.TryRemove(name, out _);
                     instance.Closed -= OnClosed;
                     OnInstanceEvent(name, InstanceFactoryEvent.Dispose, instance);
                 }

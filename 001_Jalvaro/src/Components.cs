@@ -45,7 +45,8 @@ namespace Jalvaro
 
         public void Dispose()
         {
-            Stop();
+            // Unload stops the auto-start (manual) components too, and disposes every component.
+            Unload();
 
             if (null != (object)_watcher)
             {
@@ -567,7 +568,7 @@ namespace Jalvaro
 
         /// <summary>
         /// Does nothing unless the state is ReadyForStart; on failure it returns to ReadyForStart,
-        /// publishes Stopped2, drops the instance and rethrows.
+        /// publishes Stopped2, disposes and drops the instance, removes its sections and rethrows.
         /// </summary>
         private void StartComponent(ComponentInfo componentInfo)
         {
@@ -602,7 +603,10 @@ namespace Jalvaro
                 {
                     componentInfo.State = ComponentState.ReadyForStart;
                     _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped, (IComponentInfo)componentInfo);
+                    (componentInfo.Component as IDisposable)?.Dispose();
                     componentInfo.Component = null;
+                    Status.Instance.RemoveId(componentInfo.Attribute.Name);
+                    Configuration.Instance.RemoveId(componentInfo.Attribute.Name);
                     Log.Instance.Error(ex, "Failed to start component {0}.", componentInfo.Type.FullName);
                     throw;
                 }

@@ -60,11 +60,14 @@ namespace Jalvaro
             {
                 m_Started = true;
 
-                // A start failure is only logged here. The instance stays in the dictionary even
-                // though the log message says it is being removed.
+                // An instance that fails to start is logged and removed from the dictionary, as
+                // AddInstance leaves out one that fails later.
                 foreach (var item in m_Components)
                 {
-                    StartInstance(item.Key, item.Value);
+                    if (StartInstance(item.Key, item.Value) == false)
+                    {
+                        m_Components.TryRemove(item.Key, out IComponent failed);
+                    }
                 }
             }
         }
@@ -109,7 +112,14 @@ namespace Jalvaro
                         case ItemEvent.Added:
                             {
                                 Log.Instance.Info("Application '{0}' added instance - creating instance", eventData.Id);
-                                AddInstance((ItemContainer)eventData);
+                                if (eventData is ItemContainer container)
+                                {
+                                    AddInstance(container);
+                                }
+                                else
+                                {
+                                    Log.Instance.Error("Node '{0}|{1}' expected to be a container - ignoring node", m_ConfigRoot.Id, eventData.Id);
+                                }
                             }
                             break;
                         case ItemEvent.Removed:

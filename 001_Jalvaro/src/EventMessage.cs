@@ -31,15 +31,16 @@ namespace Jalvaro
         bool UnsubscribeAll(string publisherId);
 
         /// <summary>
-        /// One-way: the publisher gets no result and no fault back from these calls.
+        /// One-way: the publisher gets no result and no fault back from these calls. Each overload
+        /// has an operation name of its own, as a contract needs.
         /// </summary>
         [OperationContract(IsOneWay=true)]
         void Publish(string id, string type, IItemContainer updates);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "PublishItem")]
         void Publish(string id, string type, Item item);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "PublishValue")]
         void Publish(string id, string type, string value);
     }
 

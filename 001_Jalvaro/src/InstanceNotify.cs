@@ -173,9 +173,9 @@ namespace Jalvaro
 				try
 				{
 					// Second lookup under the lock skips an instance removed between the first
-					// lookup and acquiring the lock.
-					if (instances.TryGetValue(key, out value))
-					{ listener(this, key.Item1, InstanceNotifyEvent.Online, value); }
+					// lookup and acquiring the lock; value keeps the lock's owner for the exit.
+					if (instances.TryGetValue(key, out InstanceInfo current))
+					{ listener(this, key.Item1, InstanceNotifyEvent.Online, current); }
 				}
 				finally
 				{ Monitor.Exit(value.SyncObj); }
@@ -186,10 +186,10 @@ namespace Jalvaro
 		{
 			Monitor.Enter(info.SyncObj);
 			// If a Remove ran first, the lookup fails and Online is not published for an instance
-			// already gone.
-			if (instances.TryGetValue(key, out info))
+			// already gone; info keeps the lock's owner for the exit.
+			if (instances.TryGetValue(key, out InstanceInfo current))
 			{
-				Events.Publish(this, key.Item1, InstanceNotifyEvent.Online, info);
+				Events.Publish(this, key.Item1, InstanceNotifyEvent.Online, current);
 			}
 			Monitor.Exit(info.SyncObj);
 		}

@@ -614,7 +614,7 @@ namespace Jalvaro
         else
         {
           var leftContainer = left as ItemContainer;
-          leftContainer.Update(right, permissions, changedContainers, isRoot);
+          leftContainer?.Update(right, permissions, changedContainers, isRoot);
         }
 
         item = left;

@@ -80,6 +80,7 @@ namespace Jalvaro
                     {
                         this._tokenSource = new CancellationTokenSource();
                         this._thread = new Thread(ThreadStart);
+                        this._thread.IsBackground = true;
                         this._thread.Start();
                     }
                 }
@@ -90,7 +91,10 @@ namespace Jalvaro
                         Thread t = this._thread;
                         // Cleared before cancelling so the worker loop ends after its drain pass
                         // instead of waiting again.
-                        this._thread = null;
+                        lock (this._queue)
+                        {
+                            this._thread = null;
+                        }
                         this._tokenSource.Cancel();
                         t.Join();
                         this._tokenSource.Dispose();
@@ -346,18 +350,24 @@ namespace Jalvaro
                 return;
             }
             // With the worker running, entries are queued; Add failures, such as after completion,
-            // are ignored.
-            if (null != this._thread)
+            // are ignored. The lock keeps the worker from being stopped between the check and
+            // the Add, so no entry is queued after its last drain.
+            bool queued = false;
+            lock (this._queue)
             {
-                try
+                if (null != this._thread)
                 {
-                    this._queue.Add(logEntry);
-                }
-                catch (Exception)
-                {
+                    queued = true;
+                    try
+                    {
+                        this._queue.Add(logEntry);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
-            else
+            if (!queued)
             {
                 Dispatch(logEntry);
             }

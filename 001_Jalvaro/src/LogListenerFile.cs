@@ -95,7 +95,6 @@ namespace Jalvaro
 				// because the field starts at -1.
 				if (logFileNextDay != now.Day)
 				{
-					logFileNextDay = now.Day;
 					if (logFileStream != null)
 					{
 						logFileStream.Close();
@@ -108,6 +107,8 @@ namespace Jalvaro
 					// Append keeps earlier content after a restart; the sharing flags let other
 					// processes read, write or delete the file while it is open.
 					logFileStream = new FileStream(f, FileMode.Append, FileAccess.Write, FileShare.Read | FileShare.Write | FileShare.Delete);
+					// Marked only once the file is open, so the next entry tries again after a failure.
+					logFileNextDay = now.Day;
 				}
 				#endregion // DateTimeNowBlock
 

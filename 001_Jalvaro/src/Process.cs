@@ -371,7 +371,7 @@ namespace Jalvaro
         /// </summary>
         public static void Initialize()
         {
-            // only once!
+            // only once, until the last Stop
             if (!initialized)
             {
                 // The flag is set first, so a repeated or re-entrant call does nothing even if a
@@ -481,9 +481,11 @@ namespace Jalvaro
                 {
                     // stop all dependencies before disposing of the logger
                     Log.Instance.Dispose();
-                    // The event log listener is removed so that a later Initialize, which runs
-                    // only once, is not left subscribed twice.
+                    // The event log listener is removed so that the next Start's Initialize does
+                    // not leave it subscribed twice.
                     Log.Instance.LogUpdate -= LogListenerEventLog.Instance.Output;
+                    // The next Start initializes again: file listener, event log and console.
+                    initialized = false;
 
                     // detach the console (if we attached)
                     if (Environment.UserInteractive)
@@ -617,9 +619,8 @@ namespace Jalvaro
 			}
 			else
 			{
-				// The event is named from Process.Name, not from the name argument, which only
-				// decides whether the event is named at all.
-				shutdownEvent = new EventWaitHandle(false, EventResetMode.ManualReset, Process.Name + ".ShutdownEvent");
+				// The event is named from the name argument, so each named instance has its own.
+				shutdownEvent = new EventWaitHandle(false, EventResetMode.ManualReset, name + ".ShutdownEvent");
 			}
 		}
 

@@ -4,8 +4,8 @@ using System.Collections.Concurrent;
 namespace Jalvaro
 {
     /// <summary>
-    /// Counts references per key. Each single call is thread-safe, but a check followed by an
-    /// update can race when two threads hit the same key.
+    /// Counts references per key. AddRef and Release take one lock, so a check and the update
+    /// that follows it stay together when two threads hit the same key.
     /// </summary>
     public class ReferenceObject<T>
     {
@@ -15,15 +15,16 @@ namespace Jalvaro
         {
             Int32 reference = 1;
 
-            if (!m_RefTable.ContainsKey(item))
+            lock (m_RefTable)
             {
-                m_RefTable.TryAdd(item, reference);
-            }
-            else
-            {
-                // ++ on the indexer is a read and a separate write, so two threads adding at once
-                // can lose an increment.
-                reference = ++m_RefTable[item];
+                if (!m_RefTable.ContainsKey(item))
+                {
+                    m_RefTable.TryAdd(item, reference);
+                }
+                else
+                {
+                    reference = ++m_RefTable[item];
+                }
             }
 
             return reference;
@@ -34,13 +35,16 @@ namespace Jalvaro
             Int32 reference = 0;
 
             // Releasing an item that is not held returns 0 and changes nothing.
-            if (m_RefTable.ContainsKey(item))
+            lock (m_RefTable)
             {
-                reference = --m_RefTable[item];
-                if (reference == 0)
+                if (m_RefTable.ContainsKey(item))
                 {
-                    /// Remove the last reference
-                    m_RefTable.TryRemove(item, out reference);
+                    reference = --m_RefTable[item];
+                    if (reference == 0)
+                    {
+                        /// Remove the last reference
+                        m_RefTable.TryRemove(item, out reference);
+                    }
                 }
             }
 

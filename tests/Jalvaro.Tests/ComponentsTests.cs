@@ -52,6 +52,24 @@ namespace Jalvaro.Tests
             }
         }
 
+        // Disposing the manager stops a component that runs through an auto-start override too.
+        [Fact]
+        public void DisposeStopsTheAutoStartComponents()
+        {
+            using (var folder = new TestFolder())
+            {
+                var components = new Components();
+                components.Load(folder.ComponentFolder(), false);
+                components.Start(typeof(HelperComponent));
+                components.Start();
+                IComponentInfo helper;
+                Assert.True(components.TryGetValue(typeof(HelperComponent), out helper));
+                Assert.Equal(ComponentState.Started, helper.State);
+                components.Dispose();
+                Assert.Equal(ComponentState.Stopped, helper.State);
+            }
+        }
+
         // Install, uninstall and help reach each component that implements them.
         [Fact]
         public void InstallsUninstallsAndShowsHelp()

@@ -38,6 +38,9 @@ namespace Jalvaro.Tests
             Assert.Null(root.GetItemFromPath("App/Extra"));
             root.Update(incoming, Permissions.Add);
             Assert.Equal(1, root.GetItemFromPath("App/Extra").Value);
+            // A container met where a leaf holds its id leaves the leaf.
+            Assert.Null(root.GetContainer("App").AddContainer("Extra"));
+            Assert.Equal(1, root.GetItemFromPath("App/Extra").Value);
             root.SetPath("App/Title", "a & <b>");
 
             var copy = new ItemContainer();

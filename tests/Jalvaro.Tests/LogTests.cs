@@ -50,7 +50,8 @@ namespace Jalvaro.Tests
             }
         }
 
-        // The file listener makes the folder of its daily file when it does not exist yet.
+        // The file listener makes the folder of its daily file when it does not exist yet; while
+        // the file cannot be opened, each entry tries again.
         [Fact]
         public void CreatesTheFolderOfTheDailyLogFile()
         {
@@ -60,12 +61,27 @@ namespace Jalvaro.Tests
                 config.SetPath("SDq3404/SHSf4582", folder.Path + "logs");
                 var log = new Log();
                 var listener = new LogListenerFile(log, config, "Tests.log");
+                folder.File("logs", "a file where the folder goes");
+                log.Warning("while the folder cannot be made");
+                File.Delete(folder.Path + "logs");
                 log.Warning("into a new folder");
                 listener.Dispose();
                 log.Dispose();
 
                 Assert.Contains("into a new folder", File.ReadAllText(Directory.GetFiles(folder.Path + "logs", "Tests*.log").Single()));
             }
+        }
+
+        // The log's worker is a background thread, so it never keeps a process from ending.
+        [Fact]
+        public void DeliversOnABackgroundThread()
+        {
+            var log = new Log { ThreadEnabled = true };
+            bool background = false;
+            log.LogUpdate += (l, entry) => background = Thread.CurrentThread.IsBackground;
+            log.Warning("queued");
+            log.Dispose();
+            Assert.True(background);
         }
 
         // The console, trace and event-log listeners write the entries at their level; the event

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Text;
 using System.Threading;
 using Jalvaro.Network;
@@ -36,6 +38,14 @@ namespace Jalvaro.Tests
                     b.DeviceOnline += (name, target, host) => seen["b: " + name + " " + target + " " + host] = true;
                     b.DeviceDiscovery += (target, endpoint) => b.Answer(target, "B", endpoint);
                     b.DeviceDiscovery += (target, endpoint) => seen["asked " + target] = true;
+                    // While another socket holds the port, a start fails and leaves nothing
+                    // started, so the next start tries again.
+                    using (var holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+                    {
+                        holder.Bind(new IPEndPoint(IPAddress.Any, 41900));
+                        Assert.False(a.Start());
+                        Assert.False(a.Started);
+                    }
                     Assert.True(a.Start());
                     Assert.True(b.Start());
 
@@ -75,6 +85,8 @@ namespace Jalvaro.Tests
             Assert.Equal(JalvaroTestMethod.Ping, new Network.Response(JalvaroTestMethod.Ping).Method);
             Assert.Null(new RemoteMethod("NoSuchMethodType", 1).Method);
             Assert.Throws<OverflowException>(() => new Request(JalvaroTestMethod.Large));
+            // The message bus contract loads: each Publish overload is an operation of its own.
+            Assert.Equal(3, ContractDescription.GetContract(typeof(IEvents)).Operations.Count(o => o.Name.StartsWith("Publish")));
 
             Assert.Equal(TcpClientCredentialType.Windows, WCFBindings.CreateWindowsAuth().Security.Transport.ClientCredentialType);
             Assert.Equal(MessageCredentialType.UserName, WCFBindings.CreatedJalvaroAuth().Security.Message.ClientCredentialType);

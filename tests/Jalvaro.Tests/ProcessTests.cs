@@ -47,5 +47,17 @@ namespace Jalvaro.Tests
                 Assert.Contains("TestComponent stopped", text);
             }
         }
+
+        // A named shutdown event takes the name given, so that whoever knows that name can
+        // signal it.
+        [Fact]
+        public void NamesTheShutdownEventAfterTheGivenName()
+        {
+            Process.InitShutdownEvent("JalvaroTests.Named");
+            var waiter = new Thread(Process.WaitForShutdownEvent);
+            waiter.Start();
+            EventWaitHandle.OpenExisting("JalvaroTests.Named.ShutdownEvent").Set();
+            Assert.True(waiter.Join(5000));
+        }
     }
 }

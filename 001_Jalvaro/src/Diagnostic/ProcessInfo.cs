@@ -52,7 +52,7 @@ namespace Jalvaro.Diagnostic
                     {
                         m_CounterCPU = new PerformanceCounter(@"Processor", @"% Processor Time", @"_Total", name);
                         m_CounterUpTime = new PerformanceCounter(@"System", @"System Up Time");
-                        m_CounterPaged = new PerformanceCounter(@"Memory", @"Pages/sec", @"_Total", name);
+                        m_CounterPaged = new PerformanceCounter(@"Memory", @"Pages/sec", String.Empty, name);
                         // The _Total instance of the Process category adds the threads and handles
                         // of all processes together.
                         m_CounterThreads = new PerformanceCounter(@"Process", @"Thread Count", @"_Total");

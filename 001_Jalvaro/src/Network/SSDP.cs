@@ -174,8 +174,7 @@ namespace Jalvaro.Network
         {
             get
             {
-                // Counts as started if either socket exists, so a half-failed start still reports
-                // true.
+                // Counts as started if either socket exists; a failed start leaves neither.
                 if (m_ClientSocket.socket == null && m_ServerSocket.socket == null)
                 {
                     return false;
@@ -252,7 +251,7 @@ namespace Jalvaro.Network
                 }
             }
            
-            if (m_ServerSocket.socket == null) // Server socket to send multicast announcements
+            if (success && m_ServerSocket.socket == null) // Server socket to send multicast announcements
             {
                 try
                 {
@@ -309,7 +308,12 @@ namespace Jalvaro.Network
        {
             if (m_ClientSocket.socket != null)
             {
-                m_ClientSocket.socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, m_MulticastOption);
+                // A start that failed before joining the group has no membership to drop.
+                try
+                {
+                    m_ClientSocket.socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.DropMembership, m_MulticastOption);
+                }
+                catch{}
                 m_ClientSocket.socket.Close();
                 m_ClientSocket.socket = null;
             }

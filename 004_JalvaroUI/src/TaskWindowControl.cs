@@ -391,17 +391,19 @@ namespace Jalvaro.UI
 					{
 						string key = "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + this.windowInful.ProcessInfo.Process.Id;
 						using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(key))
+						using (ManagementObjectCollection commandLine = searcher.Get())
 						{
-							ManagementObjectCollection commandLine = searcher.Get();
 							if (commandLine.Count != 0)
 							{
-								ManagementObjectCollection.ManagementObjectEnumerator enumerator = commandLine.GetEnumerator();
-								enumerator.MoveNext();
-								arguments = enumerator.Current["CommandLine"] as string;
-								// Drops the program path, quoted or not, and keeps the rest. For
-								// example, "C:\a.exe" -x "b c" gives -x "b c".
-								int end = arguments.StartsWith("\"") ? arguments.IndexOf('"', 1) : arguments.IndexOf(' ');
-								arguments = (end < 0) ? string.Empty : arguments.Substring(end + 1).Trim();
+								using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = commandLine.GetEnumerator())
+								{
+									enumerator.MoveNext();
+									arguments = enumerator.Current["CommandLine"] as string;
+									// Drops the program path, quoted or not, and keeps the rest. For
+									// example, "C:\a.exe" -x "b c" gives -x "b c".
+									int end = arguments.StartsWith("\"") ? arguments.IndexOf('"', 1) : arguments.IndexOf(' ');
+									arguments = (end < 0) ? string.Empty : arguments.Substring(end + 1).Trim();
+								}
 							}
 						}
 					}

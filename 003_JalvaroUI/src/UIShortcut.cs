@@ -267,6 +267,7 @@ namespace Jalvaro.UI
 		
 		public static void CreateShortcut(string programPath)
 		{
+			string _emptyShortcutPath = null;
 			try
 			{
 				string _shortcutsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Jalvaro\Shortcuts");
@@ -278,6 +279,7 @@ namespace Jalvaro.UI
 				// An empty file must exist before the shell can parse it as a link item; the shell
 				// object then fills in the target and icon and saves over it.
 				File.WriteAllBytes(_shortcutPath, new byte[0]);
+				_emptyShortcutPath = _shortcutPath;
 				
 				Shell32.Shell shell = (Shell32.Shell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(@"13709620-C279-11CE-A49E-444553540000")));
 				Shell32.Folder folder = shell.NameSpace(_shortcutsPath);
@@ -288,7 +290,13 @@ namespace Jalvaro.UI
 				link.SetIconLocation(programPath, 0);
 				link.Save(_shortcutPath);
 			}
-			catch { }
+			catch
+			{
+				// A failed step deletes the empty link file it left, so no broken pinned entry
+				// appears and the program stays unpinned.
+				if (null != _emptyShortcutPath)
+					try { File.Delete(_emptyShortcutPath); } catch { }
+			}
 		}
 		
 		#region INotifyPropertyChanged Members

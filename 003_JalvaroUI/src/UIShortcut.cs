@@ -388,10 +388,11 @@ namespace Jalvaro.UI
 		
 		public void Close()
 		{
-			// Sends WM_SYSCOMMAND with SC_CLOSE to every tracked window, the same request as the
-			// window's close button, so each application may still prompt or refuse.
+			// Posts WM_SYSCOMMAND with SC_CLOSE to every tracked window, the same request as the
+			// window's close button, so each application may still prompt or refuse without
+			// blocking this thread until its prompt is answered.
 			foreach (IntPtr item in runningInstances.Keys)
-				User32.SendMessage(item, 0x0112, (IntPtr)0xF060, IntPtr.Zero);
+				User32.PostMessage(item, 0x0112, (IntPtr)0xF060, IntPtr.Zero);
 		}
 		#endregion ContextMenu Actions
 	}

@@ -341,7 +341,7 @@ namespace Jalvaro.UI
 
 		public void OnClose(object sender, RoutedEventArgs e)
 		{
-			Native.User32.SendMessage(this.windowInful.Handle, 274, new IntPtr(61536), IntPtr.Zero);
+			Native.User32.PostMessage(this.windowInful.Handle, 274, new IntPtr(61536), IntPtr.Zero);
 		}
 		
 		private void TaskWindowControl_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)

@@ -267,6 +267,7 @@ namespace Jalvaro.UI
 		
 		public static void CreateShortcut(string programPath)
 		{
+			string _emptyShortcutPath = null;
 			try
 			{
 				string _shortcutsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Jalvaro\Shortcuts");
@@ -278,6 +279,7 @@ namespace Jalvaro.UI
 				// An empty file must exist before the shell can parse it as a link item; the shell
 				// object then fills in the target and icon and saves over it.
 				File.WriteAllBytes(_shortcutPath, new byte[0]);
+				_emptyShortcutPath = _shortcutPath;
 				
 				Shell32.Shell shell = (Shell32.Shell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(@"13709620-C279-11CE-A49E-444553540000")));
 				Shell32.Folder folder = shell.NameSpace(_shortcutsPath);
@@ -288,7 +290,13 @@ namespace Jalvaro.UI
 				link.SetIconLocation(programPath, 0);
 				link.Save(_shortcutPath);
 			}
-			catch { }
+			catch
+			{
+				// A failed step deletes the empty link file it left, so no broken pinned entry
+				// appears and the program stays unpinned.
+				if (null != _emptyShortcutPath)
+					try { File.Delete(_emptyShortcutPath); } catch { }
+			}
 		}
 		
 		#region INotifyPropertyChanged Members
@@ -380,10 +388,11 @@ namespace Jalvaro.UI
 		
 		public void Close()
 		{
-			// Sends WM_SYSCOMMAND with SC_CLOSE to every tracked window, the same request as the
-			// window's close button, so each application may still prompt or refuse.
+			// Posts WM_SYSCOMMAND with SC_CLOSE to every tracked window, the same request as the
+			// window's close button, so each application may still prompt or refuse without
+			// blocking this thread until its prompt is answered.
 			foreach (IntPtr item in runningInstances.Keys)
-				User32.SendMessage(item, 0x0112, (IntPtr)0xF060, IntPtr.Zero);
+				User32.PostMessage(item, 0x0112, (IntPtr)0xF060, IntPtr.Zero);
 		}
 		#endregion ContextMenu Actions
 	}

@@ -37,8 +37,8 @@ namespace Jalvaro.UI
 				//Get the encrypted password.
 				Password = uiConfig.Get(LoginDialog.WMS_PASSWORD, null);
 
-				// A stored password stays in its encrypted form when no user certificate is
-				// present.
+				// A stored password is decrypted with the user certificate; without one it cannot be
+				// read and is cleared below, so the ciphertext never prefills the form.
 				if(!string.IsNullOrEmpty(Password) && CertifcateDialog.UserCertificate != null)
 				{
 					try 
@@ -53,6 +53,10 @@ namespace Jalvaro.UI
 						Password = "";
 						Log.Instance.Error(e, "Unable to decrypt password. Likely, the entry does not exist in the configuration.");
 					}
+				}
+				else if(!string.IsNullOrEmpty(Password))
+				{
+					Password = "";
 				}
 			}
 		}

@@ -876,7 +876,9 @@ namespace Jalvaro.UI
             {
                 double pendingHeight = TileControl.GetContentLength(this.pendingHeight, null, true);
 
-                if (ContentSize.Auto == this.pendingHeight || pendingHeight < resizeTo && supportedContentHeight.HasFlag(this.pendingHeight))
+                // As for width: an Auto current height always takes the pending length. A fixed
+                // height takes it only when that length is smaller and supported.
+                if (ContentSize.Auto == this.currentHeight || pendingHeight < resizeTo && supportedContentHeight.HasFlag(this.pendingHeight))
                 {
                     resizeTo = pendingHeight;
                 }

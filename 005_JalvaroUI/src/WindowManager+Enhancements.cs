@@ -87,7 +87,7 @@ namespace Jalvaro.UI
         {
             if (!(m_Window is null))
             {
-                m_Window.Closing -= Handle_Closing;
+                m_Window.Closed -= Handle_Closed;
                 m_Window.MouseDown -= Handle_MouseDown;
                 m_Window.MouseUp -= Handle_MouseUp;
 
@@ -121,7 +121,7 @@ namespace Jalvaro.UI
             // Loaded for display
             m_Window.MouseDown += Handle_MouseDown;
             m_Window.MouseUp += Handle_MouseUp;
-            m_Window.Closing += Handle_Closing;
+            m_Window.Closed += Handle_Closed;
 
             if (!(m_StickyWindowManager is null))
             {
@@ -162,7 +162,9 @@ namespace Jalvaro.UI
                 }
         }
 
-        private void Handle_Closing(object sender, CancelEventArgs e)
+        // Closed, not Closing, so a close that another Closing handler cancels keeps the window
+        // enhanced and saves nothing yet.
+        private void Handle_Closed(object sender, EventArgs e)
         {
             Remove();
         }
@@ -270,10 +272,10 @@ namespace Jalvaro.UI
         public static KeyValuePair<Window, PropertyBag>[] Items => m_Bag.Items;
 
         /// <summary>
-        /// Closing a window removes it from the bag, which raises Removed with its attributes still
-        /// attached.
+        /// A closed window is removed from the bag, which raises Removed with its attributes still
+        /// attached. Closed is used, not Closing, so a cancelled close keeps the window in the bag.
         /// </summary>
-        private static void Window_Closing(object sender, CancelEventArgs e)
+        private static void Window_Closed(object sender, EventArgs e)
         {
             m_Bag.Remove((Window)sender);
         }
@@ -285,10 +287,10 @@ namespace Jalvaro.UI
         {
             PropertyBag pb = m_Bag.Add(window);
 
-            // The Closing hook is attached only when the bag accepted the window, so a rejected
+            // The Closed hook is attached only when the bag accepted the window, so a rejected
             // add leaves no handler behind.
             if (pb !=null)
-                window.Closing += Window_Closing;;
+                window.Closed += Window_Closed;;
 
             return pb;
         }
@@ -302,7 +304,7 @@ namespace Jalvaro.UI
 
             // The handler is detached only when the window was actually in the bag, matching Add.
             if (pb != null)
-                window.Closing -= Window_Closing;;
+                window.Closed -= Window_Closed;;
 
             return pb;
         }

@@ -139,8 +139,10 @@ namespace Jalvaro.UI
                 if (m_StickyWindow.StickOnMove)
                 {
                     // The mouse point is tested in screen coordinates against the window's outer
-                    // bounds, so only presses on the window start a snapping move.
+                    // bounds, so only presses on the window start a snapping move. PointToScreen
+                    // gives device pixels, so the bounds are scaled from device-independent units.
                     Rect window = new Rect(m_Window.Left, m_Window.Top, m_Window.ActualWidth, m_Window.ActualHeight);
+                    window.Transform(PresentationSource.FromVisual(m_Window).CompositionTarget.TransformToDevice);
                     Point mouse = m_Window.PointToScreen(e.GetPosition(m_Window));
 
                     if (window.Contains(mouse))

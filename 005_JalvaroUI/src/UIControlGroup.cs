@@ -250,6 +250,10 @@ namespace Jalvaro.UI
 					//Create the sorted control components first.
 					Create(p.Key, p.Value.Id);
 				}
+
+				// Saved controls of a component not loaded, or that failed to create, leave gaps:
+				// the live ones are numbered densely again, in their order, and new ones follow.
+				RedoIndices();
 			}
 			else
 			{
@@ -352,12 +356,27 @@ namespace Jalvaro.UI
 							uiControl.Initialize(controlInfo);
 						}
 					}
-					catch
+					catch (Exception e)
 					{
-						// When initialization fails, the control leaves the table and its component's
-						// count, but still gets the Initialized event below.
+						// When initialization fails, the error is logged and the control leaves the
+						// table and its component's count; it gets no Initialized event and null is
+						// returned. A control new to the configuration (its index was just added)
+						// leaves no configuration behind; a saved one keeps its own.
+						Log.Instance.Error(e);
 						uiComponentInfo.Remove(controlInfo);
 						mControlInfoTable.TryRemove(controlInfo.Control, out controlInfo);
+						controlInfo = null;
+
+						if (flag)
+						{
+							parentConfig.Remove(config);
+							mControlIndex--;
+
+							if (parentConfig.Items.Count == 0)
+							{
+								mConfiguration.Remove(parentConfig);
+							}
+						}
 					}
 				}
 

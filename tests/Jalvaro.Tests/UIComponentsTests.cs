@@ -104,5 +104,27 @@ namespace Jalvaro.Tests
                 Assert.Null(group.Create(single));
             }
         }
+
+        // Saved tiles of a missing component leave no gap; a tile that fails to initialize is not returned nor kept.
+        [Fact]
+        public void MissingAndFailedTilesLeaveNoGap()
+        {
+            using (var folder = new TestFolder())
+            {
+                var components = Load(folder);
+                IUIComponentInfo tiles;
+                Assert.True(components.TryGetValue("TestTiles", out tiles));
+
+                var config = new ItemContainer("Group");
+                config.AddContainer("Missing").AddContainer("gone").Set("ControlIndex", (ushort)0);
+                config.AddContainer("TestTiles").AddContainer("kept").Set("ControlIndex", (ushort)1);
+                var group = (IUIPrivateControlGroup)components.Create(null, config);
+                group.Start();
+                Assert.Equal((ushort)0, (ushort)group.Controls.Single().Configuration.Get("ControlIndex"));
+                group.UIControlInitialize = info => throw new InvalidOperationException();
+                Assert.Null(group.Create(tiles));
+                Assert.Single(((ItemContainer)config.GetItem("TestTiles")).Items);
+            }
+        }
     }
 }

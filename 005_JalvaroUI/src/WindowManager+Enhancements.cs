@@ -87,7 +87,7 @@ namespace Jalvaro.UI
         {
             if (!(m_Window is null))
             {
-                m_Window.Closing -= Handle_Closing;
+                m_Window.Closed -= Handle_Closed;
                 m_Window.MouseDown -= Handle_MouseDown;
                 m_Window.MouseUp -= Handle_MouseUp;
 
@@ -121,7 +121,7 @@ namespace Jalvaro.UI
             // Loaded for display
             m_Window.MouseDown += Handle_MouseDown;
             m_Window.MouseUp += Handle_MouseUp;
-            m_Window.Closing += Handle_Closing;
+            m_Window.Closed += Handle_Closed;
 
             if (!(m_StickyWindowManager is null))
             {
@@ -139,8 +139,10 @@ namespace Jalvaro.UI
                 if (m_StickyWindow.StickOnMove)
                 {
                     // The mouse point is tested in screen coordinates against the window's outer
-                    // bounds, so only presses on the window start a snapping move.
+                    // bounds, so only presses on the window start a snapping move. PointToScreen
+                    // gives device pixels, so the bounds are scaled from device-independent units.
                     Rect window = new Rect(m_Window.Left, m_Window.Top, m_Window.ActualWidth, m_Window.ActualHeight);
+                    window.Transform(PresentationSource.FromVisual(m_Window).CompositionTarget.TransformToDevice);
                     Point mouse = m_Window.PointToScreen(e.GetPosition(m_Window));
 
                     if (window.Contains(mouse))
@@ -162,7 +164,9 @@ namespace Jalvaro.UI
                 }
         }
 
-        private void Handle_Closing(object sender, CancelEventArgs e)
+        // Closed, not Closing, so a close that another Closing handler cancels keeps the window
+        // enhanced and saves nothing yet.
+        private void Handle_Closed(object sender, EventArgs e)
         {
             Remove();
         }
@@ -270,10 +274,10 @@ namespace Jalvaro.UI
         public static KeyValuePair<Window, PropertyBag>[] Items => m_Bag.Items;
 
         /// <summary>
-        /// Closing a window removes it from the bag, which raises Removed with its attributes still
-        /// attached.
+        /// A closed window is removed from the bag, which raises Removed with its attributes still
+        /// attached. Closed is used, not Closing, so a cancelled close keeps the window in the bag.
         /// </summary>
-        private static void Window_Closing(object sender, CancelEventArgs e)
+        private static void Window_Closed(object sender, EventArgs e)
         {
             m_Bag.Remove((Window)sender);
         }
@@ -285,10 +289,10 @@ namespace Jalvaro.UI
         {
             PropertyBag pb = m_Bag.Add(window);
 
-            // The Closing hook is attached only when the bag accepted the window, so a rejected
+            // The Closed hook is attached only when the bag accepted the window, so a rejected
             // add leaves no handler behind.
             if (pb !=null)
-                window.Closing += Window_Closing;;
+                window.Closed += Window_Closed;;
 
             return pb;
         }
@@ -302,7 +306,7 @@ namespace Jalvaro.UI
 
             // The handler is detached only when the window was actually in the bag, matching Add.
             if (pb != null)
-                window.Closing -= Window_Closing;;
+                window.Closed -= Window_Closed;;
 
             return pb;
         }

@@ -525,9 +525,9 @@ namespace Native
         public static string GetAppUserModelId(Process process)
         {
             string aumid = string.Empty;
-            // Only Windows 6.2 and 6.3 qualify; a major version of 10 fails this test and returns
-            // an empty string.
-            if (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor > 1)
+            // Windows 6.2 (8) and later qualify, Windows 10 included; older systems return an
+            // empty string.
+            if (Environment.OSVersion.Version >= new Version(6, 2))
             {
                 var hProcess = IntPtr.Zero;
                 try

@@ -964,12 +964,13 @@ namespace Jalvaro.UI
                         }
 
                         // TrackMouseEvent runs once per entry. wasMoved is reset on a leave
-                        // message, so the next move re-arms leave tracking.
+                        // message, so the next move re-arms leave tracking. A client move tracks
+                        // the client leave, a non-client move the non-client leave.
                         if (!wasMoved)
                         {
                             var tme = new Native.User32.TRACKMOUSEEVENT();
                             tme.cbSize = Marshal.SizeOf(typeof(Native.User32.TRACKMOUSEEVENT));
-                            tme.dwFlags = Native.User32.TME_LEAVE | Native.User32.TME_NONCLIENT;
+                            tme.dwFlags = Native.User32.WM_NCMOUSEMOVE == msgType ? Native.User32.TME_LEAVE | Native.User32.TME_NONCLIENT : Native.User32.TME_LEAVE;
                             tme.hWnd = hwnd;
                             Native.User32.TrackMouseEvent(ref tme);
                             wasMoved = true;

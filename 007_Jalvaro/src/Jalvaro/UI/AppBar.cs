@@ -849,10 +849,11 @@ namespace Jalvaro.UI
 
                                 var hitTest = System.Windows.Media.VisualTreeHelper.HitTest(HwndSource.RootVisual, new System.Windows.Point(pos.X, pos.Y));
 
-                                // A press on plain background, disabled or read-only input,
-                                // transparent controls or passive elements such as panels, shapes,
-                                // text and images may drag the bar. Other elements keep the click.
-                                if (HwndSource.RootVisual != hitTest.VisualHit)
+                                // A press on plain background (or where nothing is hit), disabled
+                                // or read-only input, transparent controls or passive elements such
+                                // as panels, shapes, text and images may drag the bar. Other
+                                // elements keep the click.
+                                if (null != hitTest && HwndSource.RootVisual != hitTest.VisualHit)
                                 {
                                     showCompleted = false;
 

@@ -458,8 +458,9 @@ namespace Jalvaro.UI
             Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETPOS, ref abd);
 
             // ABM_SETPOS can shrink or shift the rectangle to avoid other bars; the shell's answer
-            // becomes the stored position.
+            // becomes the stored position and the window is moved to it.
             rcPosition = abd.rc;
+            GetWorkArea();
 
         }
 

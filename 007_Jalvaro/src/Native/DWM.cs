@@ -117,6 +117,7 @@ namespace Native
         /// </summary>
         public static bool BlurBehind(IntPtr handle, bool enabled = true)
         {
+            bool applied = false;
             try
             {
                 // Runs only on systems newer than Windows 8 per OSName ordering; Vista and 7 are
@@ -135,7 +136,7 @@ namespace Native
                     data.Attrib = User32._WINDOWCOMPOSITIONATTRIB.WCA_ACCENT_POLICY;
                     data.SizeOfData = att;
                     data.pAttrData = pwd;
-                    User32.SetWindowCompositionAttribute(handle, ref data);
+                    applied = 0 != User32.SetWindowCompositionAttribute(handle, ref data);
                     // Freed right after the call; if SetWindowCompositionAttribute throws, the
                     // catch below skips this and the block stays allocated.
                     Marshal.FreeHGlobal(pwd);
@@ -144,9 +145,9 @@ namespace Native
             catch (DllNotFoundException) 
             {}
             catch {}
-            // Always returns false, whether or not the attribute was applied, so callers cannot
-            // use the result to tell success.
-            return false;
+            // True only when the attribute was applied; an unsupported system or a failure
+            // returns false.
+            return applied;
         }
     }
 }

@@ -528,6 +528,9 @@ namespace Jalvaro.UI
 
       #region Capture
 
+      [DllImport("gdi32.dll")]
+      static extern bool DeleteObject(IntPtr hObject);
+
       public static ImageSource CopyScreen(System.Windows.Point point, System.Windows.Size size)
       {
          // Size is truncated to whole pixels; a zero width or height makes the Bitmap constructor
@@ -536,7 +539,16 @@ namespace Jalvaro.UI
          using (var bmpGraphics = Graphics.FromImage(screenBmp))
          {
             bmpGraphics.CopyFromScreen((int)point.X, (int)point.Y, 0, 0, screenBmp.Size);
-            return Imaging.CreateBitmapSourceFromHBitmap(screenBmp.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            // The GDI bitmap from GetHbitmap is the caller's and is deleted once WPF has copied it.
+            var hBitmap = screenBmp.GetHbitmap();
+            try
+            {
+               return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+               DeleteObject(hBitmap);
+            }
          }
       }
 

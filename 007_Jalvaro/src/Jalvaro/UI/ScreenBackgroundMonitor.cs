@@ -699,7 +699,16 @@ namespace Jalvaro.UI
                   }
                }
 
-               return Imaging.CreateBitmapSourceFromHBitmap(screenCopy.newImage.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+               // The GDI bitmap from GetHbitmap is deleted once WPF has copied it.
+               var hBitmap = screenCopy.newImage.GetHbitmap();
+               try
+               {
+                  return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+               }
+               finally
+               {
+                  DeleteObject(hBitmap);
+               }
             }
          }
 

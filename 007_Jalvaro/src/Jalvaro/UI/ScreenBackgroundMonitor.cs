@@ -692,7 +692,7 @@ namespace Jalvaro.UI
                            Native.User32.ScreenToClient(hwnd, ref point);
 
                            srcRect.Y = srcRect.X = 0;
-                           screenCopy.graph.DrawImage(img2, point.X, point.Y, srcRect, GraphicsUnit.Point);
+                           screenCopy.graph.DrawImage(img2, point.X, point.Y, srcRect, GraphicsUnit.Pixel);
                         }
                         img.Dispose();
                      }

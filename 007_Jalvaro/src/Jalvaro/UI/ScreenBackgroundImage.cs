@@ -105,8 +105,11 @@ namespace Jalvaro.UI {
             if (mode != null)
                 bitmap = mode;
             
-            // Reached also when a monitor exists but has no source yet; the assignment then
-            // replaces it without disposing the old one.
+            // Reached also when a monitor exists but has no source yet; it is disposed before the
+            // new one replaces it.
+            if (bm != null)
+                bm.Dispose();
+
             WindowManager.Add(window)[ScreenBackgroundMonitor.Name] = new ScreenBackgroundMonitor(window, newImage, bitmap);
         }
     }

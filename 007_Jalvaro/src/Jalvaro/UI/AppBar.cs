@@ -458,8 +458,9 @@ namespace Jalvaro.UI
             Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETPOS, ref abd);
 
             // ABM_SETPOS can shrink or shift the rectangle to avoid other bars; the shell's answer
-            // becomes the stored position.
+            // becomes the stored position and the window is moved to it.
             rcPosition = abd.rc;
+            GetWorkArea();
 
         }
 
@@ -849,10 +850,11 @@ namespace Jalvaro.UI
 
                                 var hitTest = System.Windows.Media.VisualTreeHelper.HitTest(HwndSource.RootVisual, new System.Windows.Point(pos.X, pos.Y));
 
-                                // A press on plain background, disabled or read-only input,
-                                // transparent controls or passive elements such as panels, shapes,
-                                // text and images may drag the bar. Other elements keep the click.
-                                if (HwndSource.RootVisual != hitTest.VisualHit)
+                                // A press on plain background (or where nothing is hit), disabled
+                                // or read-only input, transparent controls or passive elements such
+                                // as panels, shapes, text and images may drag the bar. Other
+                                // elements keep the click.
+                                if (null != hitTest && HwndSource.RootVisual != hitTest.VisualHit)
                                 {
                                     showCompleted = false;
 
@@ -964,12 +966,13 @@ namespace Jalvaro.UI
                         }
 
                         // TrackMouseEvent runs once per entry. wasMoved is reset on a leave
-                        // message, so the next move re-arms leave tracking.
+                        // message, so the next move re-arms leave tracking. A client move tracks
+                        // the client leave, a non-client move the non-client leave.
                         if (!wasMoved)
                         {
                             var tme = new Native.User32.TRACKMOUSEEVENT();
                             tme.cbSize = Marshal.SizeOf(typeof(Native.User32.TRACKMOUSEEVENT));
-                            tme.dwFlags = Native.User32.TME_LEAVE | Native.User32.TME_NONCLIENT;
+                            tme.dwFlags = Native.User32.WM_NCMOUSEMOVE == msgType ? Native.User32.TME_LEAVE | Native.User32.TME_NONCLIENT : Native.User32.TME_LEAVE;
                             tme.hWnd = hwnd;
                             Native.User32.TrackMouseEvent(ref tme);
                             wasMoved = true;

@@ -26,7 +26,7 @@ namespace Jalvaro
             _components = new ComponentCache<ComponentAttribute, ComponentInfo, IComponent>(this);
             // Only the first instance, made for Instance, keeps its auto-start list in the shared
             // configuration; later ones use a detached container.
-            if (null == (object)Instance)
+            if (null == Instance)
             {
                 _autoStart = Configuration.Instance.GetContainer(Key.Components);
                 _autoStart = _autoStart.AddContainer("AutoStart");
@@ -48,7 +48,7 @@ namespace Jalvaro
             // Unload stops the auto-start (manual) components too, and disposes every component.
             Unload();
 
-            if (null != (object)_watcher)
+            if (null != _watcher)
             {
                 _watcher.Dispose();
                 _watcher = null;
@@ -68,7 +68,7 @@ namespace Jalvaro
         public void Destroy(ComponentInfo componentInfo)
         {
             IDisposable component = componentInfo.Component as IDisposable;
-            if (null != (object)component)
+            if (null != component)
             {
                 String ID = componentInfo.Type.FullName;
                 try
@@ -119,10 +119,10 @@ namespace Jalvaro
                     try
                     {
                         this._components.Create(componentInfo.Type);
-                        if (null != (object)componentInfo.Component)
+                        if (null != componentInfo.Component)
                         {
-                            IComponentHelp help = (IComponentHelp)(componentInfo.Component as IComponentHelp);
-                            if ((object)null != help)
+                            IComponentHelp help = componentInfo.Component as IComponentHelp;
+                            if (null != help)
                             {
                                 help.Initialize();
                                 help.ShowHelp();
@@ -147,10 +147,10 @@ namespace Jalvaro
                     try
                     {
                         this._components.Create(componentInfo.Type);
-                        if (null != (object)componentInfo.Component)
+                        if (null != componentInfo.Component)
                         {
-                            IComponentSetup setup = (IComponentSetup)(componentInfo.Component as IComponentSetup);
-                            if ((object)null != setup)
+                            IComponentSetup setup = componentInfo.Component as IComponentSetup;
+                            if (null != setup)
                             {
                                 Log.Instance.Info("Installing " + componentInfo.Type.FullName);
                                 setup.Install();
@@ -180,8 +180,8 @@ namespace Jalvaro
                         // was created.
                         if (null != componentInfo)
                         {
-                            IComponentSetup setup = (IComponentSetup)(componentInfo.Component as IComponentSetup);
-                            if ((object)null != setup)
+                            IComponentSetup setup = componentInfo.Component as IComponentSetup;
+                            if (null != setup)
                             {
                                 Log.Instance.Info("Uninstalling " + componentInfo.Type.FullName);
                                 setup.Uninstall();
@@ -578,13 +578,13 @@ namespace Jalvaro
                 {
                     Log.Instance.Info("Starting {0}_{1}.", componentInfo.Type.FullName, componentInfo.Version.ToString(4));
 
-                    if (null == (object)componentInfo.Component)
+                    if (null == componentInfo.Component)
                     {
                         _components.Create(componentInfo.Type);
                     }
 
 
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Starting, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Starting, componentInfo);
 
                     // Fresh status and configuration sections named after the component are
                     // attached before Initialize, which may read them.
@@ -597,12 +597,12 @@ namespace Jalvaro
                     Log.Instance.Info("Started {0}.", componentInfo.Type.FullName);
                     componentInfo.State = ComponentState.Started;
 
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Started, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Started, componentInfo);
                 }
                 catch (Exception ex)
                 {
                     componentInfo.State = ComponentState.ReadyForStart;
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped, componentInfo);
                     (componentInfo.Component as IDisposable)?.Dispose();
                     componentInfo.Component = null;
                     Status.Instance.RemoveId(componentInfo.Attribute.Name);
@@ -623,7 +623,7 @@ namespace Jalvaro
                 {
                     Log.Instance.Info("Stop {0}_{1}.", componentInfo.Type.FullName, componentInfo.Version.ToString(4));
 
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopping, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopping, componentInfo);
 
                     componentInfo.Component.Stop();
 
@@ -646,7 +646,7 @@ namespace Jalvaro
                     IDisposable component = componentInfo.Component as IDisposable;
                     componentInfo.Component = null;
                     componentInfo.State = ComponentState.ReadyForStart;
-                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped, (IComponentInfo)componentInfo);
+                    _events.Publish(this, componentInfo.Type, ComponentEvent.Stopped, componentInfo);
 
                     if (null != component)
                     {

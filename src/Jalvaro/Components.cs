@@ -82,9 +82,9 @@ namespace Jalvaro
             }
         }
 
-        private void componentEventHandler(object publisher, ComponentCacheEvent logLevel, ComponentInfo componentInfo)
+        private void componentEventHandler(object publisher, ComponentCacheEvent cacheEvent, ComponentInfo componentInfo)
         {
-            switch (logLevel)
+            switch (cacheEvent)
             {
                 case ComponentCacheEvent.Loaded:
                     _events.Publish(this, componentInfo.Type, ComponentEvent.Added, componentInfo);
@@ -210,7 +210,7 @@ namespace Jalvaro
             // Nothing is published when no components are loaded.
             if (_components.Count > 0)
             {
-                _processItems(true);
+                StopItems(true);
                 _components.UnLoad();
                 _events.Publish(this, ComponentEvent.AllUnloaded);
             }
@@ -303,11 +303,11 @@ namespace Jalvaro
             Log.Instance.Info("Components started.");
         }
 
-        ///<summary>Stops the components in reverse order; manually started ones are stopped too when inverted is set.</summary>
-        private void _processItems(bool inverted)
+        ///<summary>Stops the components in reverse order; manually started ones are stopped too when includeManual is set.</summary>
+        private void StopItems(bool includeManual)
         {
-            // With inverted set, auto-start entries stop first, newest entry first.
-            if (inverted && _autoStart.Items.Count > 0)
+            // With includeManual set, auto-start entries stop first, newest entry first.
+            if (includeManual && _autoStart.Items.Count > 0)
             {
                 Log.Instance.Info("Running any configured auto start components.");
                 Item[] items = new Item[_autoStart.Items.Count];
@@ -342,7 +342,7 @@ namespace Jalvaro
                     try
                     {
                         // A plain Stop leaves manual components running; Unload stops them all.
-                        if (!componentInfo.IsManual || inverted)
+                        if (!componentInfo.IsManual || includeManual)
                         {
                             StopComponent(componentInfo);
                         }
@@ -362,7 +362,7 @@ namespace Jalvaro
             Log.Instance.Info("Stopping components.");
             if (_components.Count > 0)
             {
-                _processItems(false);
+                StopItems(false);
                 _events.Publish(this, ComponentEvent.AllStopped);
             }
         }
@@ -568,7 +568,7 @@ namespace Jalvaro
 
         /// <summary>
         /// Does nothing unless the state is ReadyForStart; on failure it returns to ReadyForStart,
-        /// publishes Stopped2, disposes and drops the instance, removes its sections and rethrows.
+        /// publishes Stopped, disposes and drops the instance, removes its sections and rethrows.
         /// </summary>
         private void StartComponent(ComponentInfo componentInfo)
         {
@@ -615,7 +615,7 @@ namespace Jalvaro
 
         private void StopComponent(ComponentInfo componentInfo)
         {
-            // The instance is disposed only after Stopped2, so subscribers see the info while the
+            // The instance is disposed only after Stopped, so subscribers see the info while the
             // instance still exists.
             if (null != componentInfo.Component && componentInfo.ChangeToStoppingState())
             {

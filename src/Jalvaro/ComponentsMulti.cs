@@ -89,7 +89,7 @@ namespace Jalvaro
 
         // ReSharper restore MemberCanMakePrivate.Local
 
-        private bool Config_OnChange(object publisher, string arg1, ItemEvent arg2, Item eventData)
+        private bool Config_OnChange(object publisher, string id, ItemEvent itemEvent, Item eventData)
         {
             if (eventData.Parent == m_ConfigRoot)
             {
@@ -107,7 +107,7 @@ namespace Jalvaro
                 }
                 else
                 {
-                    switch (arg2)
+                    switch (itemEvent)
                     {
                         case ItemEvent.Added:
                             {

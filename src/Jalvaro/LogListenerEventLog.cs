@@ -48,15 +48,15 @@ namespace Jalvaro
 			config.Events.Subscribe(this, ItemEvent.Updated, OnConfigUpdated);
 		}
 
-		bool OnConfigUpdated(Object a, String b, ItemEvent e, Item config)
+		bool OnConfigUpdated(Object publisher, String id, ItemEvent itemEvent, Item item)
 		{
-			if (config == levelConfigItem)
+			if (item == levelConfigItem)
 			{
-				var value = config.Value;
+				var value = item.Value;
 				// Values below Trace (other than Never) are rewritten to Trace; that write is
 				// expected to come back as a second Updated event that then sets Level.
 				if ((((LogLevel)value) < LogLevel.Trace) && (((LogLevel)value) != LogLevel.Never))
-				{ config.Value = LogLevel.Trace; }
+				{ item.Value = LogLevel.Trace; }
 				else
 				{ Level = (LogLevel)value; }
 			}

@@ -77,10 +77,10 @@ namespace Jalvaro
 			this.log.LogUpdate += this.Output;
 		}
 
-		bool OnConfigUpdated(Object a, String b, ItemEvent e, Item config)
+		bool OnConfigUpdated(Object publisher, String id, ItemEvent itemEvent, Item item)
 		{
-			if (config == levelConfigItem)
-			{ Level = (LogLevel)config.Value; }
+			if (item == levelConfigItem)
+			{ Level = (LogLevel)item.Value; }
 			return true;
 		}
 

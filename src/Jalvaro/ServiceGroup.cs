@@ -71,12 +71,12 @@ namespace Jalvaro
 
 		#region PrivateMethods
 
-		bool OnServiceChange(Object publisher, Type s, InstanceNotifyEvent ins, IInstanceInfo info)
+		bool OnServiceChange(Object publisher, Type type, InstanceNotifyEvent notifyEvent, IInstanceInfo info)
 		{
 			T impl = info.Instance;
 			// An instance registered without a name is kept under the empty name.
 			String name = info.Name ?? String.Empty;
-			switch (ins)
+			switch (notifyEvent)
 			{
 				case InstanceNotifyEvent.Online:
 					instances.TryAdd(name, impl);

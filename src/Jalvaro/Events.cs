@@ -137,51 +137,51 @@ namespace Jalvaro
             // On any failure the result stays as far as it got. That is empty if even the
             // declaring type could not be read, or the type name without a method if the stack
             // walk failed.
-            string s = string.Empty;
+            string caller = string.Empty;
 
             try
             {
                 MethodInfo mi = callback.GetMethodInfo();
                 // DeclaringType can be null for a dynamic method. The outer catch then returns the
                 // empty string.
-                s = mi.DeclaringType.Name;
+                caller = mi.DeclaringType.Name;
 
-                string fs = mi.Name;
-                string ls = fs;
+                string callbackName = mi.Name;
+                string methodName = callbackName;
 
-                Assembly ai = mi.Module.Assembly;
+                Assembly assembly = mi.Module.Assembly;
                 StackFrame sf = null;
 
                 // Counting starts past this method and its caller. Each loop turn moves one frame
                 // further up the stack.
-                int ifr = 2;
+                int frameIndex = 2;
 
                 try
                 {
                     // The loop climbs while the method belongs to the core library or the
                     // diagnostics assembly, or while its name is GetMethodInfo or starts with
                     // <.ctor>b__. It stops at the first frame outside these.
-                    while (builtinKnownAssembly == ai || debugKnownAssembly == ai || ("GetMethodInfo" == ls || ls.StartsWith("<.ctor>b__")))
+                    while (builtinKnownAssembly == assembly || debugKnownAssembly == assembly || ("GetMethodInfo" == methodName || methodName.StartsWith("<.ctor>b__")))
                     {
                         // Asking for a frame beyond the top of the stack makes GetMethod return
                         // null, so the next line throws. That exception lands in the catch below
                         // instead of looping forever.
-                        sf = new StackFrame(++ifr, true);
-                        ai = sf.GetMethod().Module.Assembly;
-                        ls = sf.GetMethod().Name;
+                        sf = new StackFrame(++frameIndex, true);
+                        assembly = sf.GetMethod().Module.Assembly;
+                        methodName = sf.GetMethod().Name;
                     }
                 }
                 catch
                 {
                     // If the walk fails, the name falls back to the callback's own method name.
-                    ls = fs;
+                    methodName = callbackName;
                 }
 
-                s += "." + ls;
+                caller += "." + methodName;
             }
             catch { }
 
-            return s;
+            return caller;
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Jalvaro
         /// Frames from these core assemblies are skipped when looking for the real caller of a log
         /// method.
         /// </summary>
-        private static readonly Assembly everett = "".GetType().Assembly;
+        private static readonly Assembly mscorlib = "".GetType().Assembly;
         private static readonly Assembly system = typeof(Debug).Assembly;
         private static readonly Assembly linq = typeof(System.Linq.Enumerable).Assembly;
 
@@ -155,13 +155,12 @@ namespace Jalvaro
             }
 
             _section = (ItemContainer)config;
-            string quiet = Key.Quiet;
-            _levelItem = _section.GetItem(quiet);
+            _levelItem = _section.GetItem(Key.Quiet);
             if (null == _levelItem)
             {
                 // Missing item is created with the current Level, which keeps the existing level
                 // as the stored default.
-                _levelItem = _section.Set(quiet, Level);
+                _levelItem = _section.Set(Key.Quiet, Level);
             }
             _section.Events.Subscribe(this, ItemEvent.Set, itemSet);
         }
@@ -211,14 +210,14 @@ namespace Jalvaro
         private void Dispatch(ILogEntry le)
         {
             // Read once so a listener removed during dispatch does not cause a null call.
-            LogUpdate state = _logUpdate;
-            if (null != (object)state)
+            LogUpdate handlers = _logUpdate;
+            if (null != (object)handlers)
             {
-                foreach (LogUpdate tmp in state.GetInvocationList())
+                foreach (LogUpdate handler in handlers.GetInvocationList())
                 {
                     try
                     {
-                        tmp(this, le);
+                        handler(this, le);
                     }
                     catch (Exception)
                     {
@@ -294,7 +293,7 @@ namespace Jalvaro
                     Assembly a = stackFrame.GetMethod().Module.Assembly;
                     // Keeps walking outward past core library frames and any Report overload until
                     // a caller frame is found.
-                    while (everett == a || (system == a || (linq == a || "Report" == stackFrame.GetMethod().Name)))
+                    while (mscorlib == a || (system == a || (linq == a || "Report" == stackFrame.GetMethod().Name)))
                     {
                         stackFrame = new StackFrame(++skipFrames, true);
                         a = stackFrame.GetMethod().Module.Assembly;

@@ -38,7 +38,7 @@ namespace Jalvaro
         /// <summary>
         /// Configuration file path.
         /// </summary>
-        private static string logConfigFile = null;
+        private static string configFile = null;
 
         /// <summary>
         /// Log file listener.
@@ -161,20 +161,20 @@ namespace Jalvaro
                         // The hosting-process suffix is stripped before ".exe", because removing
                         // ".exe" first would leave "App.vshost" instead of "App". For example,
                         // "App.vshost.exe" becomes "App".
-                        string text = ".vshost.exe";
-                        int index = name.IndexOf(text, StringComparison.OrdinalIgnoreCase);
+                        string suffix = ".vshost.exe";
+                        int index = name.IndexOf(suffix, StringComparison.OrdinalIgnoreCase);
                         if (-1 != index)
                         {
                             // Replace removes every occurrence of the matched text, not only the
                             // one found at index, so a name containing the suffix twice loses
                             // both.
-                            name = name.Replace(name.Substring(index, text.Length), "");
+                            name = name.Replace(name.Substring(index, suffix.Length), "");
                         }
-                        text = ".exe";
-                        index = name.IndexOf(text, StringComparison.OrdinalIgnoreCase);
+                        suffix = ".exe";
+                        index = name.IndexOf(suffix, StringComparison.OrdinalIgnoreCase);
                         if (-1 != index)
                         {
-                            name = name.Replace(name.Substring(index, text.Length), "");
+                            name = name.Replace(name.Substring(index, suffix.Length), "");
                         }
                     }
                 }
@@ -248,8 +248,7 @@ namespace Jalvaro
                     {
                         // The item value is returned through dynamic, so a non-string value fails
                         // at runtime when converted to the string return type.
-                        dynamic value = instanceItem.Value;
-                        return value;
+                        return instanceItem.Value;
                     }
                 }
                 return "";
@@ -266,11 +265,11 @@ namespace Jalvaro
                 // The path is cached on first use, so Name and WorkingFolder must be set before
                 // anything reads ConfigFile; later changes do not move it. For example, name "Svc"
                 // in folder "C:\App\" gives "C:\App\SvcConfig.xml".
-                if (logConfigFile == null)
+                if (configFile == null)
                 {
-                    logConfigFile = System.IO.Path.Combine(Process.WorkingFolder, Process.Name + "Config.xml");
+                    configFile = System.IO.Path.Combine(Process.WorkingFolder, Process.Name + "Config.xml");
                 }
-                return logConfigFile;
+                return configFile;
             }
         }
 
@@ -323,7 +322,7 @@ namespace Jalvaro
         static Process()
         {
 			configStore = null;
-			logConfigFile = null;
+			configFile = null;
             logFileListener = null;
 
             // defaults
@@ -551,8 +550,8 @@ namespace Jalvaro
                     else
                     {
                         // Attaching to the parent's console lets output appear in the shell that
-                        // started the process; 0xFFFFFFFF asks for the parent's console.
-                        ConsoleAttached = consoleAttached = Native.Kernel32.AttachConsole(0xFFFFFFFF);
+                        // started the process; ATTACH_PARENT_PROCESS asks for the parent's console.
+                        ConsoleAttached = consoleAttached = Native.Kernel32.AttachConsole(Native.Kernel32.ATTACH_PARENT_PROCESS);
                         if (!consoleAttached)
                         {
                             // A new console is created only if there is no parent console to

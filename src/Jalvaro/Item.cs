@@ -99,12 +99,12 @@ namespace Jalvaro
 				{
 					var subscribers = (ItemEventDelegate)Delegate.Combine(loaded, value);
 
-					var tst = Interlocked.CompareExchange(ref _eventHandler, subscribers, loaded);
-					if (tst == loaded)
+					var current = Interlocked.CompareExchange(ref _eventHandler, subscribers, loaded);
+					if (current == loaded)
 					{
 						break;
 					}
-					loaded = tst;
+					loaded = current;
 				}
 				// The handler is also registered with the tree-wide dispatcher, so items sharing
 				// Events see it.
@@ -118,12 +118,12 @@ namespace Jalvaro
 				{
 					var subscribers = (ItemEventDelegate)Delegate.Remove(loaded, value);
 
-					var tst = Interlocked.CompareExchange(ref _eventHandler, subscribers, loaded);
-					if (tst == loaded)
+					var current = Interlocked.CompareExchange(ref _eventHandler, subscribers, loaded);
+					if (current == loaded)
 					{
 						break;
 					}
-					loaded = tst;
+					loaded = current;
 				}
 				if (null == _eventHandler)
 					Events.Unsubscribe(value, OnEvent);
@@ -419,17 +419,17 @@ namespace Jalvaro
 						// If the converter returns null the original string is stored unchanged,
 						// so the stored value can differ from Type.
 						TypeConverter converter = TypeDescriptor.GetConverter(type);
-						var tst = converter.ConvertFrom(value);
-						if (tst != null)
-							value = tst;
+						var converted = converter.ConvertFrom(value);
+						if (converted != null)
+							value = converted;
 					}
 				}
 				changed = true;
 
 				// Change is reported unless the new value compares equal to the old one; values
 				// that are not IComparable always count as changed.
-				var oc = value as IComparable;
-				if (oc != null && oc.CompareTo(oldValue) == 0)
+				var comparable = value as IComparable;
+				if (comparable != null && comparable.CompareTo(oldValue) == 0)
 					changed = false;
 			}
 			catch (Exception e)
@@ -472,8 +472,7 @@ namespace Jalvaro
 
 		public static string CombinePath(string path, string id)
 		{
-            string result = path + Environment.SlashChar + id;
-			return result;
+			return path + Environment.SlashChar + id;
 		}
 
 		/// <summary>

@@ -112,8 +112,7 @@ namespace Jalvaro
     /// </summary>
     public bool IsChild(Item item)
     {
-      bool child = false;
-      child = this.items.ContainsKey(item.Id);
+      bool child = this.items.ContainsKey(item.Id);
       if (false == child)
       {
         foreach (var existingItem in this.items.Values)
@@ -336,9 +335,8 @@ namespace Jalvaro
     public Item RemovePath(string path)
     {
       var item = this.GetItemFromPath(path);
-      // Reads as (item == null) == false, i.e. the item was found. The template entry cannot be
-      // removed and yields null.
-      if (null == item == false)
+      // The template entry cannot be removed and yields null.
+      if (null != item)
       {
         return item.Parent.Remove(item);
       }

@@ -113,9 +113,8 @@ namespace Jalvaro {
       builder.Append(Message);
       // Adds nothing when Exception is null, so the result is then just Message.
       AddException(builder);
-      string message = builder.ToString();
 
-      return message;
+      return builder.ToString();
     }
 
     /// <summary>
@@ -142,9 +141,8 @@ namespace Jalvaro {
 
       StringBuilder builder = new StringBuilder();
       BuildException(builder);
-      string message = builder.ToString();
 
-      return message;
+      return builder.ToString();
     }
 
     /// <summary>

@@ -28,28 +28,28 @@ public static class TimerManager
 		// the loser is disposed unstarted.
 		lock (_timers)
 		{
-			NamedTimer namedTimer2 = _timers.GetOrAdd(name, namedTimer);
-			if (namedTimer != namedTimer2)
+			NamedTimer sharedTimer = _timers.GetOrAdd(name, namedTimer);
+			if (namedTimer != sharedTimer)
 			{
-				namedTimer2.Elapsed += handler;
+				sharedTimer.Elapsed += handler;
 				namedTimer.Dispose();
 			}
 			else
 			{
-				namedTimer2.Start();
+				sharedTimer.Start();
 			}
-			Interlocked.Increment(ref namedTimer2.UseCount);
-			return namedTimer2;
+			Interlocked.Increment(ref sharedTimer.UseCount);
+			return sharedTimer;
 		}
 	}
 
 	public static void Destroy(NamedTimer timer, ElapsedEventHandler handler)
 	{
-		bool flag = false;
+		bool lockTaken = false;
 		try
 		{
 			// The lock keeps decrement-and-remove atomic against Create and other Destroy calls.
-			Monitor.Enter(_timers, ref flag);
+			Monitor.Enter(_timers, ref lockTaken);
 			if (_timers.TryGetValue(timer.Name, out timer))
 			{
 				timer.Elapsed -= handler;
@@ -61,7 +61,7 @@ public static class TimerManager
 		}
 		finally
 		{
-			if (flag)
+			if (lockTaken)
 			{
 				Monitor.Exit(_timers);
 			}

@@ -202,7 +202,7 @@ namespace Jalvaro
                 appDomain = null;
 
                 // Remove our instance as best we can
-                object instance = (object)Value;
+                object instance = Value;
                 Value = default(T);
                 if (null != (instance as IDisposable))
                 {

@@ -110,28 +110,28 @@ namespace Jalvaro
             {
                 // Lock-free add: retry Combine until no other thread changed the delegate in
                 // between.
-                LogUpdate tmp = this._logUpdate;
-                LogUpdate tmp2;
+                LogUpdate current = this._logUpdate;
+                LogUpdate expected;
                 do
                 {
-                    tmp2 = tmp;
-                    LogUpdate combined = (LogUpdate)System.Delegate.Combine(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<LogUpdate>(ref this._logUpdate, combined, tmp2);
+                    expected = current;
+                    LogUpdate combined = (LogUpdate)System.Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<LogUpdate>(ref this._logUpdate, combined, expected);
 
-                } while (tmp != tmp2);
+                } while (current != expected);
             } 
             remove 
             {
                 // Same retry loop as add, using Remove.
-                LogUpdate tmp = this._logUpdate;
-                LogUpdate tmp2;
+                LogUpdate current = this._logUpdate;
+                LogUpdate expected;
                 do
                 {
-                    tmp2 = tmp;
-                    LogUpdate removed = (LogUpdate)System.Delegate.Remove(tmp2, value);
-                    tmp = System.Threading.Interlocked.CompareExchange<LogUpdate>(ref this._logUpdate, removed, tmp2);
+                    expected = current;
+                    LogUpdate removed = (LogUpdate)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange<LogUpdate>(ref this._logUpdate, removed, expected);
 
-                } while (tmp != tmp2);
+                } while (current != expected);
             } 
         }
 

@@ -13,7 +13,7 @@ namespace Jalvaro
 		/// <summary>
 		/// -1 never equals a day of month, so the first entry always prints the header.
 		/// </summary>
-		private int logFileNextDay = -1;
+		private int headerDay = -1;
 		#endregion // PrivateFields
 
 		#region PublicProperties
@@ -40,9 +40,9 @@ namespace Jalvaro
 				DateTime now = logEntry.TimeStamp;
 				// Header is printed again whenever the entry's day of month changes, including
 				// backward jumps.
-				if (logFileNextDay != now.Day)
+				if (headerDay != now.Day)
 				{
-					logFileNextDay = now.Day;
+					headerDay = now.Day;
 					Console.WriteLine(String.Format(c.SDq4946(), now.ToString(c.SHSf5072()), System.Environment.MachineName, System.Environment.UserName, Process.Name, processId));
 				}
 				#endregion // DateTimeNowBlock

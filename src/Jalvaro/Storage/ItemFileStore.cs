@@ -144,8 +144,7 @@ public class ItemFileStore : ItemStore, IDisposable
 		// Side file lives next to the main file, e.g. "app.xml" gives "app.xml.commands". After a
 		// successful read it is deleted so its commands run once.
 		string text = _path + @".commands";
-		bool flag = ReadFile(text, permissions);
-		if (flag)
+		if (ReadFile(text, permissions))
 		{
 			// Commands changed the tree in memory, so the main file must be rewritten to keep
 			// them.
@@ -183,7 +182,7 @@ public class ItemFileStore : ItemStore, IDisposable
 				// Up to five open attempts, 20 ms apart, to ride out another process still holding
 				// the file. If all fail the stream stays null, XmlReader.Create throws, and the
 				// catch below returns false.
-				for (int i = 5,j = 0; j < i; j++)
+				for (int i = 0; i < 5; i++)
 				{
 					try
 					{
@@ -217,10 +216,9 @@ public class ItemFileStore : ItemStore, IDisposable
 				Log.Instance.Error(@"Missing required ""{1}"" element from ""{0}""", location, ConfigurationElement);
 				return false;
 			}
-			bool flag = xmlReader.Read();
 			// The first child must be the container whose name equals Container.Id. Otherwise the
 			// file is rejected and rewritten.
-			if (flag && xmlReader.LocalName == ContainerElement && xmlReader.GetAttribute(NameAttribute) == Container.Id)
+			if (xmlReader.Read() && xmlReader.LocalName == ContainerElement && xmlReader.GetAttribute(NameAttribute) == Container.Id)
 			{
 				ReadContainer(xmlReader, Container, Container.IsEncryptedRecursive(), permissions);
 				return true;
@@ -259,10 +257,9 @@ public class ItemFileStore : ItemStore, IDisposable
 		{
 			return;
 		}
-		bool flag = context.Attributes.HasFlag(Attributes.Encrypt);
 		// Encryption and Add permission only accumulate downward: once a container sets them,
 		// every descendant inherits them.
-		inheritedEncryption = (inheritedEncryption || flag);
+		inheritedEncryption = (inheritedEncryption || context.Attributes.HasFlag(Attributes.Encrypt));
 		ItemContainer container = context.GetContainer(Cryptographer.Key);
 		if (context.Permissions.HasFlag(Permissions.Add))
 		{
@@ -372,8 +369,7 @@ public class ItemFileStore : ItemStore, IDisposable
 		}
 		// A remove command has already consumed the element, so reading its children must be
 		// skipped.
-		bool flag2 = ExecuteContainerCommand(reader, itemContainer, ref skipRead);
-		if (flag2)
+		if (ExecuteContainerCommand(reader, itemContainer, ref skipRead))
 		{
 			return;
 		}
@@ -505,9 +501,7 @@ public class ItemFileStore : ItemStore, IDisposable
 		// New items always take their value. Existing items take it only under Modify permission.
 		if (flag2 || inheritedPermissions.HasFlag(Permissions.Modify))
 		{
-			bool flag3 = item.Attributes.HasFlag(Attributes.Encrypt);
-			bool flag4 = inheritedEncryption || flag3;
-			if (flag4)
+			if (inheritedEncryption || item.Attributes.HasFlag(Attributes.Encrypt))
 			{
 				SetDecryptedValue(item, innerXml, route);
 			}
@@ -537,11 +531,9 @@ public class ItemFileStore : ItemStore, IDisposable
 			return false;
 		}
 		_writePending = true;
-		string text2 = text;
-		string text3;
 		// "remove" is the only item command. Unlike container commands it is case-sensitive, and
 		// the element's contents are ignored.
-		if ((text3 = text2) != null && text3 == @"remove")
+		if (text == @"remove")
 		{
 			context.RemovePath(name);
 			Log.Instance.Info(@"Removed ""{0}"" from ""{1}""", name, context.Path);
@@ -619,7 +611,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			{
 				// Same five-times, 20 ms retry as reading. On total failure, XmlWriter.Create
 				// throws and only a log line results.
-				for (int i = 5,j = 0; j < i; j++)
+				for (int i = 0; i < 5; i++)
 				{
 					try
 					{
@@ -713,8 +705,7 @@ public class ItemFileStore : ItemStore, IDisposable
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	private void WriteItem(XmlWriter writer, Item item, bool inheritedEncryption, bool inheritedPermissions)
 	{
-		bool flag = item.Attributes.HasFlag(Attributes.Encrypt);
-		bool flag2 = inheritedEncryption || flag;
+		bool encrypt = inheritedEncryption || item.Attributes.HasFlag(Attributes.Encrypt);
 		writer.WriteStartElement(ItemElement);
 		writer.WriteAttributeString(NameAttribute, item.Id);
 		// The type is written only where Add is inherited, because only there can a read create
@@ -723,7 +714,7 @@ public class ItemFileStore : ItemStore, IDisposable
 		{
 			WriteType(writer, item.Type);
 		}
-		if (flag2)
+		if (encrypt)
 		{
 			// Encrypted with item.Path, matching the route SetDecryptedValue passes when
 			// decrypting.
@@ -732,8 +723,7 @@ public class ItemFileStore : ItemStore, IDisposable
 		}
 		else
 		{
-			string value2 = item.Value.ToString();
-			writer.WriteValue(value2);
+			writer.WriteValue(item.Value.ToString());
 		}
 		writer.WriteEndElement();
 	}

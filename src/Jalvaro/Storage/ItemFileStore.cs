@@ -81,18 +81,18 @@ public class ItemFileStore : ItemStore, IDisposable
 /////////////////////////////////////////////////////////////////////////
 	public override void Read()
 	{
-		bool flag = false;
+		bool acquired = false;
 		try
 		{
-			BeginRead(ref flag);
-			if (flag)
+			BeginRead(ref acquired);
+			if (acquired)
 			{
 				ReadAll();
 			}
 		}
 		finally
 		{
-			if (flag)
+			if (acquired)
 			{
 				EndAccess();
 			}
@@ -102,18 +102,18 @@ public class ItemFileStore : ItemStore, IDisposable
 /////////////////////////////////////////////////////////////////////////
 	public override void Write()
 	{
-		bool flag = false;
+		bool acquired = false;
 		try
 		{
-			BeginWrite(ref flag);
-			if (flag)
+			BeginWrite(ref acquired);
+			if (acquired)
 			{
 				WriteFile();
 			}
 		}
 		finally
 		{
-			if (flag)
+			if (acquired)
 			{
 				EndAccess();
 			}
@@ -143,23 +143,23 @@ public class ItemFileStore : ItemStore, IDisposable
 	{
 		// Side file lives next to the main file, e.g. "app.xml" gives "app.xml.commands". After a
 		// successful read it is deleted so its commands run once.
-		string text = _path + @".commands";
-		if (ReadFile(text, permissions))
+		string commandsPath = _path + @".commands";
+		if (ReadFile(commandsPath, permissions))
 		{
 			// Commands changed the tree in memory, so the main file must be rewritten to keep
 			// them.
 			_writePending = true;
-			Log.Instance.Info(@"Finished processing {0}. Deleting...", text);
+			Log.Instance.Info(@"Finished processing {0}. Deleting...", commandsPath);
 			try
 			{
 				// Read-only is cleared first because File.Delete fails on a read-only file.
-				File.SetAttributes(text, FileAttributes.Normal);
-				File.Delete(text);
+				File.SetAttributes(commandsPath, FileAttributes.Normal);
+				File.Delete(commandsPath);
 				return;
 			}
 			catch
 			{
-				Log.Instance.Error(@"Failed to delete ""{0}""", text);
+				Log.Instance.Error(@"Failed to delete ""{0}""", commandsPath);
 				return;
 			}
 		}
@@ -268,10 +268,10 @@ public class ItemFileStore : ItemStore, IDisposable
 		// When true, the loop must advance the reader. Child handlers that call ReadInnerXml
 		// already leave the reader on the next node, so they set it false to avoid skipping a
 		// sibling.
-		bool flag2 = true;
+		bool readNext = true;
 		while (true)
 		{
-			if (flag2)
+			if (readNext)
 			{
 				if (!reader.Read())
 				{
@@ -280,7 +280,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			}
 			else
 			{
-				flag2 = true;
+				readNext = true;
 			}
 			// The end tag of this container ends the loop and hands control back to the caller.
 			if (reader.NodeType == XmlNodeType.EndElement)
@@ -290,7 +290,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			string localName = reader.LocalName;
 			if (localName == ContainerElement)
 			{
-				ReadChildContainer(reader, context, inheritedEncryption, container, inheritedPermissions, ref flag2);
+				ReadChildContainer(reader, context, inheritedEncryption, container, inheritedPermissions, ref readNext);
 			}
 			else
 			{
@@ -300,12 +300,12 @@ public class ItemFileStore : ItemStore, IDisposable
 					// Unknown elements are skipped whole and logged, and the file is scheduled for
 					// rewrite, which drops them.
 					string innerXml = reader.ReadInnerXml();
-					flag2 = false;
+					readNext = false;
 					Log.Instance.Error(@"Unsupported element ""{0}"" (Context: ""{1}"", xml: {2})", localName, context.Path, innerXml);
 				}
 				else
 				{
-					ReadItem(reader, context, inheritedEncryption, inheritedPermissions, ref flag2);
+					ReadItem(reader, context, inheritedEncryption, inheritedPermissions, ref readNext);
 				}
 			}
 		}
@@ -313,13 +313,13 @@ public class ItemFileStore : ItemStore, IDisposable
 
 /////////////////////////////////////////////////////////////////////////
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
-	private void ReadChildContainer(XmlReader reader, ItemContainer context, bool inheritedEncryption, ItemContainer parentContainer, Permissions inheritedPermissions, ref bool skipRead)
+	private void ReadChildContainer(XmlReader reader, ItemContainer context, bool inheritedEncryption, ItemContainer parentContainer, Permissions inheritedPermissions, ref bool readNext)
 	{
 		string attribute = reader.GetAttribute(NameAttribute);
 		Permissions permissions = inheritedPermissions;
 		Item item = context.GetItem(attribute);
 		ItemContainer itemContainer;
-		bool flag = false;
+		bool attach = false;
 		if (item != null)
 		{
 			// A name already used by a plain value cannot become a container; its whole subtree is
@@ -329,7 +329,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			{
 				_writePending = true;
 				reader.ReadInnerXml();
-				skipRead = false;
+				readNext = false;
 				Log.Instance.Error(@"Container ""{0}"" in ""{1}"" collides with existing value", attribute, context.Path);
 				return;
 			}
@@ -346,7 +346,7 @@ public class ItemFileStore : ItemStore, IDisposable
 				itemContainer = new ItemContainer(parentContainer, attribute);
 				pathContainer.Attach(itemContainer, Permissions.All);
 				itemContainer.Attributes &= ~Attributes.ReadOnly;
-				flag = true;
+				attach = true;
 				permissions |= Permissions.Modify;
 			}
 			else
@@ -357,26 +357,26 @@ public class ItemFileStore : ItemStore, IDisposable
 				{
 					_writePending = true;
 					string innerXml = reader.ReadInnerXml();
-					skipRead = false;
+					readNext = false;
 					Log.Instance.Error(@"Container ""{0}"" from ""{1}"" is not allowed to be added (xml: {2})", attribute, context.Path, innerXml);
 					return;
 				}
 				itemContainer = new ItemContainer();
 				itemContainer = (ItemContainer)itemContainer.SetPath(Item.CombinePath(context.Path, attribute), false, typeof(ItemContainer), null);
 				itemContainer.Permissions |= (Permissions.Add | Permissions.Modify);
-				flag = true;
+				attach = true;
 			}
 		}
 		// A remove command has already consumed the element, so reading its children must be
 		// skipped.
-		if (ExecuteContainerCommand(reader, itemContainer, ref skipRead))
+		if (ExecuteContainerCommand(reader, itemContainer, ref readNext))
 		{
 			return;
 		}
 		ReadContainer(reader, itemContainer, inheritedEncryption, permissions);
 		// New containers are attached only after their children are read, so they join the tree
 		// already filled.
-		if (flag)
+		if (attach)
 		{
 			context.Attach(itemContainer, Permissions.Add | Permissions.Modify);
 		}
@@ -385,16 +385,16 @@ public class ItemFileStore : ItemStore, IDisposable
 /////////////////////////////////////////////////////////////////////////
 
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
-	private bool ExecuteContainerCommand(XmlReader reader, ItemContainer context, ref bool skipRead)
+	private bool ExecuteContainerCommand(XmlReader reader, ItemContainer context, ref bool readNext)
 	{
-		string attribute = reader.GetAttribute(CommandAttribute);
-		if (attribute == null)
+		string command = reader.GetAttribute(CommandAttribute);
+		if (command == null)
 		{
 			return false;
 		}
 		_writePending = true;
-		Log.Instance.Info(@"Command: ""{0}"", Context: ""{1}""", attribute, context.Path);
-		switch (attribute.ToLower())
+		Log.Instance.Info(@"Command: ""{0}"", Context: ""{1}""", command, context.Path);
+		switch (command.ToLower())
 		{
 			case @"clear":
 				context.Clear();
@@ -408,7 +408,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			case @"remove":
 				context.Parent.Remove(context);
 				reader.ReadInnerXml();
-				skipRead = false;
+				readNext = false;
 				return true;
 		}
 		Log.Instance.Error(@"Unsupported command ""{0}""", context.Path);
@@ -417,27 +417,27 @@ public class ItemFileStore : ItemStore, IDisposable
 
 /////////////////////////////////////////////////////////////////////////
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
-	private void ReadItem(XmlReader reader, ItemContainer context, bool inheritedEncryption, Permissions inheritedPermissions, ref bool skipRead)
+	private void ReadItem(XmlReader reader, ItemContainer context, bool inheritedEncryption, Permissions inheritedPermissions, ref bool readNext)
 	{
 		string attribute = reader.GetAttribute(NameAttribute);
 		// The command and type attributes must be read before the content, whose reading moves the
 		// reader past this element.
-		bool flag = ExecuteItemCommand(reader, context, attribute);
-		string attribute2 = reader.GetAttribute(TypeAttribute);
+		bool removed = ExecuteItemCommand(reader, context, attribute);
+		string typeName = reader.GetAttribute(TypeAttribute);
 		// The text unescaped, as WriteItem's WriteValue escaped it.
 		string innerXml = reader.ReadElementContentAsString();
 		// Reading the content already advanced the reader, so the caller must not call Read again.
-		skipRead = false;
-		if (flag)
+		readNext = false;
+		if (removed)
 		{
 			return;
 		}
-		bool flag2;
+		bool attach;
 		Item item = context.GetItem(attribute);
 		string route;
 		if (item != null)
 		{
-			if (!string.IsNullOrEmpty(attribute2))
+			if (!string.IsNullOrEmpty(typeName))
 			{
 				if (!inheritedPermissions.HasFlag(Permissions.Add))
 				{
@@ -447,23 +447,23 @@ public class ItemFileStore : ItemStore, IDisposable
 				Type type2;
 				try
 				{
-					type2 = Type.GetType(attribute2);
+					type2 = Type.GetType(typeName);
 				}
 				catch (Exception exception)
 				{
 					_writePending = true;
-					Log.Instance.Error(exception, @"Invalid type ""{0}"" for context ""{1}"" from ""{2}""", attribute2, attribute, context.Path);
+					Log.Instance.Error(exception, @"Invalid type ""{0}"" for context ""{1}"" from ""{2}""", typeName, attribute, context.Path);
 					return;
 				}
 				// An existing item cannot change type; a mismatch leaves its value untouched.
 				if (type2 != item.Type)
 				{
 					_writePending = true;
-					Log.Instance.Error(@"Invalid type ""{0}"" for item ""{1}""", attribute2, item.Path);
+					Log.Instance.Error(@"Invalid type ""{0}"" for item ""{1}""", typeName, item.Path);
 					return;
 				}
 			}
-			flag2 = false;
+			attach = false;
 			route = item.Path;
 		}
 		else
@@ -473,22 +473,22 @@ public class ItemFileStore : ItemStore, IDisposable
 				Type type;
 				try
 				{
-					type = Type.GetType(attribute2);
+					type = Type.GetType(typeName);
 				}
 				catch (Exception exception2)
 				{
 					_writePending = true;
-					if (attribute2 == null)
+					if (typeName == null)
 					{
-						attribute2 = string.Empty;
+						typeName = string.Empty;
 					}
-					Log.Instance.Error(exception2, @"Invalid type ""{0}"" for context ""{1}"" from ""{2}""", attribute2, attribute, context.Path);
+					Log.Instance.Error(exception2, @"Invalid type ""{0}"" for context ""{1}"" from ""{2}""", typeName, attribute, context.Path);
 					return;
 				}
 				// A missing type attribute passes null to Type.GetType, which throws and is caught
 				// above. The new item is detached until it is filled.
 				item = new Item((ItemContainer)null, attribute, true, type, null);
-				flag2 = true;
+				attach = true;
 				route = Item.CombinePath(context.Path, attribute);
 			}
 			else
@@ -499,7 +499,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			}
 		}
 		// New items always take their value. Existing items take it only under Modify permission.
-		if (flag2 || inheritedPermissions.HasFlag(Permissions.Modify))
+		if (attach || inheritedPermissions.HasFlag(Permissions.Modify))
 		{
 			if (inheritedEncryption || item.Attributes.HasFlag(Attributes.Encrypt))
 			{
@@ -512,10 +512,10 @@ public class ItemFileStore : ItemStore, IDisposable
 			// An item whose type could not be resolved is not attached.
 			if (null == item.Type)
 			{
-				flag2 = false;
+				attach = false;
 			}
 		}
-		if (flag2)
+		if (attach)
 		{
 			context.Attach(item, Permissions.Add | Permissions.Modify);
 		}
@@ -525,15 +525,15 @@ public class ItemFileStore : ItemStore, IDisposable
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	private bool ExecuteItemCommand(XmlReader reader, ItemContainer context, string name)
 	{
-		string text = reader.GetAttribute(CommandAttribute);
-		if (text == null)
+		string command = reader.GetAttribute(CommandAttribute);
+		if (command == null)
 		{
 			return false;
 		}
 		_writePending = true;
 		// "remove" is the only item command. Unlike container commands it is case-sensitive, and
 		// the element's contents are ignored.
-		if (text == @"remove")
+		if (command == @"remove")
 		{
 			context.RemovePath(name);
 			Log.Instance.Info(@"Removed ""{0}"" from ""{1}""", name, context.Path);
@@ -579,18 +579,18 @@ public class ItemFileStore : ItemStore, IDisposable
 /////////////////////////////////////////////////////////////////////////
 	public bool Write(object context, string id, ItemEvent itemEvent, Item item)
 	{
-		bool flag = false;
+		bool acquired = false;
 		try
 		{
-			BeginWrite(ref flag);
-			if (flag)
+			BeginWrite(ref acquired);
+			if (acquired)
 			{
 				WriteFile();
 			}
 		}
 		finally
 		{
-			if (flag)
+			if (acquired)
 			{
 				EndAccess();
 			}
@@ -733,12 +733,12 @@ public class ItemFileStore : ItemStore, IDisposable
 	private static void WriteType(XmlWriter writer, Type type)
 	{
 		string value = type.FullName;
-		string text = type.Assembly.FullName.Split(',')[0];
+		string assemblyName = type.Assembly.FullName.Split(',')[0];
 		// Types from assemblies in UnqualifiedAssemblies are stored by full name only. All others
 		// get an assembly-qualified name so Type.GetType can find them on read.
-		if (!UnqualifiedAssemblies.Contains(text))
+		if (!UnqualifiedAssemblies.Contains(assemblyName))
 		{
-			value = Assembly.CreateQualifiedName(text, value);
+			value = Assembly.CreateQualifiedName(assemblyName, value);
 			writer.WriteAttributeString(TypeAttribute, value);
 			return;
 		}
@@ -748,7 +748,7 @@ public class ItemFileStore : ItemStore, IDisposable
 
 #region Helpers
 /////////////////////////////////////////////////////////////////////////
-	private void BeginRead(ref bool write)
+	private void BeginRead(ref bool acquired)
 	{
 		bool lockTaken = false;
 		try
@@ -760,7 +760,7 @@ public class ItemFileStore : ItemStore, IDisposable
 			{
 				Log.Instance.Debug(@"Storage ""{0}"" write busy", _path);
 				_readPending = true;
-				write = false;
+				acquired = false;
 			}
 			else
 			{
@@ -768,7 +768,7 @@ public class ItemFileStore : ItemStore, IDisposable
 				// Events stay off during our own file access so our writes do not trigger a
 				// re-read.
 				_watcher.EnableRaisingEvents = false;
-				write = true;
+				acquired = true;
 			}
 		}
 		finally
@@ -781,7 +781,7 @@ public class ItemFileStore : ItemStore, IDisposable
 	}
 
 /////////////////////////////////////////////////////////////////////////
-	private void BeginWrite(ref bool write)
+	private void BeginWrite(ref bool acquired)
 	{
 		bool lockTaken = false;
 		try
@@ -791,13 +791,13 @@ public class ItemFileStore : ItemStore, IDisposable
 			{
 				Log.Instance.Debug(@"Storage ""{0}"" read busy", _path);
 				_writePending = true;
-				write = false;
+				acquired = false;
 			}
 			else
 			{
 				_busy = true;
 				_watcher.EnableRaisingEvents = false;
-				write = true;
+				acquired = true;
 			}
 		}
 		finally

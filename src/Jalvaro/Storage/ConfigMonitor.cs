@@ -31,7 +31,7 @@ namespace Jalvaro.Storage
             }
         }
 
-        static ConcurrentDictionary<string, Monitor> observedDirectories;
+        static ConcurrentDictionary<string, Monitor> observedContainers;
 
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Jalvaro.Storage
         /// </summary>
         static ConfigMonitor()
         {
-            observedDirectories = new ConcurrentDictionary<string, Monitor>();
+            observedContainers = new ConcurrentDictionary<string, Monitor>();
         }
 
 
@@ -56,7 +56,7 @@ namespace Jalvaro.Storage
         {
             Monitor monitor = null;
 
-            if (observedDirectories.TryGetValue(configId, out monitor))
+            if (observedContainers.TryGetValue(configId, out monitor))
             {
                 monitor.Readonly = readOnly;
             }
@@ -82,9 +82,7 @@ namespace Jalvaro.Storage
             string fileName = assemblyName + Id.Config;
             string file = Path.Combine(Process.WorkingFolder, fileName);
 
-            ItemStore itemStore = Add(config, file);
-
-            return itemStore;
+            return Add(config, file);
         }
 
         /// <summary>
@@ -131,11 +129,9 @@ namespace Jalvaro.Storage
                 itemStore.Read();
             }
 
-            Monitor monitor;
-            Monitor _monitor = new Monitor();
-            _monitor.Container = itemStore.Container;
-            monitor = _monitor;
-            monitor = observedDirectories.GetOrAdd(itemStore.Container.Id, monitor);
+            Monitor monitor = new Monitor();
+            monitor.Container = itemStore.Container;
+            monitor = observedContainers.GetOrAdd(itemStore.Container.Id, monitor);
 
             if (monitor.ItemStores.Add(itemStore))
             {
@@ -164,7 +160,7 @@ namespace Jalvaro.Storage
                 {
                     Monitor monitor = null;
 
-                    if (observedDirectories.TryGetValue(itemStore.Container.Id, out monitor))
+                    if (observedContainers.TryGetValue(itemStore.Container.Id, out monitor))
                     {
                         if (monitor.ItemStores.Remove(itemStore))
                         {
@@ -184,7 +180,7 @@ namespace Jalvaro.Storage
                                 itemStore.Container.Events.Unsubscribe(null, OnModifyItem);
                                 monitor.Container.Events.Unsubscribe(null, monitor.Container.Id, ItemEvent.Change, OnCompletedUpdatingConfig);
 
-                                if (observedDirectories.TryRemove(monitor.Container.Id, out monitor))
+                                if (observedContainers.TryRemove(monitor.Container.Id, out monitor))
                                 {
                                     try
                                     {
@@ -285,7 +281,7 @@ namespace Jalvaro.Storage
         {
             Monitor monitor = null;
 
-            if (observedDirectories.TryGetValue(id, out monitor) && !monitor.Readonly)
+            if (observedContainers.TryGetValue(id, out monitor) && !monitor.Readonly)
             {
                 List<ItemStore> stores = monitor.ItemStores.CopyList();
 

@@ -5,8 +5,6 @@ using System.Runtime.Serialization;
 
 namespace Jalvaro.Services
 {
-    using PriorityClass = System.Diagnostics.ProcessPriorityClass;
-
     ///<summary>Look up service results.</summary>
     public class LookupResult
     {
@@ -32,7 +30,7 @@ namespace Jalvaro.Services
         [DataMember]
         public string ProcessName { get; set; }
         [DataMember]
-        public PriorityClass BasePriority { get; set; }
+        public System.Diagnostics.ProcessPriorityClass BasePriority { get; set; }
         [DataMember]
         public string ProductVersion { get; set; }
         [DataMember]

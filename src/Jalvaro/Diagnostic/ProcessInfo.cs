@@ -178,7 +178,7 @@ namespace Jalvaro.Diagnostic
                     var counter = m_CounterMemory;
                     if (counter != null)
                     {
-                        return (float)counter.NextValue();
+                        return counter.NextValue();
                     }
                     // Memory is reported only in process mode; for the machine this always returns
                     // 0.

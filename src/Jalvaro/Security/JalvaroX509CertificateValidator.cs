@@ -32,8 +32,8 @@ namespace Jalvaro.Security {
         throw new SecurityTokenValidationException("Certificate mustn't have changed.");
       }
 
-      for(int property = expected.Length - 1;property >= 0;property--) {
-        if(actual[property] != expected[property]) {
+      for(int i = expected.Length - 1;i >= 0;i--) {
+        if(actual[i] != expected[i]) {
           throw new SecurityTokenValidationException("Certificate mustn't have changed.");
         }
       }

@@ -290,12 +290,12 @@ namespace Jalvaro.Network
 
             if (!Started)
             {
-                ThreadSafe thread = new ThreadSafe();
-                thread.result = connection;
-                thread.waitEvent = new AutoResetEvent(false);
+                Connector connector = new Connector();
+                connector.result = connection;
+                connector.waitEvent = new AutoResetEvent(false);
                 connection.success = false;
-                ThreadPool.QueueUserWorkItem(thread.Connect);
-                thread.waitEvent.WaitOne();                
+                ThreadPool.QueueUserWorkItem(connector.Connect);
+                connector.waitEvent.WaitOne();                
             }
             
             return connection.success;
@@ -334,7 +334,7 @@ namespace Jalvaro.Network
             public SSDP owner;
         }
 
-        private sealed class ThreadSafe
+        private sealed class Connector
         {
             public Result result;
             public AutoResetEvent waitEvent;

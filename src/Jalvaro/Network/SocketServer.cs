@@ -413,17 +413,17 @@ namespace Jalvaro.Network
             {
             	// Only the thread that actually removed the entry notifies and closes, so Stop,
             	// Send and this callback cannot report the same drop twice.
-            	bool lockTaken = false;
+            	bool removed = false;
     		    lock (m_Connections)
     		    {
                     if (m_Connections.ContainsKey(g_Client.m_Stream))
                     {
-                        lockTaken = true;
+                        removed = true;
                         m_Connections.Remove(g_Client.m_Stream);
                     }
     		    }
     		
-                if (lockTaken)
+                if (removed)
                 {
 	                if (g_Client.m_Stream.Connected)
 	                {

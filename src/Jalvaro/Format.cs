@@ -85,7 +85,7 @@ namespace Jalvaro
             }
             else if (bitsOrBytes < MetricSize.Giga)
             {
-                str = string.Format(info, "{0:F1} M", bitsOrBytes / (double)(int)MetricSize.Mega, CultureInfo.CurrentCulture);
+                str = string.Format(info, "{0:F1} M", bitsOrBytes / (double)MetricSize.Mega, CultureInfo.CurrentCulture);
             }
             else if (bitsOrBytes < MetricSize.Tera)
             {

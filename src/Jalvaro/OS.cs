@@ -93,7 +93,7 @@ namespace Jalvaro
         public static bool HasAcrylic
         {
             // Build 17063 or later gives true. The major version is not consulted.
-            get { return Environment.OSVersion.Version.Build < 17063 ? false : true; }
+            get { return Environment.OSVersion.Version.Build >= 17063; }
         }
     }
 }

@@ -159,11 +159,9 @@ namespace Jalvaro
 
         private void Notify(ProcessStateChanged handlers, System.Diagnostics.Process process)
         {
-            ProcessStateChanged handler = handlers;
-
-            if (handler != null)
+            if (handlers != null)
             {
-                Delegate[] eventHandlers = handler.GetInvocationList();
+                Delegate[] eventHandlers = handlers.GetInvocationList();
                 // The newest subscription runs first. Each handler's exceptions are swallowed so
                 // the rest still run.
                 Array.Reverse(eventHandlers);

@@ -52,11 +52,9 @@ namespace Jalvaro.Collections
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void Publish(DictionaryBagEvent<T> callback, T item, PropertyBag propertyBag)
         {
-            DictionaryBagEvent<T> events = callback;
-
-            if (events != null)
+            if (callback != null)
             {
-                foreach (DictionaryBagEvent<T> itemEvent in events.GetInvocationList())
+                foreach (DictionaryBagEvent<T> itemEvent in callback.GetInvocationList())
                 {
                     try
                     {

@@ -81,21 +81,21 @@ namespace Jalvaro
             {
                 // If another caller stored a timer under this name first, the handler joins that one
                 // and the new timer is disposed. That caller's interval is then ignored.
-                NamedTimer<T> getTimer = m_Timers.GetOrAdd(name, timer);
+                NamedTimer<T> sharedTimer = m_Timers.GetOrAdd(name, timer);
 
-                if (timer != getTimer)
+                if (timer != sharedTimer)
                 {
-                    getTimer.Elapsed += handler;
+                    sharedTimer.Elapsed += handler;
                     timer.Dispose();
                 }
                 else
                 {
-                    getTimer.Start();
+                    sharedTimer.Start();
                 }
 
-                Interlocked.Increment(ref getTimer.References);
+                Interlocked.Increment(ref sharedTimer.References);
 
-                return getTimer;
+                return sharedTimer;
             }
         }
 

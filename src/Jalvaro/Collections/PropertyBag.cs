@@ -17,17 +17,17 @@ namespace Jalvaro.Collections
 
             get
             {
-                object obj = null;
-                TryGetValue(name, out obj);
-                return obj;
+                object propertyValue = null;
+                TryGetValue(name, out propertyValue);
+                return propertyValue;
             }
         }
 
         public object Remove(string name)
         {
-            object obj = null;
-            TryRemove(name, out obj);
-            return obj;
+            object propertyValue = null;
+            TryRemove(name, out propertyValue);
+            return propertyValue;
         }
     }
 }

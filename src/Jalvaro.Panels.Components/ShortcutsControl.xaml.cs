@@ -36,8 +36,8 @@ namespace Jalvaro.UI {
 
         private IUIControlInfo uiControlInfo;
         private UIOrientation m_currentOrientation;
-        private double mature;
-        private double budding;
+        private double initialWidth;
+        private double initialHeight;
 
         private UniformGrid itemsControlUniformGrid;
 
@@ -51,8 +51,8 @@ namespace Jalvaro.UI {
 
         #region Constructor
         public ShortcutsControl() {
-            mature = Double.NaN;
-            budding = Double.NaN;
+            initialWidth = Double.NaN;
+            initialHeight = Double.NaN;
 
             mshortcuts = new ObservableCollection<UIShortcut>();
 
@@ -225,11 +225,11 @@ namespace Jalvaro.UI {
         }
 
         public double InitialWidth {
-            get { return mature; }
+            get { return initialWidth; }
         }
 
         public double InitialHeight {
-            get { return budding; }
+            get { return initialHeight; }
         }
 
         public ContentSize SupportedContentWidth {
@@ -644,8 +644,8 @@ namespace Jalvaro.UI {
 
         /// <summary>
         /// Recomputes the grid so buttons fill the panel's thickness and the other dimension grows
-        /// with the shortcut count. It also stores that other dimension in mature (width) or
-        /// budding (height), which the host reads through InitialWidth and InitialHeight. It always
+        /// with the shortcut count. It also stores that other dimension in initialWidth or
+        /// initialHeight, which the host reads through InitialWidth and InitialHeight. It always
         /// ends by asking the host to invalidate, so any change in the shortcut count must be
         /// followed by a call here.
         /// </summary>
@@ -681,26 +681,26 @@ namespace Jalvaro.UI {
 
                     // Width is the panel length less 2. The column count uses the full length.
                     // Example: length 100 with 48 px buttons gives 100 / 48 = 2 columns.
-                    mature = itemsControlUniformGrid.Width = length;
+                    initialWidth = itemsControlUniformGrid.Width = length;
                     itemsControlUniformGrid.Width -= 2;
                     itemsControlUniformGrid.Rows = 0;
                     // Integer division truncates to whole columns. A zero button width yields 0
                     // columns, which lets the grid pick its own column count instead of dividing
                     // by zero.
-                    itemsControlUniformGrid.Columns = (int)buttonWidth > 0 ? (int)mature / (int)buttonWidth : 0;
+                    itemsControlUniformGrid.Columns = (int)buttonWidth > 0 ? (int)initialWidth / (int)buttonWidth : 0;
 
                     if (0 == mshortcuts.Count) {
                         // With no shortcuts the tile keeps a fixed 40 px extent, 38 px after the 2
                         // px inset, so it never collapses to nothing.
-                        budding = itemsControlUniformGrid.Height = 40;
+                        initialHeight = itemsControlUniformGrid.Height = 40;
                         itemsControlUniformGrid.Height -= 2;
                     }
                     else {
                         // Example: length 100, button 48x40, 5 shortcuts gives Floor(100 / 48) = 2
                         // columns, Ceiling(5 / 2) = 3 rows, and a height of 3 * 40 = 120.
-                        double ColumnCount = Math.Floor(mature / buttonWidth);
+                        double ColumnCount = Math.Floor(initialWidth / buttonWidth);
                         double RowCount = Math.Ceiling((double)mshortcuts.Count / ColumnCount);
-                        budding = itemsControlUniformGrid.Height = RowCount * buttonHeight;
+                        initialHeight = itemsControlUniformGrid.Height = RowCount * buttonHeight;
                         itemsControlUniformGrid.Height -= 2;
                     }
                     break;
@@ -716,23 +716,23 @@ namespace Jalvaro.UI {
                         this.UpdateShellControl();
                     }
 
-                    budding = itemsControlUniformGrid.Height = length;
+                    initialHeight = itemsControlUniformGrid.Height = length;
                     itemsControlUniformGrid.Height -= 2;
                     // Rows are fixed from the panel thickness, and Columns = 0 lets the grid add
                     // columns as items are added.
-                    itemsControlUniformGrid.Rows = (int)buttonHeight > 0 ? (int)budding / (int)buttonHeight : 0;
+                    itemsControlUniformGrid.Rows = (int)buttonHeight > 0 ? (int)initialHeight / (int)buttonHeight : 0;
                     itemsControlUniformGrid.Columns = 0;
 
                     if (0 == mshortcuts.Count) {
-                        mature = itemsControlUniformGrid.Width = 40;
+                        initialWidth = itemsControlUniformGrid.Width = 40;
                         itemsControlUniformGrid.Width -= 2;
                     }
                     else {
                         // Example: height 100, button 40x48, 5 shortcuts gives Floor(100 / 48) = 2
                         // rows, Ceiling(5 / 2) = 3 columns, and a width of 3 * 40 = 120.
-                        double RowCount = Math.Floor(budding / buttonHeight);
+                        double RowCount = Math.Floor(initialHeight / buttonHeight);
                         double ColumnCount = Math.Ceiling((double)mshortcuts.Count / RowCount);
-                        mature = itemsControlUniformGrid.Width = ColumnCount * buttonWidth;
+                        initialWidth = itemsControlUniformGrid.Width = ColumnCount * buttonWidth;
                         itemsControlUniformGrid.Width -= 2;
                     }
                     break;

@@ -137,13 +137,13 @@ namespace Jalvaro.UI {
         private void ResizeButtonLine(Button button) {
             Grid contentGrid = FindVisualChild<Grid>(button);
             if (contentGrid != null) {
-                double barWidth = 8;
+                double barInset = 8;
 
-                var bh = button.DataContext as UIShortcut;
-                bool bForeground = bh != null ? bh.IsForeground : false;
+                var shortcut = button.DataContext as UIShortcut;
+                bool bForeground = shortcut != null ? shortcut.IsForeground : false;
 
                 if (button.IsMouseOver || bForeground) {
-                    barWidth = 0;
+                    barInset = 0;
                 }
 
                 Rectangle barTopRectangle = (Rectangle)contentGrid.FindName("innerBarTop");
@@ -152,12 +152,12 @@ namespace Jalvaro.UI {
                 UIOrientation orientation = uiControlInfo.ControlGroup.Layout.Orientation;
                 switch (orientation) {
                     case UIOrientation.Horizontal:
-                        barTopRectangle.Width = barBottomRectangle.Width = contentGrid.ActualWidth - barWidth;
+                        barTopRectangle.Width = barBottomRectangle.Width = contentGrid.ActualWidth - barInset;
                         barTopRectangle.Height = barBottomRectangle.Height = 2;
                         return;
                     case UIOrientation.Vertical:
                         barTopRectangle.Width = barBottomRectangle.Width = 2;
-                        barTopRectangle.Height = barBottomRectangle.Height = contentGrid.ActualHeight - barWidth;
+                        barTopRectangle.Height = barBottomRectangle.Height = contentGrid.ActualHeight - barInset;
                         return;
                 }
             }
@@ -472,7 +472,7 @@ namespace Jalvaro.UI {
         /// .lnk file path for pinned entries. There is no early exit, so with duplicates the last
         /// matching entry and its index win.
         /// </summary>
-        private UIShortcut FindShortcut(string processInfo, out int index, bool pinned = true) {
+        private UIShortcut FindShortcut(string fullPath, out int index, bool pinned = true) {
             UIShortcut shortcut = null;
             index = -1;
 
@@ -485,7 +485,7 @@ namespace Jalvaro.UI {
                 else {
                     path = shortcutIterator.FullPath;
                 }
-                if (0 == String.Compare(path, processInfo, StringComparison.OrdinalIgnoreCase)) {
+                if (0 == String.Compare(path, fullPath, StringComparison.OrdinalIgnoreCase)) {
                     shortcut = shortcutIterator;
                     index = i;
                 }

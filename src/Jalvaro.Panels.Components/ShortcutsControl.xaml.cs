@@ -278,13 +278,13 @@ namespace Jalvaro.UI {
 
             if (!this.CheckAccess()) {
                 this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.SendOrPostCallback(arg => {
-                    this.OnUIComponentEvent(publisher, (dynamic)eventEnum, (dynamic)data);
+                    this.OnUIComponentEvent(publisher, eventEnum, data);
                 }), null);
                 return;
             }
 
-            if ((dynamic)eventEnum is UIControlGroupEvent) {
-                switch ((UIControlGroupEvent)(dynamic)eventEnum) {
+            if (eventEnum is UIControlGroupEvent) {
+                switch ((UIControlGroupEvent)eventEnum) {
                     case UIControlGroupEvent.ResolutionChange:
                         ReadLayout();
                         return;
@@ -582,7 +582,7 @@ namespace Jalvaro.UI {
                 }
 
                 var listViewItem = (ListViewItem)listView.ItemContainerGenerator.ContainerFromIndex(index);
-                var button = (Button)FindVisualChild<Button>(listViewItem);
+                var button = FindVisualChild<Button>(listViewItem);
                 ResizeButtonLine(button);
 
                 index++;
@@ -636,7 +636,7 @@ namespace Jalvaro.UI {
         private void UpdateShellControl() {
             for (var i = 0; i < mshortcuts.Count; i++) {
                 var listViewItem = (ListViewItem)listView.ItemContainerGenerator.ContainerFromIndex(i);
-                var button = (Button)FindVisualChild<Button>(listViewItem);
+                var button = FindVisualChild<Button>(listViewItem);
                 button.Width = button.MinWidth = buttonWidth;
                 button.Height = button.MinHeight = buttonHeight;
             }
@@ -659,7 +659,7 @@ namespace Jalvaro.UI {
             if (mshortcuts.Count != 0 && 0.0 == buttonWidth) {
                 var listViewItem = (ListViewItem)listView.ItemContainerGenerator.ContainerFromIndex(0);
 
-                var button = (Button)FindVisualChild<Button>(listViewItem);
+                var button = FindVisualChild<Button>(listViewItem);
                 if (null != button) {
                     buttonWidth = button.ActualWidth;
                     buttonHeight = button.ActualHeight;
@@ -770,7 +770,7 @@ namespace Jalvaro.UI {
 
             for (var i = 0; i < mshortcuts.Count; i++) {
                 var listViewItem = (ListViewItem)listView.ItemContainerGenerator.ContainerFromIndex(i);
-                var button = (Button)FindVisualChild<Button>(listViewItem);
+                var button = FindVisualChild<Button>(listViewItem);
                 ResizeButtonLine(button);
 
                 // Errors from a missing container or template part are swallowed, so one button
@@ -872,7 +872,6 @@ namespace Jalvaro.UI {
                             shortcutNew.ResolvedFullPath = pathNew;
                             shortcutNew.FullPath = e.FullPath;
 
-                            bool fRunning = shortcutNew.IsRunning;
                             shortcutNew.Update();
                         }
                         break;

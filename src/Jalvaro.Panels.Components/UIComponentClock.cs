@@ -127,8 +127,8 @@ namespace Jalvaro.UI
 
                 // The small length bounds width and height for the compact layouts. The medium
                 // length is the upper width limit for the middle ones.
-                Double infoPosY = uiControlInfo.Components.GetContentLength(ContentSize.Small);
-                Double upperPosY = uiControlInfo.Components.GetContentLength(ContentSize.Medium);
+                Double smallLength = uiControlInfo.Components.GetContentLength(ContentSize.Small);
+                Double mediumLength = uiControlInfo.Components.GetContentLength(ContentSize.Medium);
 
                 Boolean onlyTime = false;
                 Boolean onlyDate = false;
@@ -144,9 +144,9 @@ namespace Jalvaro.UI
 
                 // Narrow tile: time alone when shorter than small, otherwise the weekday alone in
                 // a larger font.
-                if (ActualWidth <= infoPosY)
+                if (ActualWidth <= smallLength)
                 {
-                    if (ActualHeight < infoPosY)
+                    if (ActualHeight < smallLength)
                     {
                         onlyTime = true;
                     }
@@ -156,15 +156,15 @@ namespace Jalvaro.UI
                         dateTextBlock.FontSize = 12.0;
                     }
                 }
-                else if (ActualWidth <= upperPosY)
+                else if (ActualWidth <= mediumLength)
                 {
                     // Medium-width tile. A short tile shows time only. At exactly the small height
                     // the text is left-aligned on two lines. A taller tile gets larger fonts.
-                    if (ActualHeight < infoPosY)
+                    if (ActualHeight < smallLength)
                     {
                         onlyTime = true;
                     }
-                    else if (ActualHeight == infoPosY)
+                    else if (ActualHeight == smallLength)
                     {
                         hasSpacing = true;
                         textAlignment = HorizontalAlignment.Left;
@@ -188,7 +188,7 @@ namespace Jalvaro.UI
                     // Taller tiles let the Viewbox scale the text uniformly.
                     textAlignment = HorizontalAlignment.Left;
 
-                    if (ActualHeight == infoPosY)
+                    if (ActualHeight == smallLength)
                     {
                         timeTextBlock.FontSize = 29.0;
                         ampmTextBlock.FontSize = 22.0;
@@ -244,12 +244,12 @@ namespace Jalvaro.UI
 
         private void ClockControl_SizeChanged(Object sender, SizeChangedEventArgs args)
         {
-            Double infoPosY = uiControlInfo.Components.GetContentLength(ContentSize.Small);
-            Double upperPosY = uiControlInfo.Components.GetContentLength(ContentSize.Medium);
+            Double smallLength = uiControlInfo.Components.GetContentLength(ContentSize.Small);
+            Double mediumLength = uiControlInfo.Components.GetContentLength(ContentSize.Medium);
 
             // Tiles shorter than small and wider than medium get the single-line view. All others
             // get the multi-line one. Update then redraws for the new size.
-            if ((args.NewSize.Height < infoPosY) && (args.NewSize.Width > upperPosY))
+            if ((args.NewSize.Height < smallLength) && (args.NewSize.Width > mediumLength))
             {
                 mediumView.Visibility = Visibility.Collapsed;
                 initialView.Visibility = Visibility.Visible;

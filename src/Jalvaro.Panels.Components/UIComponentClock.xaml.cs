@@ -38,38 +38,37 @@ namespace Jalvaro.UI
         [DebuggerNonUserCode]
         void IComponentConnector.Connect(Int32 connectionId, Object target)
         {
-            Int32 num = connectionId;
-            if (num == 1)
+            if (connectionId == 1)
             {
                 initialView = (Grid)target;
                 return;
             }
-            if (num == 2)
+            if (connectionId == 2)
             {
                 dateTimeTextBlock = (TextBlock)target;
                 return;
             }
-            if (num == 3)
+            if (connectionId == 3)
             {
                 mediumView = (Grid)target;
                 return;
             }
-            if (num == 4)
+            if (connectionId == 4)
             {
                 ViewBox = (Viewbox)target;
                 return;
             }
-            if (num == 5)
+            if (connectionId == 5)
             {
                 timeTextBlock = (TextBlock)target;
                 return;
             }
-            if (num == 6)
+            if (connectionId == 6)
             {
                 ampmTextBlock = (TextBlock)target;
                 return;
             }
-            if (num != 7)
+            if (connectionId != 7)
             {
                 _contentLoaded = true;
                 return;

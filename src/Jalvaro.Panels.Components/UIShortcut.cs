@@ -392,7 +392,7 @@ namespace Jalvaro.UI
 			// window's close button, so each application may still prompt or refuse without
 			// blocking this thread until its prompt is answered.
 			foreach (IntPtr item in runningInstances.Keys)
-				User32.PostMessage(item, 0x0112, (IntPtr)0xF060, IntPtr.Zero);
+				User32.PostMessage(item, User32.WM_SYSCOMMAND, (IntPtr)0xF060, IntPtr.Zero);
 		}
 		#endregion ContextMenu Actions
 	}

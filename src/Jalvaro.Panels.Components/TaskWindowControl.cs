@@ -25,7 +25,7 @@ namespace Jalvaro.UI
 		public static readonly double TopAndLeftWide = 28.0;
 
 		private Jalvaro.UI.IUIControlInfo controlInfo;
-		private Jalvaro.UI.IWindowInformation windowInful;
+		private Jalvaro.UI.IWindowInformation windowInformation;
 		private Jalvaro.UI.RemoteWindowInput remoteWindowInput;
 		private System.Windows.Media.Animation.DoubleAnimation topVisibilityAnimation;
 		private System.Windows.Media.Animation.DoubleAnimation controlHeightAnimation;
@@ -47,7 +47,7 @@ namespace Jalvaro.UI
 		{
 			get
 			{
-				return this.windowInful.Handle;
+				return this.windowInformation.Handle;
 			}
 		}
 
@@ -116,7 +116,7 @@ namespace Jalvaro.UI
 			}
 		}
 		
-		public TaskWindowControl(Jalvaro.UI.IUIControlInfo controlInfo, Jalvaro.UI.IWindowInformation windowInforamation)
+		public TaskWindowControl(Jalvaro.UI.IUIControlInfo controlInfo, Jalvaro.UI.IWindowInformation windowInformation)
 		{
 			// Construction fails with an exception unless the assembly check passes.
 			if (!Sign.IsMatch(Assembly.GetExecutingAssembly(), null))
@@ -125,7 +125,7 @@ namespace Jalvaro.UI
 			}
 
 			this.controlInfo = controlInfo;
-			this.windowInful = windowInforamation;
+			this.windowInformation = windowInformation;
 			
 			InitializeComponent();
 
@@ -176,13 +176,13 @@ namespace Jalvaro.UI
 		{
 			base.OnInitialized(e);
 			// An empty or null title falls back to the process name.
-			this.taskWindowsTop.titleTextBlock.Text = (string.IsNullOrEmpty(this.windowInful.Title) == false) ? this.windowInful.Title : this.windowInful.ProcessInfo.Process.ProcessName;
+			this.taskWindowsTop.titleTextBlock.Text = (string.IsNullOrEmpty(this.windowInformation.Title) == false) ? this.windowInformation.Title : this.windowInformation.ProcessInfo.Process.ProcessName;
 			ValidateVisibility();
 			nint hIcon = IntPtr.Zero;
 			// Failures while fetching the icon are ignored, and the tile shows no icon.
 			try
 			{
-				hIcon = Native.Shell.GetIcon(this.windowInful.ProcessInfo.FullPath, true);
+				hIcon = Native.Shell.GetIcon(this.windowInformation.ProcessInfo.FullPath, true);
 				if (IntPtr.Zero != hIcon)
 				{
 					this.taskWindowsTop.processIconImage.Source = Imaging.CreateBitmapSourceFromHIcon(hIcon, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
@@ -216,9 +216,9 @@ namespace Jalvaro.UI
 			ResetInputPanel(false);
 			// The thumbnail starts rendering only once the control is loaded and the handle is
 			// assigned.
-			this.thumbnail.Target = this.windowInful.Handle;
+			this.thumbnail.Target = this.windowInformation.Handle;
 
-			if (this.windowInful.Handle == Native.User32.GetForegroundWindow())
+			if (this.windowInformation.Handle == Native.User32.GetForegroundWindow())
 			{
 				this.IsForeground = true;
 			}
@@ -233,7 +233,7 @@ namespace Jalvaro.UI
 		
 		public void Refresh()
 		{
-			this.taskWindowsTop.titleTextBlock.Text = (string.IsNullOrEmpty(this.windowInful.Title) == false) ? this.windowInful.Title : this.windowInful.ProcessInfo.Process.ProcessName;
+			this.taskWindowsTop.titleTextBlock.Text = (string.IsNullOrEmpty(this.windowInformation.Title) == false) ? this.windowInformation.Title : this.windowInformation.ProcessInfo.Process.ProcessName;
 			ValidateVisibility();
 			this.thumbnail.Refresh();
 		}
@@ -300,7 +300,7 @@ namespace Jalvaro.UI
 				if (null == this.remoteWindowInput)
 				{
 					this.remoteWindowInput = new Jalvaro.UI.RemoteWindowInput(this);
-					this.remoteWindowInput.Hwnd = this.windowInful.Handle;
+					this.remoteWindowInput.Hwnd = this.windowInformation.Handle;
 					this.PreviewMouseLeftButtonDown -= this.TaskWindowControl_PreviewMouseLeftButtonDown;
 					this.MouseLeftButtonUp -= this.TaskWindowControl_MouseLeftButtonUp;
 					this.MouseDoubleClick -= this.TaskWindowControl_MouseDoubleClick;
@@ -341,7 +341,7 @@ namespace Jalvaro.UI
 
 		public void OnClose(object sender, RoutedEventArgs e)
 		{
-			Native.User32.PostMessage(this.windowInful.Handle, 274, new IntPtr(61536), IntPtr.Zero);
+			Native.User32.PostMessage(this.windowInformation.Handle, 274, new IntPtr(61536), IntPtr.Zero);
 		}
 		
 		private void TaskWindowControl_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
@@ -373,12 +373,12 @@ namespace Jalvaro.UI
 		{
 			try
 			{
-				string processFilePath = this.windowInful.ProcessInfo.Process.StartInfo.FileName;
+				string processFilePath = this.windowInformation.ProcessInfo.Process.StartInfo.FileName;
 				if (string.IsNullOrEmpty(processFilePath))
 				{
 					try
 					{
-						processFilePath = this.windowInful.ProcessInfo.Process.MainModule.FileName;
+						processFilePath = this.windowInformation.ProcessInfo.Process.MainModule.FileName;
 					}
 					catch
 					{
@@ -389,7 +389,7 @@ namespace Jalvaro.UI
 					string arguments = string.Empty;
 					try
 					{
-						string key = "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + this.windowInful.ProcessInfo.Process.Id;
+						string key = "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + this.windowInformation.ProcessInfo.Process.Id;
 						using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(key))
 						using (ManagementObjectCollection commandLine = searcher.Get())
 						{
@@ -442,11 +442,11 @@ namespace Jalvaro.UI
 						// gets another, and any other window is brought to the front.
 						if (Native.User32.IsIconic(this.thumbnail.Target))
 						{
-							Native.User32.SendMessage(this.windowInful.Handle, 274, new IntPtr(61728), IntPtr.Zero);
+							Native.User32.SendMessage(this.windowInformation.Handle, 274, new IntPtr(61728), IntPtr.Zero);
 						}
 						else if (this.clickedActive)
 						{
-							Native.User32.SendMessage(this.windowInful.Handle, 274, new System.IntPtr(61472), IntPtr.Zero);
+							Native.User32.SendMessage(this.windowInformation.Handle, 274, new System.IntPtr(61472), IntPtr.Zero);
 						}
 						else
 						{
@@ -469,11 +469,11 @@ namespace Jalvaro.UI
 					// maximized.
 					if (Native.User32.IsZoomed(this.thumbnail.Target))
 					{
-						Native.User32.SendMessage(this.windowInful.Handle, 274, new System.IntPtr(61728), IntPtr.Zero);
+						Native.User32.SendMessage(this.windowInformation.Handle, 274, new System.IntPtr(61728), IntPtr.Zero);
 					}
 					else
 					{
-						Native.User32.SendMessage(this.windowInful.Handle, 274, new System.IntPtr(61488), IntPtr.Zero);
+						Native.User32.SendMessage(this.windowInformation.Handle, 274, new System.IntPtr(61488), IntPtr.Zero);
 					}
 				}
 			}

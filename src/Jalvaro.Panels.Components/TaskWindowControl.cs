@@ -39,7 +39,7 @@ namespace Jalvaro.UI
 		/// button-up would be too late, because the click may have changed the foreground.
 		/// </summary>
 		private bool clickedActive;
-		private bool foregroundWindow;
+		private bool isForeground;
 		private System.DateTime clickTime;
 		private System.Windows.Point clickPoint;
 		
@@ -55,14 +55,14 @@ namespace Jalvaro.UI
 		{
 			get
 			{
-				return foregroundWindow;
+				return isForeground;
 			}
 			set
 			{
 				// Redraws only on a real change, because ResetControlChrome can start animations.
-				if (value != foregroundWindow)
+				if (value != isForeground)
 				{
-					foregroundWindow = value;
+					isForeground = value;
 					ResetControlChrome();
 				}
 			}
@@ -358,7 +358,7 @@ namespace Jalvaro.UI
 		{
 			this.multiClick = false;
 			// Captured on button-down, for the reason noted on the field.
-			this.clickedActive = this.foregroundWindow;
+			this.clickedActive = this.isForeground;
 			this.clickTime = System.DateTime.Now;
 			// Stored in screen coordinates so the release can be compared even if the control has
 			// moved.
@@ -369,7 +369,7 @@ namespace Jalvaro.UI
 		/// Starts another copy of the window's program. The path comes from the start info, or else
 		/// from the main module. Any failure is ignored.
 		/// </summary>
-		private void Filed()
+		private void StartNewCopy()
 		{
 			try
 			{
@@ -389,13 +389,13 @@ namespace Jalvaro.UI
 					string arguments = string.Empty;
 					try
 					{
-						string key = "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + this.windowInformation.ProcessInfo.Process.Id;
-						using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(key))
-						using (ManagementObjectCollection commandLine = searcher.Get())
+						string query = "SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + this.windowInformation.ProcessInfo.Process.Id;
+						using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+						using (ManagementObjectCollection results = searcher.Get())
 						{
-							if (commandLine.Count != 0)
+							if (results.Count != 0)
 							{
-								using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = commandLine.GetEnumerator())
+								using (ManagementObjectCollection.ManagementObjectEnumerator enumerator = results.GetEnumerator())
 								{
 									enumerator.MoveNext();
 									arguments = enumerator.Current["CommandLine"] as string;
@@ -425,7 +425,7 @@ namespace Jalvaro.UI
 			{
 				if ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != ModifierKeys.None)
 				{
-					Filed();
+					StartNewCopy();
 					return;
 				}
 				System.Windows.Point position = this.PointToScreen(Mouse.GetPosition(this));

@@ -341,7 +341,7 @@ namespace Jalvaro.UI
 
 		public void OnClose(object sender, RoutedEventArgs e)
 		{
-			Native.User32.PostMessage(this.windowInformation.Handle, 274, new IntPtr(61536), IntPtr.Zero);
+			Native.User32.PostMessage(this.windowInformation.Handle, Native.User32.WM_SYSCOMMAND, new IntPtr(61536), IntPtr.Zero);
 		}
 		
 		private void TaskWindowControl_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
@@ -442,11 +442,11 @@ namespace Jalvaro.UI
 						// gets another, and any other window is brought to the front.
 						if (Native.User32.IsIconic(this.thumbnail.Target))
 						{
-							Native.User32.SendMessage(this.windowInformation.Handle, 274, new IntPtr(61728), IntPtr.Zero);
+							Native.User32.SendMessage(this.windowInformation.Handle, Native.User32.WM_SYSCOMMAND, new IntPtr(61728), IntPtr.Zero);
 						}
 						else if (this.clickedActive)
 						{
-							Native.User32.SendMessage(this.windowInformation.Handle, 274, new System.IntPtr(61472), IntPtr.Zero);
+							Native.User32.SendMessage(this.windowInformation.Handle, Native.User32.WM_SYSCOMMAND, new System.IntPtr(Native.User32.SC_MINIMIZE), IntPtr.Zero);
 						}
 						else
 						{
@@ -469,11 +469,11 @@ namespace Jalvaro.UI
 					// maximized.
 					if (Native.User32.IsZoomed(this.thumbnail.Target))
 					{
-						Native.User32.SendMessage(this.windowInformation.Handle, 274, new System.IntPtr(61728), IntPtr.Zero);
+						Native.User32.SendMessage(this.windowInformation.Handle, Native.User32.WM_SYSCOMMAND, new System.IntPtr(61728), IntPtr.Zero);
 					}
 					else
 					{
-						Native.User32.SendMessage(this.windowInformation.Handle, 274, new System.IntPtr(61488), IntPtr.Zero);
+						Native.User32.SendMessage(this.windowInformation.Handle, Native.User32.WM_SYSCOMMAND, new System.IntPtr(Native.User32.SC_MAXIMIZE), IntPtr.Zero);
 					}
 				}
 			}

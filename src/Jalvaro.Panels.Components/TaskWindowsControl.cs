@@ -16,8 +16,8 @@ namespace Jalvaro.UI
 		private IUIControlInfo controlInfo;
 		private double widthSize;
 		private double heightSize;
-		private System.IntPtr settingHwnd;
-		private bool loadedEvent;
+		private System.IntPtr hostHwnd;
+		private bool windowMonitorBound;
 
 		public TaskWindowsControl()
 		{
@@ -42,13 +42,13 @@ namespace Jalvaro.UI
 			var hwndSource = System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
 			// Stores the handle of the host window. This needs the control to be in a visual tree,
 			// which is why it happens in Loaded and not in the constructor.
-			this.settingHwnd = hwndSource.Handle;
+			this.hostHwnd = hwndSource.Handle;
 
 			OnLayoutChange(this.controlInfo.ControlGroup.Layout);
 
 			// Subscribes to window events only after the layout is known. The flag prevents a
 			// double subscription when Show follows.
-			LoadedEvent(true);
+			BindWindowMonitor(true);
 		}
 		
 		public object Data
@@ -192,19 +192,19 @@ namespace Jalvaro.UI
 			}
 		}
 
-		private void LoadedEvent(bool bind)
+		private void BindWindowMonitor(bool bind)
 		{
 			if (bind)
 			{
-				if (!loadedEvent)
+				if (!windowMonitorBound)
 				{
-					loadedEvent = true;
+					windowMonitorBound = true;
 					WindowMonitor.Events += WindowMonitor_WindowEvents;
 				}
 			}
 			else
 			{
-				loadedEvent = false;
+				windowMonitorBound = false;
 				WindowMonitor.Events -= WindowMonitor_WindowEvents;
 			}
 		}
@@ -213,11 +213,11 @@ namespace Jalvaro.UI
 		{
 			if (visibility)
 			{
-				LoadedEvent(true);
+				BindWindowMonitor(true);
 			}
 			else
 			{
-				LoadedEvent(false);
+				BindWindowMonitor(false);
 			}
 			foreach (Jalvaro.UI.TaskWindowControl taskWindowControl in this.wrapPanel.Children)
 			{
@@ -294,9 +294,9 @@ namespace Jalvaro.UI
 		/// Callback that the thumbnail uses to limit its size. Windows more than 2.2 times taller
 		/// than wide, or wider than tall, are shown as squares.
 		/// </summary>
-		private void AvailableSize(System.IntPtr hwnd, ref System.Windows.Size size, out bool ratio)
+		private void AvailableSize(System.IntPtr hwnd, ref System.Windows.Size size, out bool makeActualAvailable)
 		{
-			ratio = false;
+			makeActualAvailable = false;
 			double length = this.controlInfo.Components.GetContentLength(this.controlInfo.ControlGroup.Layout.Thickness);
 			Native.User32.RECT lpRect;
 			Native.User32.GetWindowRect(hwnd, out lpRect);
@@ -368,7 +368,7 @@ namespace Jalvaro.UI
 				taskWindowControl = new Jalvaro.UI.TaskWindowControl(this.controlInfo, windowInformation);
 				taskWindowControl.thumbnail.AvailableSize = AvailableSize;
 				// Any change in a child's size recomputes the group length.
-				taskWindowControl.SizeChanged += TasktWindowControl_SizeChanged;
+				taskWindowControl.SizeChanged += TaskWindowControl_SizeChanged;
 				this.wrapPanel.Children.Add(taskWindowControl);
 			}
 			catch
@@ -376,7 +376,7 @@ namespace Jalvaro.UI
 			}
 		}
 
-		private void TasktWindowControl_SizeChanged(object sender, SizeChangedEventArgs e)
+		private void TaskWindowControl_SizeChanged(object sender, SizeChangedEventArgs e)
 		{
 			OnLayoutChange(this.controlInfo.ControlGroup.Layout);
 		}
@@ -387,7 +387,7 @@ namespace Jalvaro.UI
 			{
 				if (hwnd == contrl.Hwnd)
 				{
-					contrl.SizeChanged -= TasktWindowControl_SizeChanged;
+					contrl.SizeChanged -= TaskWindowControl_SizeChanged;
 					// Returns right after removing the child, because the collection changed and
 					// the loop cannot go on.
 					this.wrapPanel.Children.Remove(contrl);
@@ -443,7 +443,7 @@ namespace Jalvaro.UI
 
 		public void Dispose()
 		{
-			this.LoadedEvent(false);
+			this.BindWindowMonitor(false);
 			this.controlInfo.Components.Events -= Components_Events;
 			foreach (Jalvaro.UI.TaskWindowControl taskWindowControl in this.wrapPanel.Children)
 			{

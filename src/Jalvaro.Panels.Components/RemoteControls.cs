@@ -207,10 +207,10 @@ namespace Jalvaro.UI
         /// allotment is used until ActualWidth or ActualHeight reaches it. After that it is clamped
         /// to the smaller value, for example Math.Min(200, 180) gives 180.
         /// </summary>
-        protected virtual void OnAvailableSize(IntPtr hwnd, ref System.Windows.Size size, out bool makeAcutalAvaialable)
+        protected virtual void OnAvailableSize(IntPtr hwnd, ref System.Windows.Size size, out bool makeActualAvailable)
         {
             // 使用可能なサイズは初回のみ効くようにする
-            makeAcutalAvaialable = false;
+            makeActualAvailable = false;
 
             // A changed allotment starts the first-layout phase again.
             if (CheckAvailableLongSideSize())
@@ -502,7 +502,7 @@ namespace Jalvaro.UI
                     if (0 == string.Compare(window.Title, m_CaptureTitle) &&
                         0 == string.Compare(window.ClassName, m_ClassName))
                     {
-                        Dispatcher.BeginInvoke(Windows.Threading.DispatcherPriority.Normal, new Threading.SendOrPostCallback((param0) => SetSource(owner)), null);
+                        Dispatcher.BeginInvoke(Windows.Threading.DispatcherPriority.Normal, new Threading.SendOrPostCallback((state) => SetSource(owner)), null);
                     }
                     break;
                 case WindowAction.ClosedWindow:
@@ -511,7 +511,7 @@ namespace Jalvaro.UI
                         0 == string.Compare(window.Title, m_CaptureTitle) &&
                         0 == string.Compare(window.ClassName, m_ClassName))
                     {
-                        Dispatcher.BeginInvoke(Windows.Threading.DispatcherPriority.Normal, new Threading.SendOrPostCallback((param0) => SetSource(IntPtr.Zero)), null);
+                        Dispatcher.BeginInvoke(Windows.Threading.DispatcherPriority.Normal, new Threading.SendOrPostCallback((state) => SetSource(IntPtr.Zero)), null);
                     }
                     break;
             }
@@ -587,9 +587,9 @@ namespace Jalvaro.UI
         /// <summary>
         /// Calls the base layout without changing it.
         /// </summary>
-        protected override void OnAvailableSize(IntPtr hwnd, ref System.Windows.Size size, out bool makeAcutalAvaialable)
+        protected override void OnAvailableSize(IntPtr hwnd, ref System.Windows.Size size, out bool makeActualAvailable)
         {
-            base.OnAvailableSize(hwnd, ref size, out makeAcutalAvaialable);
+            base.OnAvailableSize(hwnd, ref size, out makeActualAvailable);
         }
     }
 

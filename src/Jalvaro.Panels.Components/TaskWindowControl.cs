@@ -43,7 +43,7 @@ namespace Jalvaro.UI
 		private System.DateTime clickTime;
 		private System.Windows.Point clickPoint;
 		
-		public nint Hwnd
+		public IntPtr Hwnd
 		{
 			get
 			{
@@ -85,7 +85,7 @@ namespace Jalvaro.UI
 			}
 			set
 			{
-				bool target = (System.Windows.Visibility.Visible == value ? true : false);
+				bool target = System.Windows.Visibility.Visible == value;
 				// Returns early when there is no change, so an animation already running is not
 				// restarted from its current height.
 				if (target == this.taskWindowsTop.IsEnabled)
@@ -178,7 +178,7 @@ namespace Jalvaro.UI
 			// An empty or null title falls back to the process name.
 			this.taskWindowsTop.titleTextBlock.Text = (string.IsNullOrEmpty(this.windowInformation.Title) == false) ? this.windowInformation.Title : this.windowInformation.ProcessInfo.Process.ProcessName;
 			ValidateVisibility();
-			nint hIcon = IntPtr.Zero;
+			IntPtr hIcon = IntPtr.Zero;
 			// Failures while fetching the icon are ignored, and the tile shows no icon.
 			try
 			{

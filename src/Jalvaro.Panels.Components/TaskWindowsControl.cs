@@ -403,7 +403,7 @@ namespace Jalvaro.UI
 			foreach (Jalvaro.UI.TaskWindowControl contrl in this.wrapPanel.Children)
 			{
 				// Exactly one child, or none, is marked as being in front.
-				contrl.IsForeground = (hwnd == contrl.Hwnd) ? true : false;
+				contrl.IsForeground = (hwnd == contrl.Hwnd);
 			}
 		}
 		

@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using Microsoft.CSharp.RuntimeBinder;
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Input;

@@ -38,7 +38,6 @@ namespace Jalvaro.UI
 		private void TaskWindowsControl_Loaded(object sender, System.Windows.RoutedEventArgs e)
 		{
 			this.Loaded -= TaskWindowsControl_Loaded;
-			var window = System.Windows.Window.GetWindow(this);
 			var hwndSource = System.Windows.PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
 			// Stores the handle of the host window. This needs the control to be in a visual tree,
 			// which is why it happens in Loaded and not in the constructor.

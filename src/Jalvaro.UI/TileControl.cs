@@ -58,7 +58,7 @@ namespace Jalvaro.UI
         private DoubleAnimation heightAnimationUp = null;
         private DoubleAnimation heightAnimationDown = null;
 
-        private bool hasContextMenu = false;
+        private bool menusPinned = false;
         private ContentControl contentControl = null;
 
         private IUIControl uiControl = null;
@@ -132,8 +132,8 @@ namespace Jalvaro.UI
 
             // top
             this.tileTop.Initialize(this);
-            // The strips start disabled. ShowHide and ShowHideCHM use IsEnabled as their visible
-            // state, so this also means the menus start hidden.
+            // The strips start disabled. LeftMenuVisibility and TopMenuVisibility use IsEnabled as
+            // their visible state, so this also means the menus start hidden.
             this.tileTop.IsEnabled = false;
 
             // left
@@ -251,7 +251,7 @@ namespace Jalvaro.UI
             double initialWidth = uiControl.InitialWidth;
 
             // horizontal layout - add spacing
-            if (Visibility.Visible == ShowHide && this.ControlInfo.ControlGroup.Layout.Orientation == UIOrientation.Horizontal)
+            if (Visibility.Visible == LeftMenuVisibility && this.ControlInfo.ControlGroup.Layout.Orientation == UIOrientation.Horizontal)
             {
                 initialWidth += spacing;
             }
@@ -272,7 +272,7 @@ namespace Jalvaro.UI
             double initialHeight = uiControl.InitialHeight;
 
             // vertical layout - add spacing
-            if (Visibility.Visible == this.ShowHideCHM
+            if (Visibility.Visible == this.TopMenuVisibility
                 && UIOrientation.Vertical == this.ControlInfo.ControlGroup.Layout.Orientation)
             {
                 initialHeight += spacing;
@@ -467,7 +467,7 @@ namespace Jalvaro.UI
         // auto-collapse menus timer
         private void AutoCollapse(object sender, EventArgs e)
         {
-            ShowHide = Visibility.Collapsed;
+            LeftMenuVisibility = Visibility.Collapsed;
         }
 
         /// <summary>
@@ -479,31 +479,31 @@ namespace Jalvaro.UI
         {
             if (visible == Visibility.Visible)
             {
-                if (!hasContextMenu)
+                if (!menusPinned)
                 {
-                    hasContextMenu = true;
+                    menusPinned = true;
                 }
                 else
                 {
-                    hasContextMenu = false;
+                    menusPinned = false;
                     TopLeftMenusVisibility = Visibility.Collapsed;
                 }
             }
             else
             {
-                if (hasContextMenu)
+                if (menusPinned)
                 {
-                    hasContextMenu = false;
+                    menusPinned = false;
                 }
                 else
                 {
-                    hasContextMenu = true;
+                    menusPinned = true;
                     TopLeftMenusVisibility = Visibility.Visible;
                 }
             }
 
             // whenever we show/hide menus, refresh auto-collapse timer
-            if (hasContextMenu)
+            if (menusPinned)
             {
                 autoCollapseTimer.Start();
             }
@@ -583,11 +583,11 @@ namespace Jalvaro.UI
             if (!ControlInfo.ControlGroup.IsLocked)
             {
                 // pop topLeft always if we are in 'pinned mode'
-                if (hasContextMenu)
+                if (menusPinned)
                 {
                     autoCollapseTimer.Stop();
 
-                    ShowHide = Visibility.Visible;
+                    LeftMenuVisibility = Visibility.Visible;
 
                     autoCollapseTimer.Interval = TimeSpan.FromSeconds(10);
                     autoCollapseTimer.Start();
@@ -605,7 +605,7 @@ namespace Jalvaro.UI
         /// </summary>
         private void TileMouseLeave(object sender, MouseEventArgs e)
         {
-            if (!hasContextMenu && !sizeContextMenu.IsOpen)
+            if (!menusPinned && !sizeContextMenu.IsOpen)
             {
                 TopLeftMenusVisibility = Visibility.Collapsed;
             }
@@ -819,7 +819,7 @@ namespace Jalvaro.UI
                 this.tempSettingsWidth = this.currentWidth;
 
                 // The left strip's spacing is added only while it is actually shown.
-                double minWidth = this.minWidth + (Visibility.Visible == this.ShowHide ? this.spacing : 0);
+                double minWidth = this.minWidth + (Visibility.Visible == this.LeftMenuVisibility ? this.spacing : 0);
 
                 if (resizeToWidth < minWidth)
                 {
@@ -889,7 +889,7 @@ namespace Jalvaro.UI
             {
                 this.tempSettingsHeight = this.currentHeight;
 
-                double minHeight = this.minHeight + (Visibility.Visible == this.ShowHideCHM ? this.spacing : 0);
+                double minHeight = this.minHeight + (Visibility.Visible == this.TopMenuVisibility ? this.spacing : 0);
 
                 if (resizeTo < minHeight)
                 {
@@ -925,8 +925,8 @@ namespace Jalvaro.UI
                 if (this.visible != value)
                 {
                     this.visible = value;
-                    this.ShowHide = value;
-                    this.ShowHideCHM = value;
+                    this.LeftMenuVisibility = value;
+                    this.TopMenuVisibility = value;
                 }
             }
         }

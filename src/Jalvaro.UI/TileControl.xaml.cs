@@ -13,7 +13,7 @@ namespace Jalvaro.UI
         /// Visibility of the left strip, whose IsEnabled is the state. Showing it widens the tile
         /// by spacing, and hiding it restores the width kept when it was shown.
         /// </summary>
-        private Visibility ShowHide
+        private Visibility LeftMenuVisibility
         {
             get
             {
@@ -69,10 +69,10 @@ namespace Jalvaro.UI
         }
 
         /// <summary>
-        /// Visibility of the top strip. It behaves like ShowHide on the height axis, and hiding it
-        /// also re-applies the width.
+        /// Visibility of the top strip. It behaves like LeftMenuVisibility on the height axis, and
+        /// hiding it also re-applies the width.
         /// </summary>
-        private Visibility ShowHideCHM
+        private Visibility TopMenuVisibility
         {
             get
             {

@@ -24,7 +24,7 @@ namespace Jalvaro.UI
             {
                 bool enable = (Visibility.Visible == value);
 
-                if (enable != (bool)this.tileLeft.IsEnabled)
+                if (enable != this.tileLeft.IsEnabled)
                 {
                     this.tileLeft.IsEnabled = enable;
 
@@ -56,7 +56,7 @@ namespace Jalvaro.UI
                         this.autoCollapseTimer.Stop();
 
                         widthAnimationDown.From = new double?(this.tileLeft.Width);
-                        widthAnimationDown.To = new double?((double)0);
+                        widthAnimationDown.To = new double?(0);
 
                         this.tileLeft.BeginAnimation(TileControl.WidthProperty, widthAnimationDown);
                     }
@@ -83,7 +83,7 @@ namespace Jalvaro.UI
             {
                 bool enable = (Visibility.Visible == value);
 
-                if (enable != (bool)this.tileTop.IsEnabled)
+                if (enable != this.tileTop.IsEnabled)
                 {
                     // only one size supported in both directions - nothing to choose from
                     if (enable)
@@ -115,7 +115,7 @@ namespace Jalvaro.UI
                         this.currentHeight = this.tempSettingsHeight;
 
                         heightAnimationDown.From = new double?(this.tileTop.Height);
-                        heightAnimationDown.To = new double?((double)0);
+                        heightAnimationDown.To = new double?(0);
 
                         this.tileTop.BeginAnimation(TileControl.HeightProperty, heightAnimationDown);
                         this.AnimateResize(false);

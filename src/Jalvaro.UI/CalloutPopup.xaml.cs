@@ -100,8 +100,6 @@ namespace Jalvaro.UI
 
                 PointCollection p = new PointCollection();
 
-                CustomPopupPlacement placemenet1;
-
                 Point pt = new Point();
                 if (Orientation == UIOrientation.Horizontal)
                 {
@@ -176,11 +174,10 @@ namespace Jalvaro.UI
 
                 // Both entries use the same offset and differ only in which axis WPF shifts along
                 // when the popup would go off screen.
-                placemenet1 = new CustomPopupPlacement(pt, PopupPrimaryAxis.Vertical);
-                CustomPopupPlacement placemenet2 = new CustomPopupPlacement(pt, PopupPrimaryAxis.Horizontal);
+                CustomPopupPlacement verticalPlacement = new CustomPopupPlacement(pt, PopupPrimaryAxis.Vertical);
+                CustomPopupPlacement horizontalPlacement = new CustomPopupPlacement(pt, PopupPrimaryAxis.Horizontal);
 
-                CustomPopupPlacement[] ttplaces = new[] { placemenet1, placemenet2 };
-                return ttplaces;
+                return new[] { verticalPlacement, horizontalPlacement };
             };
 
             // Created after the callback is attached. The callback reads the field only at

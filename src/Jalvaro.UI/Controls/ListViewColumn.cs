@@ -108,21 +108,20 @@ namespace Jalvaro.UI.Controls
                                                             delegate(DependencyObject sender, DependencyPropertyChangedEventArgs e)
                                                             {
                                                                 // The callback runs on whatever object BindingPath
-                                                                // is set on, so view is non-null only when that
+                                                                // is set on, so column is non-null only when that
                                                                 // object is a ListViewColumn.
-                                                                var view = sender as ListViewColumn;
+                                                                var column = sender as ListViewColumn;
 
                                                                 var cellTpl = new FrameworkElementFactory(typeof(Label));
 
-                                                                e.NewValue.ToString();
-                                                                var converter = new System.Windows.Data.Binding(e.NewValue.ToString());
+                                                                var binding = new System.Windows.Data.Binding(e.NewValue.ToString());
                                                                 // The negative margin and padding pull the cell 5
                                                                 // and 2 pixels into its neighbours on each side, so
                                                                 // the 1-pixel border sits close to the column edges.
                                                                 cellTpl.SetValue(FrameworkElement.MarginProperty, new Thickness(-5, 0, -5, 0));
                                                                 cellTpl.SetValue(Control.PaddingProperty, new Thickness(-2, 0, -2, 0));
                                                                 cellTpl.SetValue(Control.BorderThicknessProperty, new Thickness(1));
-                                                                cellTpl.SetBinding(ContentControl.ContentProperty, converter);
+                                                                cellTpl.SetBinding(ContentControl.ContentProperty, binding);
 
                                                                 // The template is rebuilt each time BindingPath
                                                                 // changes, and the latest one replaces any
@@ -132,7 +131,7 @@ namespace Jalvaro.UI.Controls
                                                                 // equals the old one, so setting BindingPath to an
                                                                 // empty string never builds a template, because an
                                                                 // empty string is the default.
-                                                                view.CellTemplate = new DataTemplate { VisualTree = cellTpl };
+                                                                column.CellTemplate = new DataTemplate { VisualTree = cellTpl };
                                                             }
                                                             ));
         }

@@ -8,7 +8,7 @@ namespace Jalvaro.UI {
     /// at load when unchecked.
     /// </summary>
     public class LinkButton : CheckBox {
-        private System.Windows.Media.Geometry data;
+        private System.Windows.Media.Geometry uncheckedIconData;
         public static readonly DependencyProperty IconDataProperty = DependencyProperty.Register(@"IconData", typeof(Geometry), typeof(LinkButton));
         public static readonly DependencyProperty IconDataCheckedProperty = DependencyProperty.Register(@"IconDataChecked", typeof(Geometry), typeof(LinkButton), new FrameworkPropertyMetadata(null, OnIconDataCheckedPropertyChanged));
         public static readonly DependencyProperty ForegroundCheckedProperty = DependencyProperty.Register(@"ForegroundChecked", typeof(Brush), typeof(LinkButton), new FrameworkPropertyMetadata(null, OnForegroundCheckedPropertyChanged));
@@ -34,30 +34,30 @@ namespace Jalvaro.UI {
             this.Loaded -= LinkButton_Loaded;
             // Captures the unchecked icon before any swap, because IconData itself is overwritten
             // while checked.
-            data = (Geometry) GetValue(IconDataProperty);            
+            uncheckedIconData = (Geometry) GetValue(IconDataProperty);            
             // A null IsChecked (indeterminate) is treated as unchecked.
             if (this.IsChecked ?? false) {
-                this.Checked_Click(null, null);
+                this.LinkButton_Checked(null, null);
             }
             else {
-                this.Unchecked_Click(null, null);
+                this.LinkButton_Unchecked(null, null);
             }
             // Handlers are attached only after the initial state is applied, so toggles before
             // Loaded do not change the icon.
-            this.Checked += Checked_Click;
-            this.Unchecked += Unchecked_Click;
+            this.Checked += LinkButton_Checked;
+            this.Unchecked += LinkButton_Unchecked;
         }
 
-        private void Checked_Click(object sender, RoutedEventArgs e) {
+        private void LinkButton_Checked(object sender, RoutedEventArgs e) {
             // Without a checked icon the current icon stays as it is.
             if (IconDataChecked != null) {
                 IconData = IconDataChecked;
             }
         }
 
-        private void Unchecked_Click(object sender, RoutedEventArgs e) {
+        private void LinkButton_Unchecked(object sender, RoutedEventArgs e) {
             // Restores the icon captured at load, including a null one.
-            IconData = data;
+            IconData = uncheckedIconData;
         }
 
 

@@ -147,11 +147,11 @@ namespace Jalvaro.UI
 				{
 					// The field is cleared before Shutdown so a re-entrant Dispose skips the
 					// shutdown.
-					var p = app;
-					if (p != null)
+					var application = app;
+					if (application != null)
 					{
 						app = null;
-						p.Shutdown();
+						application.Shutdown();
 					}
 				}
 			}
@@ -159,11 +159,11 @@ namespace Jalvaro.UI
 			// unregister from sponsorship
 			try
 			{
-				var p = lease;
-				if (p != null)
+				var currentLease = lease;
+				if (currentLease != null)
 				{
 					lease = null;
-					p.Unregister(this);
+					currentLease.Unregister(this);
 				}
 			}
 			catch { }

@@ -60,11 +60,11 @@ namespace Jalvaro.UI
 		/// </summary>
 		internal void Dispose()
 		{
-			var comp = Control;
-			if (comp != null)
+			var control = Control;
+			if (control != null)
 			{
 				Control = null;
-				comp.Dispose();
+				control.Dispose();
 			}
 
 			ComponentInfo = null;

@@ -10,11 +10,11 @@ namespace Jalvaro.UI {
         
         private ItemContainer itemContainer;
         private readonly ComponentCache<UIComponentAttribute, UIComponentInfo, IUIComponent> uiComponentCache;
-        private readonly ConcurrentDictionary<string, UIControlGroup> uiControlGroup;
+        private readonly ConcurrentDictionary<string, UIControlGroup> uiControlGroups;
         private CultureInfo currentCulture;
         
         public UIComponents() {
-            this.uiControlGroup = new ConcurrentDictionary<string, UIControlGroup>();
+            this.uiControlGroups = new ConcurrentDictionary<string, UIControlGroup>();
             
             CurrentCulture = CultureInfo.CurrentCulture;
             uiComponentCache = new ComponentCache<UIComponentAttribute, UIComponentInfo, IUIComponent>(this);
@@ -50,28 +50,28 @@ namespace Jalvaro.UI {
         public void Destroy(UIComponentInfo componentInfo) {
             // Published before the groups drop the component, so listeners still see its controls.
             this.Publish(this, UIComponentEvent.Destroy, new UIComponentEventData(componentInfo));
-            foreach (var uiCg in this.uiControlGroup.Values) {
-                uiCg.Remove(componentInfo);
+            foreach (var controlGroup in this.uiControlGroups.Values) {
+                controlGroup.Remove(componentInfo);
             }            
             {
                 // The name is read before disposal because DisposeCore clears the component's
                 // state.
-                var o = componentInfo.Component.Descriptor.DisplayName;
+                var displayName = componentInfo.Component.Descriptor.DisplayName;
                 try {
                     componentInfo.DisposeCore();
                 }
                 catch (Exception e) {
-                    Log.Instance.Error(e, @"Failed to destroy UIComponentInfo: {0} (Please Check!)", o);
+                    Log.Instance.Error(e, @"Failed to destroy UIComponentInfo: {0} (Please Check!)", displayName);
                 }
             }            
         }
 
-        private void UiComponentsOnEvents(object publisher, ComponentCacheEvent e, UIComponentInfo x) {
+        private void UiComponentsOnEvents(object publisher, ComponentCacheEvent e, UIComponentInfo componentInfo) {
             switch (e) {
                 // On reload the cache is asked to create the component for that type again. Other
                 // cache events are ignored here.
                 case ComponentCacheEvent.Reload: {
-                    this.uiComponentCache.Create(x.Type);
+                    this.uiComponentCache.Create(componentInfo.Type);
                     break;
                 }
                 default: {
@@ -89,13 +89,13 @@ namespace Jalvaro.UI {
         /// </summary>
         public event UIComponentEventDelegate Events {
             add {
-                foreach (var x in this.uiComponentCache.Items) {
-                    value.Invoke(this, UIComponentEvent.Initialize, new UIComponentEventData(x));
+                foreach (var componentInfo in this.uiComponentCache.Items) {
+                    value.Invoke(this, UIComponentEvent.Initialize, new UIComponentEventData(componentInfo));
                 }
-                foreach (var uiControGroup in this.uiControlGroup.Values) {
-                    foreach (var x in uiControGroup.Controls) {
+                foreach (var controlGroup in this.uiControlGroups.Values) {
+                    foreach (var controlInfo in controlGroup.Controls) {
                         // For replayed Load events the publisher is the group's owner group.
-                        value.Invoke(((UIControlGroup) uiControGroup).OwnerUIControlGroup, UIComponentEvent.Load, new UIComponentEventData(x.ComponentInfo, x));
+                        value.Invoke(controlGroup.OwnerUIControlGroup, UIComponentEvent.Load, new UIComponentEventData(controlInfo.ComponentInfo, controlInfo));
                     }
                 }
                 this.eventHandler += value;
@@ -195,9 +195,9 @@ namespace Jalvaro.UI {
                 this.LogPublish(publisher, eventEnum, data);                
                 // Each listener is called on its own, so one that throws does not stop the others.
                 foreach (var @delegate in uiComponentEventDelegate.GetInvocationList()) {
-                    var uiComponentEvent = (UIComponentEventDelegate) @delegate;                
+                    var listener = (UIComponentEventDelegate) @delegate;                
                     try {
-                        uiComponentEvent(publisher, eventEnum, data);
+                        listener(publisher, eventEnum, data);
                     }
                     catch (Exception e) {
                         Log.Instance.Error(e, @"Publish (Publisher: {0}, EventEnum: {1}, Data: {2})", publisher, eventEnum, data);
@@ -224,13 +224,13 @@ namespace Jalvaro.UI {
         public void Start() {
             // Unlike Stop, an exception from a group reaches the caller and the remaining groups
             // are not started.
-            foreach (var controlGroup in this.uiControlGroup.Values) {
+            foreach (var controlGroup in this.uiControlGroups.Values) {
                 controlGroup.Start();
             }
         }
 
         public void Stop() {
-            foreach (var controlGroup in this.uiControlGroup.Values) {
+            foreach (var controlGroup in this.uiControlGroups.Values) {
                 // A group that fails to stop is logged and the others are still stopped.
                 try {
                     controlGroup.Stop();
@@ -257,13 +257,13 @@ namespace Jalvaro.UI {
         /// One group per config Id. For an existing Id the given owner and config are not used.
         /// </summary>
         public IUIControlGroup Create(IUIControlGroup owner, ItemContainer config) {
-            if (!this.uiControlGroup.TryGetValue(config.Id, out var value)) {
-                value = new UIControlGroup(this, owner, config);
+            if (!this.uiControlGroups.TryGetValue(config.Id, out var controlGroup)) {
+                controlGroup = new UIControlGroup(this, owner, config);
                 // GetOrAdd makes concurrent callers share one instance. An instance built by a
                 // caller that lost the race is dropped.
-                value = this.uiControlGroup.GetOrAdd(config.Id, value);
+                controlGroup = this.uiControlGroups.GetOrAdd(config.Id, controlGroup);
             }
-            return value;
+            return controlGroup;
         }
     }
 }

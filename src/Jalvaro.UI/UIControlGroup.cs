@@ -25,7 +25,7 @@ namespace Jalvaro.UI
 		private IUIComponents mUIComponents;
 		private ItemContainer mConfiguration;
 		private IUIControlHost mUIControlFocus;
-		private IUIControlGroup mUIControlGroup;
+		private IUIControlGroup mOwnerUIControlGroup;
 		private UIControlInitialize mUIControlInitialize;
 		
 		private bool mLock;
@@ -40,8 +40,8 @@ namespace Jalvaro.UI
 
 		public IUIControlGroup OwnerUIControlGroup
 		{
-			get { return mUIControlGroup; }
-			private set { mUIControlGroup = value; }
+			get { return mOwnerUIControlGroup; }
+			private set { mOwnerUIControlGroup = value; }
 		}
 
 		public UIControlInitialize UIControlInitialize
@@ -152,7 +152,7 @@ namespace Jalvaro.UI
 			{
 				var list = GenerateSortedControlInfoList();
 
-				var flag = false;
+				var found = false;
 
 				foreach(var info in list)
 				{
@@ -160,9 +160,9 @@ namespace Jalvaro.UI
 					{
 						// The swap happens on the control after the match; if none follows, false
 						// is returned.
-						flag = true;
+						found = true;
 					}
-					else if(flag)
+					else if(found)
 					{
 						controlInfo.Configuration.Set(CONTROL_INDEX, (ushort)(index + 1));
 						info.Configuration.Set(CONTROL_INDEX, index);
@@ -245,10 +245,10 @@ namespace Jalvaro.UI
 
 			if(list.Count != 0)
 			{
-				foreach(var p in list)
+				foreach(var entry in list)
 				{
 					//Create the sorted control components first.
-					Create(p.Key, p.Value.Id);
+					Create(entry.Key, entry.Value.Id);
 				}
 
 				// Saved controls of a component not loaded, or that failed to create, leave gaps:
@@ -326,30 +326,30 @@ namespace Jalvaro.UI
 				var config = parentConfig.AddContainer(controlId);
 
 				//Set an index if it exists.
-				var flag = false;
+				var indexAdded = false;
 				// The index and counter are only consumed when no index was already stored, so a
 				// saved control keeps its position.
-				config.GetOrAddItem(CONTROL_INDEX, mControlIndex, null, out flag);
+				config.GetOrAddItem(CONTROL_INDEX, mControlIndex, null, out indexAdded);
 
-				if (flag)
+				if (indexAdded)
 				{
 					mControlIndex++;
 				}
 
 				controlInfo = new UIControlInfo(uiComponentInfo, uiControl, OwnerUIControlGroup, config);
-				var flag2 = mControlInfoTable.TryAdd(controlInfo.Control, controlInfo);
+				var added = mControlInfoTable.TryAdd(controlInfo.Control, controlInfo);
 
-				if (flag2)
+				if (added)
 				{
 					try
 					{
 						uiComponentInfo.Add(controlInfo);
 
-						var ui = UIControlInitialize;
+						var initialize = UIControlInitialize;
 
-						if(ui != null)
+						if(initialize != null)
 						{
-							ui(controlInfo);
+							initialize(controlInfo);
 						}
 						else
 						{
@@ -367,7 +367,7 @@ namespace Jalvaro.UI
 						mControlInfoTable.TryRemove(controlInfo.Control, out controlInfo);
 						controlInfo = null;
 
-						if (flag)
+						if (indexAdded)
 						{
 							parentConfig.Remove(config);
 							mControlIndex--;
@@ -380,7 +380,7 @@ namespace Jalvaro.UI
 					}
 				}
 
-				if (!flag2)
+				if (!added)
 				{
 					//Remove the control info configuration.
 					try 
@@ -416,7 +416,7 @@ namespace Jalvaro.UI
 		private bool Destroy(IUIControlInfo uiControlInfo, bool removeConfiguration)
 		{
 			UIControlInfo controlInfo;
-			var flag = true;
+			var succeeded = true;
 
 			// Returns true when the control was not in the table, and false only when cleanup
 			// throws.
@@ -434,11 +434,11 @@ namespace Jalvaro.UI
 				
 					if (removeConfiguration)
 					{
-						var p = (ItemContainer)uiControlInfo.Configuration;
-						var container = p.Parent;
+						var controlConfig = (ItemContainer)uiControlInfo.Configuration;
+						var container = controlConfig.Parent;
 
 						//Clean ControlConfiguration
-						container.Remove(p);
+						container.Remove(controlConfig);
 
 						//Clean ComponentConfiguration
 						if (container.Items.Count == 0)
@@ -456,11 +456,11 @@ namespace Jalvaro.UI
 				catch (Exception e)
 				{
 					Log.Instance.Error(e, "Unable to Remove ControlInfo Configuration instance. Type:{0}", id);
-					flag = false;
+					succeeded = false;
 				}
 			}
 
-			return flag;
+			return succeeded;
 		}
 
 		private void RedoIndices()
@@ -475,12 +475,12 @@ namespace Jalvaro.UI
 			}
 		}
 
-		internal void Remove(UIComponentInfo uiComponent)
+		internal void Remove(UIComponentInfo uiComponentInfo)
 		{
 			// Destroys every control the component currently lists.
-			foreach (var uiControl in uiComponent.Controls)
+			foreach (var controlInfo in uiComponentInfo.Controls)
 			{
-				Destroy(uiControl);
+				Destroy(controlInfo);
 			}
 		}
 		

@@ -35,8 +35,8 @@ namespace Jalvaro.UI
 
 			// Registered before InitializeComponent so the window's enhancements, built from the
 			// view's config, come before its content loads.
-			var item = WindowManager.Add(this);
-			item[WindowEnhancements.Name] = new WindowEnhancements(this, view.Config);
+			var properties = WindowManager.Add(this);
+			properties[WindowEnhancements.Name] = new WindowEnhancements(this, view.Config);
 
 			InitializeComponent();
 

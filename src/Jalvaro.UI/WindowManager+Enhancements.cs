@@ -15,9 +15,9 @@ namespace Jalvaro.UI
         /// <summary>The name used when passing WindowEnhancements off to the <see cref="WindowManager"/> property bag.</summary>
         public static readonly string Name;
         private bool m_StickOnMove;
-        private static INativeUI m_StickyWindowManager;
+        private static INativeUI m_NativeUI;
         private IStickyWindow m_StickyWindow;
-        private bool m_IsResizing;
+        private bool m_IsMoving;
         private ItemContainer m_Configuration;
         private Window m_Window;
 
@@ -54,13 +54,13 @@ namespace Jalvaro.UI
             Name = "WindowEnhancements";
             // Removal from the shared bag happens when a window closes, so the enhancements stored
             // under Name are detached and their position saved at that point.
-            WindowManager.Removed += (e, x) =>
+            WindowManager.Removed += (window, properties) =>
             {
                 // The property bag is indexed by Name; a window added without enhancements yields
                 // null here and is skipped.
-                WindowEnhancements y = x[Name] as WindowEnhancements;
+                WindowEnhancements enhancements = properties[Name] as WindowEnhancements;
 
-                (y)?.Remove();
+                enhancements?.Remove();
             };
         }
 
@@ -75,8 +75,8 @@ namespace Jalvaro.UI
 
             // The native UI service is looked up once and shared by all instances; if it is
             // unavailable, snapping stays off but saving and restoring still work.
-            if (m_StickyWindowManager is null)
-                m_StickyWindowManager = InstanceNotify.Instance.Get<INativeUI>();
+            if (m_NativeUI is null)
+                m_NativeUI = InstanceNotify.Instance.Get<INativeUI>();
 
             // Initalized, beginning of loading process
             m_Window.Initialized += Handle_Initialized;
@@ -123,9 +123,9 @@ namespace Jalvaro.UI
             m_Window.MouseUp += Handle_MouseUp;
             m_Window.Closed += Handle_Closed;
 
-            if (!(m_StickyWindowManager is null))
+            if (!(m_NativeUI is null))
             {
-                m_StickyWindow = m_StickyWindowManager.StickyWindowManager.Add(m_Window);
+                m_StickyWindow = m_NativeUI.StickyWindowManager.Add(m_Window);
                 // The flag set before loading is carried over, since the sticky window did not
                 // exist when StickOnMove was set.
                 m_StickyWindow.StickOnMove = m_StickOnMove;
@@ -141,13 +141,13 @@ namespace Jalvaro.UI
                     // The mouse point is tested in screen coordinates against the window's outer
                     // bounds, so only presses on the window start a snapping move. PointToScreen
                     // gives device pixels, so the bounds are scaled from device-independent units.
-                    Rect window = new Rect(m_Window.Left, m_Window.Top, m_Window.ActualWidth, m_Window.ActualHeight);
-                    window.Transform(PresentationSource.FromVisual(m_Window).CompositionTarget.TransformToDevice);
+                    Rect bounds = new Rect(m_Window.Left, m_Window.Top, m_Window.ActualWidth, m_Window.ActualHeight);
+                    bounds.Transform(PresentationSource.FromVisual(m_Window).CompositionTarget.TransformToDevice);
                     Point mouse = m_Window.PointToScreen(e.GetPosition(m_Window));
 
-                    if (window.Contains(mouse))
+                    if (bounds.Contains(mouse))
                     {
-                        m_IsResizing = true;
+                        m_IsMoving = true;
                         m_StickyWindow.StartMove(new System.Drawing.Point((int)mouse.X, (int)mouse.Y));
                     }
                 }
@@ -157,9 +157,9 @@ namespace Jalvaro.UI
         {
             // EndMove is only sent after a move was started by Handle_MouseDown.
             if (!(m_StickyWindow is null))
-                if (m_StickyWindow.StickOnMove && m_IsResizing)
+                if (m_StickyWindow.StickOnMove && m_IsMoving)
                 {
-                    m_IsResizing = false;
+                    m_IsMoving = false;
                     m_StickyWindow.EndMove();
                 }
         }
@@ -292,7 +292,7 @@ namespace Jalvaro.UI
             // The Closed hook is attached only when the bag accepted the window, so a rejected
             // add leaves no handler behind.
             if (pb !=null)
-                window.Closed += Window_Closed;;
+                window.Closed += Window_Closed;
 
             return pb;
         }
@@ -306,7 +306,7 @@ namespace Jalvaro.UI
 
             // The handler is detached only when the window was actually in the bag, matching Add.
             if (pb != null)
-                window.Closed -= Window_Closed;;
+                window.Closed -= Window_Closed;
 
             return pb;
         }

@@ -1,6 +1,6 @@
 namespace Jalvaro.UI {
     /// <summary>
-    /// A page belongs to one panel, and groups reach their page through Page.
+    /// A page belongs to one panel, and groups reach their page through PanelPage.
     /// </summary>
     public interface IUIPanelPage {
         IUIPanel Panel { get; }

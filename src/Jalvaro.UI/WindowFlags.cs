@@ -2,7 +2,7 @@ using System;
 
 namespace Jalvaro.UI {
     /// <summary>
-    /// None is the only member and is CreateWindow's default argument.
+    /// None is the only member.
     /// </summary>
     [Flags]
     public enum WindowFlags {

@@ -16,7 +16,7 @@ namespace Jalvaro.UI {
         /// Left and Right give Vertical; Top, Bottom and any other value give Horizontal.
         /// </summary>
         public static UIOrientation GetOrientation(Edge edge) =>
-            (edge == Edge.Left || Edge.Right == edge) ?
+            (edge == Edge.Left || edge == Edge.Right) ?
             UIOrientation.Vertical : UIOrientation.Horizontal;
     }
 }

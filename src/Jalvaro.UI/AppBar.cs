@@ -20,7 +20,7 @@ namespace Jalvaro.UI
     public class AppBar
     {
         private static ConcurrentDictionary<IntPtr, AppBar> appBars = new ConcurrentDictionary<IntPtr, AppBar>();
-        private static uint lastTaskbarMessageId = 1025;
+        private static uint callbackMessageId = 1025;
 
 
         private Native.User32.RECT rcPosition;
@@ -56,11 +56,11 @@ namespace Jalvaro.UI
             set => isLocked = value;
         }
 
-        private bool isActive, isClick, isMouseOnWindow, appBarIsShowing, showCompleted, wasMoved, isHidden;
+        private bool isActive, isClick, isMouseOnWindow, appBarIsShowing, isDragPending, wasMoved, isHidden;
         private double lastSize;
 
         private int barThickness;
-        private bool if_show = false;
+        private bool isResizing = false;
         private bool move = false;
         private Edge fromEdge;
         private Native.User32.RECT fromRectangle;
@@ -76,7 +76,7 @@ namespace Jalvaro.UI
         }
 
         private bool autoHide;
-        private bool taskbarFind;
+        private bool autoHideRegistered;
         private ZOrderLayer layer;
 
         public bool AutoHide {
@@ -186,7 +186,7 @@ namespace Jalvaro.UI
 
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private void OnSizeBegin(MoveSize @event) => InvokeExceptionSafe(@event);
+        private void OnMoveSize(MoveSize @event) => InvokeExceptionSafe(@event);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void OnThicknessChanged(double newThickness) => InvokeExceptionSafe(ThicknessChanged, newThickness);
@@ -273,11 +273,11 @@ namespace Jalvaro.UI
                 if (appBarChanged)
                 {
 
-                    OnSizeBegin(SizeBegin);
+                    OnMoveSize(SizeBegin);
 
                     UpdatePos(true);
 
-                    OnSizeBegin(SizeEnd);
+                    OnMoveSize(SizeEnd);
                 }
             }
         }
@@ -294,7 +294,7 @@ namespace Jalvaro.UI
 
                 Edge = edge;
                 
-                GetWorkArea();
+                MoveToPosition();
                 EndMovingEdge();
                 
                 OnEdgeChanged(Edge);
@@ -328,7 +328,7 @@ namespace Jalvaro.UI
             abd.uEdge = (uint)Edge;
 
             // Reset before each attempt so a stale true from an earlier edge cannot skip ABM_NEW.
-            taskbarFind = false;
+            autoHideRegistered = false;
 
             if (autoHide)
             {
@@ -341,29 +341,29 @@ namespace Jalvaro.UI
 
                 // The extended message is tried first; when it returns zero the older
                 // ABM_SETAUTOHIDEBAR is tried with the same data.
-                result = taskbarFind = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETAUTOHIDEBAREX, ref abd));
+                result = autoHideRegistered = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETAUTOHIDEBAREX, ref abd));
 
                 if (!result)
                 {
-                    result = taskbarFind = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETAUTOHIDEBAR, ref abd));
+                    result = autoHideRegistered = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_SETAUTOHIDEBAR, ref abd));
                 }
 
 
                 // If both requests fail, the slot may still count as ours when an auto-hidden bar
                 // already sits on this edge at the same top-left corner.
-                if (!taskbarFind) 
+                if (!autoHideRegistered) 
                 {
-                    taskbarFind = IsTaskbarHiddenAndSameLocation(abd);
+                    autoHideRegistered = IsTaskbarHiddenAndSameLocation(abd);
                 }
             }
 
-            // taskbarFind decides the whole path: true means the bar lives as an auto-hide bar and
-            // gets no ABM_NEW, no ABM_QUERYPOS and no position notifications.
-            if (!taskbarFind) 
+            // autoHideRegistered decides the whole path: true means the bar lives as an auto-hide
+            // bar and gets no ABM_NEW, no ABM_QUERYPOS and no position notifications.
+            if (!autoHideRegistered) 
             {
                 // The shell sends position notifications to this window with this message id, and
                 // WndProc matches on the same static value.
-                abd.uCallbackMessage = lastTaskbarMessageId;
+                abd.uCallbackMessage = callbackMessageId;
                 abd.lParam = IntPtr.Zero;
 
                 result = Convert.ToBoolean(Native.Shell.SHAppBarMessage(Native.Shell.ABM_NEW, ref abd));
@@ -375,7 +375,7 @@ namespace Jalvaro.UI
             return result;
         }
 
-        private void Unregister() => UnregisterAt(Edge, rcPosition, taskbarFind);
+        private void Unregister() => UnregisterAt(Edge, rcPosition, autoHideRegistered);
 
         /// <summary>
         /// True only when the shell reports auto-hide state and the taskbar's edge and top-left
@@ -410,13 +410,13 @@ namespace Jalvaro.UI
 
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private void UnregisterAt(Edge edge, Native.User32.RECT rcPosition, bool find)
+        private void UnregisterAt(Edge edge, Native.User32.RECT rcPosition, bool autoHideBar)
         {
             var abd = getAppBarData();
             abd.rc = rcPosition;
             abd.uEdge = (uint)edge;
 
-            if (find)
+            if (autoHideBar)
             {
                 abd.lParam = (IntPtr)Convert.ToInt32(false);
 
@@ -431,21 +431,21 @@ namespace Jalvaro.UI
 
         /// <summary>
         /// Recomputes the rectangle, moves the window and commits the place with ABM_SETPOS.
-        /// workArea true takes the path that also raises ThicknessChanged.
+        /// resize true takes the path that also raises ThicknessChanged.
         /// </summary>
-        private void UpdatePos(bool workArea = false)
+        private void UpdatePos(bool resize = false)
         {
 
             ModifyRectPosition(this.Edge, Native.User32.MonitorFromPoint(new Native.User32.POINT(rcPosition.Left, rcPosition.Top), Native.User32.MONITOR_DEFAULTTOPRIMARY));
 
 
-            if (workArea)
+            if (resize)
             {
                 ResizeAppBar();
             }
             else
             {
-                GetWorkArea();
+                MoveToPosition();
             }
 
             var abd = getAppBarData();
@@ -460,7 +460,7 @@ namespace Jalvaro.UI
             // ABM_SETPOS can shrink or shift the rectangle to avoid other bars; the shell's answer
             // becomes the stored position and the window is moved to it.
             rcPosition = abd.rc;
-            GetWorkArea();
+            MoveToPosition();
 
         }
 
@@ -517,7 +517,7 @@ namespace Jalvaro.UI
             }
             
             // Auto-hide bars skip ABM_QUERYPOS, so they keep the full monitor side.
-            if (!taskbarFind)
+            if (!autoHideRegistered)
             {
                 var abd = getAppBarData();
 
@@ -581,11 +581,10 @@ namespace Jalvaro.UI
             }
         }
         /// <summary>
-        /// Despite its name, this only moves the window to rcPosition with the Layer z-order; no
-        /// event is raised.
+        /// Moves the window to rcPosition with the Layer z-order; no event is raised.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private void GetWorkArea()
+        private void MoveToPosition()
         {
             var zOrder = Native.User32.HWND_NOTOPMOST;
             switch (Layer)
@@ -629,11 +628,11 @@ namespace Jalvaro.UI
             {
                 isMouseOnWindow = true;
             }
-            if (!move && !if_show) 
+            if (!move && !isResizing) 
             {
                 OnMouseInClient();
 
-                if (taskbarFind && !isMouseOnWindow && !isActive)
+                if (autoHideRegistered && !isMouseOnWindow && !isActive)
                 {
                     OnShowAppBar(false);
                 }
@@ -644,7 +643,7 @@ namespace Jalvaro.UI
         private IntPtr WndProc(IntPtr hwnd, int msgType, IntPtr wParam, IntPtr lParam, ref bool isHandled)
         {
             // Shell notifications arrive under the callback id given to ABM_NEW.
-            if (msgType == lastTaskbarMessageId)
+            if (msgType == callbackMessageId)
             {
                 switch (wParam.ToInt32())
                 {
@@ -653,7 +652,7 @@ namespace Jalvaro.UI
                         // After a shell layout change, an auto-hide bar that fell back to a normal
                         // registration tries again if an auto-hidden bar now sits at its edge and
                         // corner.
-                        if (AutoHide && !taskbarFind)
+                        if (AutoHide && !autoHideRegistered)
                         {
                             var abd = getAppBarData();
                             
@@ -664,7 +663,7 @@ namespace Jalvaro.UI
                             
                             if(IsTaskbarHiddenAndSameLocation(abd))
                             {
-                                UnregisterAt(Edge, rcPosition, taskbarFind);
+                                UnregisterAt(Edge, rcPosition, autoHideRegistered);
 
                                 Register();
                             }
@@ -733,7 +732,7 @@ namespace Jalvaro.UI
                         // Any outside attempt to move or size the window is forced back to the
                         // computed rectangle, except during a drag, a resize or a show animation,
                         // when the window must be free to move.
-                        if (!move && !if_show && !appBarIsShowing)
+                        if (!move && !isResizing && !appBarIsShowing)
                         {
                             Native.User32.WindowPos wndPos = (Native.User32.WindowPos)Marshal.PtrToStructure(lParam, typeof(Native.User32.WindowPos));
 
@@ -763,9 +762,9 @@ namespace Jalvaro.UI
 
                         // The low four bits of SC_ values are used by the system, so they are
                         // masked off before comparing.
-                        int wParam_long = wParam.ToInt32() & 0xFFF0;
+                        int sysCommand = wParam.ToInt32() & 0xFFF0;
 
-                        switch (wParam_long)
+                        switch (sysCommand)
                         {
                             case Native.User32.SC_SIZE:
                             case Native.User32.SC_MOVE:
@@ -786,7 +785,7 @@ namespace Jalvaro.UI
 
                         if (!IsLocked)
                         {
-                            showCompleted = true;
+                            isDragPending = true;
 
                             int nonClientHit = wParam.ToInt32();
                             int resizeCursor;
@@ -810,14 +809,14 @@ namespace Jalvaro.UI
                     case Native.User32.WM_NCLBUTTONUP:
                     case Native.User32.WM_CAPTURECHANGED:
 
-                        showCompleted = false;
+                        isDragPending = false;
 
                         if (move)
                         {
                             EndMovingEdge();
                         }
 
-                        if (if_show)
+                        if (isResizing)
                         {
                             EndResize();
                         }
@@ -838,11 +837,11 @@ namespace Jalvaro.UI
 
                             var windowUnderMouse = Native.User32.ChildWindowFromPointEx(HwndSource.Handle, pos, Native.User32.WindowFromDCFlags.CWP_SKIPINVISIBLE | Native.User32.WindowFromDCFlags.CWP_SKIPDISABLED | Native.User32.WindowFromDCFlags.CWP_SKIPTRANSPARENT);
 
-                            // showCompleted marks the press as a drag start; the next mouse move
+                            // isDragPending marks the press as a drag start; the next mouse move
                             // then begins moving the edge.
                             if (windowUnderMouse == HwndSource.Handle)
                             {
-                                showCompleted = true;
+                                isDragPending = true;
 
                                 // Holding Control always allows a drag, even when the press lands
                                 // on a control.
@@ -856,7 +855,7 @@ namespace Jalvaro.UI
                                 // elements keep the click.
                                 if (null != hitTest && HwndSource.RootVisual != hitTest.VisualHit)
                                 {
-                                    showCompleted = false;
+                                    isDragPending = false;
 
                                     var tagType = hitTest.VisualHit.GetType();
 
@@ -864,17 +863,17 @@ namespace Jalvaro.UI
                                     {
                                         if (!uiElement.IsEnabled || (tagType.IsSubclassOf(typeof(TextBoxBase)) && ((TextBoxBase)uiElement).IsReadOnly))
                                         {
-                                            showCompleted = true;
+                                            isDragPending = true;
                                         }
                                         else if (uiElement is Control control && Brushes.Transparent == control.Background)
                                         {
-                                            showCompleted = true;
+                                            isDragPending = true;
                                         }
                                     }
 
                                     if
                                         (
-                                            showCompleted ||
+                                            isDragPending ||
                                             tagType.IsEquivalentTo(typeof(Panel)) ||
                                             (tagType.IsSubclassOf(typeof(Panel))) ||
                                             (tagType.IsEquivalentTo(typeof(System.Windows.Shapes.Rectangle))) ||
@@ -891,7 +890,7 @@ namespace Jalvaro.UI
                                             (tagType.IsSubclassOf(typeof(System.Windows.Controls.Image)))
                                         )
                                     {
-                                        showCompleted = true;
+                                        isDragPending = true;
                                     }
                                 }
                             }
@@ -902,7 +901,7 @@ namespace Jalvaro.UI
 
                         if (move)
                         {
-                            showCompleted = false;
+                            isDragPending = false;
 
                             EndMovingEdge();
                         }
@@ -957,7 +956,7 @@ namespace Jalvaro.UI
                                     var cursor = Native.User32.LoadCursor(IntPtr.Zero, cursorType);
                                     Native.User32.SetCursor(cursor);
 
-                                    if (if_show)
+                                    if (isResizing)
                                     {
                                         ModifyResizeHandler(new Native.User32.POINT((short)Native.User32.LoWord(lParam.ToInt32()), (short)Native.User32.HiWord(lParam.ToInt32())));
                                     }
@@ -980,7 +979,7 @@ namespace Jalvaro.UI
 
                         // StartMovingEdge does nothing once move is set, so repeated moves only
                         // update the target edge.
-                        if (!IsLocked && !if_show && showCompleted)
+                        if (!IsLocked && !isResizing && isDragPending)
                         {
                             StartMovingEdge();
 
@@ -994,12 +993,12 @@ namespace Jalvaro.UI
 
                         // isHidden suppresses the hover show until a non-client move clears it, so
                         // a bar just hidden does not reappear at once.
-                        if (!move && !if_show && !isHidden)
+                        if (!move && !isResizing && !isHidden)
                         {
                             OnMouseInClient();
 
 
-                            if (taskbarFind)
+                            if (autoHideRegistered)
                             {
                                 OnShowAppBar(true);
                             }
@@ -1101,7 +1100,7 @@ namespace Jalvaro.UI
                 fromRectangle = rcPosition;
                 Native.User32.SetCapture(HwndSource.Handle);
 
-                OnSizeBegin(MoveBegin);
+                OnMoveSize(MoveBegin);
             }
         }
         private void EndMovingEdge()
@@ -1115,42 +1114,42 @@ namespace Jalvaro.UI
                 // the same edge only raises MoveEnd.
                 if (fromEdge != Edge)
                 {
-                    UnregisterAt(fromEdge, fromRectangle, taskbarFind);
+                    UnregisterAt(fromEdge, fromRectangle, autoHideRegistered);
                     Register();
                     UpdatePos(false);
                     // WM_EXITSIZEMOVE is sent so listeners treat the change as a finished move or
                     // size.
                     Native.User32.SendMessage(HwndSource.Handle, Native.User32.WM_EXITSIZEMOVE, IntPtr.Zero, IntPtr.Zero);
                 }
-                OnSizeBegin(MoveEnd);
+                OnMoveSize(MoveEnd);
             }
         }
 
 
         private void StartResize()
         {
-            if (!if_show)
+            if (!isResizing)
             {
-                if_show = true;
+                isResizing = true;
                 fromRectangle = rcPosition;
                 Native.User32.SetCapture(HwndSource.Handle);
 
-                OnSizeBegin(SizeBegin);
+                OnMoveSize(SizeBegin);
             }
         }
         private void EndResize()
         {
-            if (if_show)
+            if (isResizing)
             {
                 Native.User32.ReleaseCapture();
-                if_show = false;
+                isResizing = false;
                 // fromEdge here is the value saved by the last StartMovingEdge, not one set by
                 // StartResize.
-                UnregisterAt(fromEdge, fromRectangle, taskbarFind);
+                UnregisterAt(fromEdge, fromRectangle, autoHideRegistered);
                 Register();
                 UpdatePos(true);
                 Native.User32.SendMessage(HwndSource.Handle, Native.User32.WM_EXITSIZEMOVE, IntPtr.Zero, IntPtr.Zero);
-                OnSizeBegin(SizeEnd);
+                OnMoveSize(SizeEnd);
             }
         }
 
@@ -1215,7 +1214,7 @@ namespace Jalvaro.UI
                     // before this call. Registration stays at the old edge until EndMovingEdge.
                     ModifyRectPosition(currentEdge, hMon);
                     
-                    GetWorkArea();
+                    MoveToPosition();
 
                     OnEdgeChanged(Edge);
                 }

@@ -166,7 +166,7 @@ namespace Native
         #endregion
 
         /// <summary>
-        /// Formats (or replace) a new file association in the Registry.
+        /// Creates (or replaces) a file association in the Registry.
         /// </summary>
         /// <param name="company">The Application Company</param>
         /// <param name="extension">File Extension to associate</param>
@@ -248,17 +248,16 @@ namespace Native
 
         public static IntPtr GetIcon(string path, bool smallIcon = true)
         {
-            uint fileInfo = 0;
+            uint fileAttributes = 0;
             // SHGFI_SYSICONINDEX makes SHGetFileInfo return the system image list handle and put
             // the icon index in iIcon, not an HICON.
             uint flags = SHGFI_SYSICONINDEX | (smallIcon ? SHGFI_SMALLICON : SHGFI_LARGEICON);
             SHFILEINFO shellInfo = new SHFILEINFO();
             //the interpocess handle to access the requested icon image list
-            IntPtr iTotal = SHGetFileInfo(path, fileInfo, ref shellInfo, (uint)Marshal.SizeOf(shellInfo), flags);
+            IntPtr imageList = SHGetFileInfo(path, fileAttributes, ref shellInfo, (uint)Marshal.SizeOf(shellInfo), flags);
             // smallIcon picks the small or the large system image list above. The returned HICON is
             // owned by the caller and must be freed with DestroyIcon.
-            IntPtr iconHandle = ImageList_GetIcon(iTotal, shellInfo.iIcon, ILD_TRANSPARENT);
-            return iconHandle;
+            return ImageList_GetIcon(imageList, shellInfo.iIcon, ILD_TRANSPARENT);
         }
 
         /// <summary>
@@ -286,16 +285,16 @@ namespace Native
                 if (IntPtr.Zero == _ret)//Alternate method if previous fails
                 {
                     var dWnd = GetDesktopWindow();
-                    IntPtr workerNull = IntPtr.Zero;
+                    IntPtr workerW = IntPtr.Zero;
 
                     // Walks the desktop's WorkerW children until one hosts SHELLDLL_DefView, for
                     // layouts where the view is not under Progman; the loop ends when FindWindowEx
                     // runs out of WorkerW windows.
                     do
                     {
-                        workerNull = User32.FindWindowEx(dWnd, workerNull, "WorkerW", "");
-                        _ret = User32.FindWindowEx(workerNull, IntPtr.Zero, "SHELLDLL_DefView", "");
-                    } while (_ret == IntPtr.Zero && workerNull != IntPtr.Zero);
+                        workerW = User32.FindWindowEx(dWnd, workerW, "WorkerW", "");
+                        _ret = User32.FindWindowEx(workerW, IntPtr.Zero, "SHELLDLL_DefView", "");
+                    } while (_ret == IntPtr.Zero && workerW != IntPtr.Zero);
                 }
             }
 
@@ -328,14 +327,14 @@ namespace Native
                 // taskbar that was never changed.
                 if (taskBarHidden)
                 {
-                    uint x;
-                    byte y;
-                    uint z;
-                    User32.GetLayeredWindowAttributes(windowHandle, out x,
-                        out y, out z);
+                    uint colorKey;
+                    byte alpha;
+                    uint flags;
+                    User32.GetLayeredWindowAttributes(windowHandle, out colorKey,
+                        out alpha, out flags);
                     // Puts back the alpha and flags saved when hiding; the colour key read just
                     // now is kept unchanged.
-                    User32.SetLayeredWindowAttributes(windowHandle, x,
+                    User32.SetLayeredWindowAttributes(windowHandle, colorKey,
                         originalBarLayeredWindowByte, originalBarLayeredWindowStyle);
                     User32.SetWindowLong(windowHandle, (int)User32.WindowLongFlags.GWL_EXSTYLE, originalBarWindowStyle);
                     APPBARDATA appBarData = new APPBARDATA();
@@ -353,21 +352,20 @@ namespace Native
                 {
                     Shell.APPBARDATA appBarData = new Shell.APPBARDATA();
                     appBarData.cbSize = Marshal.SizeOf(appBarData);
-                    // 4 is ABM_GETSTATE; the returned auto-hide/always-on-top state is saved for
-                    // ShowTaskbar(true).
-                    originalAutoHideBar = Shell.SHAppBarMessage(4, ref appBarData);
+                    // The returned auto-hide/always-on-top state is saved for ShowTaskbar(true).
+                    originalAutoHideBar = Shell.SHAppBarMessage(Shell.ABM_GETSTATE, ref appBarData);
                     originalBarWindowStyle = User32.GetWindowLong(windowHandle, (int)User32.WindowLongFlags.GWL_EXSTYLE);
                     appBarData.lParam = (IntPtr)User32.AppBarStates.AutoHide;
                     SHAppBarMessage(Shell.ABM_SETSTATE, ref appBarData);
                     // WS_EX_LAYERED must be set before the layered attributes below can be read or
                     // changed.
                     User32.SetWindowLong(windowHandle, (int)User32.WindowLongFlags.GWL_EXSTYLE, originalBarWindowStyle | (int)User32.WindowLongStyles.WS_EX_LAYERED);
-                    uint x;
-                    User32.GetLayeredWindowAttributes(windowHandle, out x,
+                    uint colorKey;
+                    User32.GetLayeredWindowAttributes(windowHandle, out colorKey,
                         out originalBarLayeredWindowByte, out originalBarLayeredWindowStyle);
                     // Alpha 0 with LWA_ALPHA makes the taskbar fully transparent while auto-hide
                     // keeps it off the work area.
-                    User32.SetLayeredWindowAttributes(windowHandle, x, 0, originalBarLayeredWindowStyle | (uint)User32.LayeredWindowAttributes.LWA_ALPHA);
+                    User32.SetLayeredWindowAttributes(windowHandle, colorKey, 0, originalBarLayeredWindowStyle | (uint)User32.LayeredWindowAttributes.LWA_ALPHA);
                     taskBarHidden = true;
                 }
             }
@@ -387,8 +385,8 @@ namespace Native
             // The flag records the request even if no icon list view was found.
             AreDeskTopIconsVisible = show;
             IntPtr hDesktopIconsView = GetDesktopListViewHwnd();
-            // 5 is SW_SHOW and 0 is SW_HIDE; the async call does not wait on the explorer thread.
-            User32.ShowWindowAsync(hDesktopIconsView, (show ? 5 : 0)); // Hide or Show DesktopIcons 
+            // The async call does not wait on the explorer thread.
+            User32.ShowWindowAsync(hDesktopIconsView, (show ? User32.SW_SHOW : User32.SW_HIDE)); // Hide or Show DesktopIcons 
         }
 
         public static void ShowStartMenu()

@@ -124,22 +124,22 @@ namespace Native
                 // also excluded by name, so those versions never reach the accent-policy path.
                 if (OS.Name != OSName.WindowsVista && OS.Name != OSName.Windows7 && OS.Name > OSName.Windows8)
                 {
-                    User32.ACCENTPOLICY wd = new User32.ACCENTPOLICY();
-                    var att = Marshal.SizeOf(wd);
-                    wd.AccentState = enabled ? User32.ACCENTSTATE.ACCENT_ENABLE_BLURBEHIND : User32.ACCENTSTATE.ACCENT_DISABLED;
+                    User32.ACCENTPOLICY accent = new User32.ACCENTPOLICY();
+                    var accentSize = Marshal.SizeOf(accent);
+                    accent.AccentState = enabled ? User32.ACCENTSTATE.ACCENT_ENABLE_BLURBEHIND : User32.ACCENTSTATE.ACCENT_DISABLED;
                     // The accent struct is copied to unmanaged memory because
                     // WINDOWCOMPOSITIONATTRIBDATA carries it by pointer with its size in
                     // SizeOfData.
-                    IntPtr pwd = Marshal.AllocHGlobal(att);
-                    Marshal.StructureToPtr(wd, pwd, false);
+                    IntPtr accentPtr = Marshal.AllocHGlobal(accentSize);
+                    Marshal.StructureToPtr(accent, accentPtr, false);
                     User32.WINDOWCOMPOSITIONATTRIBDATA data = new User32.WINDOWCOMPOSITIONATTRIBDATA();
                     data.Attrib = User32._WINDOWCOMPOSITIONATTRIB.WCA_ACCENT_POLICY;
-                    data.SizeOfData = att;
-                    data.pAttrData = pwd;
+                    data.SizeOfData = accentSize;
+                    data.pAttrData = accentPtr;
                     applied = 0 != User32.SetWindowCompositionAttribute(handle, ref data);
                     // Freed right after the call; if SetWindowCompositionAttribute throws, the
                     // catch below skips this and the block stays allocated.
-                    Marshal.FreeHGlobal(pwd);
+                    Marshal.FreeHGlobal(accentPtr);
                 }
             }
             catch (DllNotFoundException) 

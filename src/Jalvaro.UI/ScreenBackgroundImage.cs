@@ -50,19 +50,19 @@ namespace Jalvaro.UI {
         /// Walks logical parents to the root. Returns null when the element has no parent; a
         /// non-FrameworkElement parent throws on the cast.
         /// </summary>
-        private static Window GetParentWindow(FrameworkElement z) {
+        private static Window GetParentWindow(FrameworkElement element) {
             Window window = null;
-            if (z?.Parent != null) {
-                var b = (FrameworkElement)z.Parent;
-                while (b.Parent != null)
-                    b = (FrameworkElement)b.Parent;
-                window = b as Window ?? (b.TemplatedParent as Window);
+            if (element?.Parent != null) {
+                var root = (FrameworkElement)element.Parent;
+                while (root.Parent != null)
+                    root = (FrameworkElement)root.Parent;
+                window = root as Window ?? (root.TemplatedParent as Window);
             }
             return window;
         }
 
-        private static void OnOwnerChanged(DependencyObject o, DependencyPropertyChangedEventArgs n) {
-            Window window = GetParentWindow((FrameworkElement)n.NewValue);
+        private static void OnOwnerChanged(DependencyObject o, DependencyPropertyChangedEventArgs e) {
+            Window window = GetParentWindow((FrameworkElement)e.NewValue);
             if (window == null)
                 return;
 
@@ -98,19 +98,19 @@ namespace Jalvaro.UI {
                 return;
             }
 
-            var bitmap = WindowCaptureMode.Normal;
+            var captureMode = WindowCaptureMode.Normal;
 
             var mode = WindowManager.GetProperty(window, ScreenBackgroundMonitor.WindowCaptureModeString);
 
             if (mode != null)
-                bitmap = mode;
+                captureMode = mode;
             
             // Reached also when a monitor exists but has no source yet; it is disposed before the
             // new one replaces it.
             if (bm != null)
                 bm.Dispose();
 
-            WindowManager.Add(window)[ScreenBackgroundMonitor.Name] = new ScreenBackgroundMonitor(window, newImage, bitmap);
+            WindowManager.Add(window)[ScreenBackgroundMonitor.Name] = new ScreenBackgroundMonitor(window, newImage, captureMode);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Jalvaro.UI
       HwndSource hwndSource;
       Invalidation invalidation = Invalidation.Ok;
       static DispatcherTimer timer = null;
-      static bool contains = true;
+      static bool checkOverlap = true;
       static ConcurrentDictionary<Window, ScreenBackgroundMonitor> all = new ConcurrentDictionary<Window, ScreenBackgroundMonitor>();
       static RegistryWatcher regWatcher;
       bool isPaused;
@@ -116,7 +116,7 @@ namespace Jalvaro.UI
 
       static void App_Deactivated(object sender, EventArgs e)
       {
-         contains = false;
+         checkOverlap = false;
       }
 
       public void Dispose()
@@ -253,7 +253,7 @@ namespace Jalvaro.UI
             {
                case WindowCaptureMode.DesktopOnly:
                case WindowCaptureMode.Intersect:
-                  isHandled = CrateScreenCopy(WindowCaptureMode);
+                  isHandled = CreateScreenCopy(WindowCaptureMode);
                   if (isHandled)
                   {
                      window.InvalidateVisual();
@@ -325,7 +325,7 @@ namespace Jalvaro.UI
          return success;
       }
 
-      bool CrateScreenCopy(WindowCaptureMode windowCaptureMode)
+      bool CreateScreenCopy(WindowCaptureMode windowCaptureMode)
       {
          switch (windowCaptureMode)
          {
@@ -347,9 +347,9 @@ namespace Jalvaro.UI
          return true;
       }
 
-      static bool ArePositionUpdated(Window windowModified)
+      static bool OverlapsManagedWindow(Window windowModified)
       {
-         bool arePositionUpdated = false;
+         bool overlaps = false;
 
          //
          // Don't execute the have updated positions algorithm if no changes have to be
@@ -376,7 +376,7 @@ namespace Jalvaro.UI
 
                         Rect.Intersect(rect, windowRect);
 
-                        arePositionUpdated = true;
+                        overlaps = true;
                         break;
                      }
                   }
@@ -384,7 +384,7 @@ namespace Jalvaro.UI
             }
          }
 
-         return arePositionUpdated;
+         return overlaps;
       }
 
       static bool InvalidateManagedWindows(Invalidation invalidationUpdated, Window windowExcluded)
@@ -435,9 +435,9 @@ namespace Jalvaro.UI
                   Thread.Sleep(250);
                   // If DesktopOnly or Intersect capture gives no image, a plain screen copy is
                   // tried instead.
-                  if (!CrateScreenCopy(WindowCaptureMode) && WindowCaptureMode != WindowCaptureMode.Normal)
+                  if (!CreateScreenCopy(WindowCaptureMode) && WindowCaptureMode != WindowCaptureMode.Normal)
                   {
-                     CrateScreenCopy(WindowCaptureMode.Normal);
+                     CreateScreenCopy(WindowCaptureMode.Normal);
                   }
                }
                break;
@@ -462,12 +462,12 @@ namespace Jalvaro.UI
                      if (pos.hwndInsertAfter != Native.User32.HWND_BOTTOM && 0 == (pos.flags & SWP_NOZORDER) && 0 == (pos.flags & SWP_NOACTIVATE) && !window.IsActive && window.IsLoaded)
                      {
                         bool containsManagedWindow = true;
-                        // While contains is false, after the application was deactivated, the
+                        // While checkOverlap is false, after the application was deactivated, the
                         // overlap test is skipped and the change is treated as touching a managed
                         // window; the flag is then set back to true.
-                        if (contains)
+                        if (checkOverlap)
                         {
-                           containsManagedWindow = ArePositionUpdated(window);
+                           containsManagedWindow = OverlapsManagedWindow(window);
                         }
 
                         if (containsManagedWindow)
@@ -491,8 +491,8 @@ namespace Jalvaro.UI
                            }
                         }
 
-                        if (!contains)
-                            contains = true;
+                        if (!checkOverlap)
+                            checkOverlap = true;
 
                         if (containsManagedWindow)
                         {

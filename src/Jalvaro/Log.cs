@@ -211,7 +211,7 @@ namespace Jalvaro
         {
             // Read once so a listener removed during dispatch does not cause a null call.
             LogUpdate handlers = _logUpdate;
-            if (null != (object)handlers)
+            if (null != handlers)
             {
                 foreach (LogUpdate handler in handlers.GetInvocationList())
                 {
@@ -248,7 +248,7 @@ namespace Jalvaro
         public void Report(DateTime timeStamp, LogLevel logLevel, string message, Exception exception, int skipFrames, params object[] parameters)
         {
             // Drops the entry, with no formatting, when nobody listens.
-            if (!IsEnabled(logLevel) || (null == (object)_logUpdate))
+            if (!IsEnabled(logLevel) || (null == _logUpdate))
             {
                 return;
             }
@@ -344,7 +344,7 @@ namespace Jalvaro
 
         public void Report(ILogEntry logEntry)
         {
-            if (!IsEnabled(logEntry.Level) || (null == (object)_logUpdate))
+            if (!IsEnabled(logEntry.Level) || (null == _logUpdate))
             {
                 return;
             }
@@ -375,7 +375,7 @@ namespace Jalvaro
         /// <summary>Report an error by level and message.</summary>
         public void Report (LogLevel level, string message)
         {
-            if (IsEnabled(level) && (null != (object)_logUpdate))
+            if (IsEnabled(level) && (null != _logUpdate))
             {
                 // Two frames cover this method and the Report it calls, so the walk starts at the
                 // caller.
@@ -386,7 +386,7 @@ namespace Jalvaro
         /// <summary>Report an error by level, message and arguements.</summary>
         public void Report (LogLevel level, string message, params object[] parameters)
         {
-            if (IsEnabled(level) && (null != (object)_logUpdate))
+            if (IsEnabled(level) && (null != _logUpdate))
             {
                 this.Report(DateTime.Now, level, message, null, 2, parameters);
             }
@@ -395,7 +395,7 @@ namespace Jalvaro
         /// <summary>Logs a trace message.</summary>
         public void Trace(string message)
         {
-            if (IsEnabled(LogLevel.Trace) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Trace) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Trace, message, null, 2);
             }
@@ -404,7 +404,7 @@ namespace Jalvaro
         /// <summary>Logs a trace message.</summary>
         public void Trace(string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Trace) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Trace) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Trace, message, null, 2, parameters);
             }
@@ -413,7 +413,7 @@ namespace Jalvaro
         /// <summary>Logs a debug message.</summary>
         public void Debug(string message)
         {
-            if (IsEnabled(LogLevel.Debug) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Debug) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Debug, message, null, 2);
             }
@@ -422,7 +422,7 @@ namespace Jalvaro
         /// <summary>Logs a debug message.</summary>
         public void Debug(string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Debug) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Debug) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Debug, message, null, 2, parameters);
             }
@@ -431,7 +431,7 @@ namespace Jalvaro
         /// <summary>Logs a performance log message.</summary>
         public void Performance(string message)
         {
-            if (IsEnabled(LogLevel.Performance) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Performance) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Performance, message, null, 2);
             }
@@ -440,7 +440,7 @@ namespace Jalvaro
         /// <summary>Logs a performance log message.</summary>
         public void Performance(string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Performance) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Performance) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Performance, message, null, 2, parameters);
             }
@@ -449,7 +449,7 @@ namespace Jalvaro
         /// <summary>Logs an informational message.</summary>
         public void Info(string message)
         {
-            if (IsEnabled(LogLevel.Info) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Info) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Info, message, null, 2);
             }
@@ -458,7 +458,7 @@ namespace Jalvaro
         /// <summary>Logs an informational message.</summary>
         public void Info(string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Info) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Info) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Info, message, null, 2, parameters);
             }
@@ -467,7 +467,7 @@ namespace Jalvaro
         /// <summary>Logs a warning message.</summary>
         public void Warning(string message)
         {
-            if (IsEnabled(LogLevel.Warning) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Warning) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Warning, message, null, 2);
             }
@@ -476,7 +476,7 @@ namespace Jalvaro
         /// <summary>Logs a warning message.</summary>
         public void Warning(string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Warning) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Warning) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Warning, message, null, 2, parameters);
             }
@@ -485,7 +485,7 @@ namespace Jalvaro
         /// <summary>Logs a warning message.</summary>
         public void Warning(Exception exception)
         {
-            if (IsEnabled(LogLevel.Warning) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Warning) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Warning, exception.Message, exception, 2);
             }
@@ -494,7 +494,7 @@ namespace Jalvaro
         /// <summary>Logs a warning message.</summary>
         public void Warning(Exception exception, string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Warning) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Warning) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Warning, message, exception, 2, parameters);
             }
@@ -503,7 +503,7 @@ namespace Jalvaro
         /// <summary>Logs an error message.</summary>
         public void Error(string message)
         {
-            if (IsEnabled(LogLevel.Error) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Error) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Error, message, null, 2);
             }
@@ -512,7 +512,7 @@ namespace Jalvaro
         /// <summary>Logs an error message.</summary>
         public void Error(string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Error) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Error) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Error, message, null, 2, parameters);
             }
@@ -521,7 +521,7 @@ namespace Jalvaro
         /// <summary>Logs an error message.</summary>
         public void Error(Exception exception)
         {
-            if (IsEnabled(LogLevel.Error) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Error) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Error, exception.Message, exception, 2);
             }
@@ -530,7 +530,7 @@ namespace Jalvaro
         /// <summary>Logs an error message.</summary>
         public void Error(Exception exception, string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Error) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Error) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Error, message, exception, 2, parameters);
             }
@@ -539,7 +539,7 @@ namespace Jalvaro
         /// <summary>Logs a critical error message.</summary>
         public void Critical(string message)
         {
-            if (IsEnabled(LogLevel.Critical) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Critical) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Critical, message, null, 2);
             }
@@ -548,7 +548,7 @@ namespace Jalvaro
         /// <summary>Logs a critical error message.</summary>
         public void Critical(string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Critical) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Critical) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Critical, message, null, 2, parameters);
             }
@@ -557,7 +557,7 @@ namespace Jalvaro
         /// <summary>Logs a critical error message.</summary>
         public void Critical(Exception exception)
         {
-            if (IsEnabled(LogLevel.Critical) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Critical) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Critical, exception.Message, exception, 2);
             }
@@ -566,7 +566,7 @@ namespace Jalvaro
         /// <summary>Logs a critical error message.</summary>
         public void Critical(Exception exception, string message, params object[] parameters)
         {
-            if (IsEnabled(LogLevel.Critical) && (null != (object)_logUpdate))
+            if (IsEnabled(LogLevel.Critical) && (null != _logUpdate))
             {
                 Report(DateTime.Now, LogLevel.Critical, message, exception, 2, parameters);
             }
